@@ -1,0 +1,17 @@
+namespace Logic.POSTerminal
+{
+    /// <summary>
+    /// Стан каси
+    /// </summary>
+    public enum CashRegisterState
+    {
+        /// <summary>
+        /// Каса закрита
+        /// </summary>
+        Closed,
+        /// <summary>
+        /// Смена открыта
+        /// </summary>
+        Opened
+    }
+}
