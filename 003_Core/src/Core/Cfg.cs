@@ -87,6 +87,10 @@ namespace Core
             Add("ShowSetupOnStart", true, true, false, true);
             Add("DoNotShowOnStart", false, true, false, true);
             Add("PersonalProfileId", 0, true, false, true);
+            Add("Servers", new List<string>(), false, false, false);
+            Add("ServerURL", "", false, false, false);
+            Add("ServerURL1", "", false, false, false);
+            Add("FiscalServerURL", "http://127.0.0.1:8609/fs", true, false, true);
         }
 
         /// <summary>
@@ -310,8 +314,8 @@ namespace Core
             public XElement ToNode()
             {
                 string SVal;
-                if (Value is string)
-                    SVal = (string)Value;
+                if (Value == null || Value is string)
+                    SVal = (string)Value ?? string.Empty;
                 else if (Value is Int32 || Value is Int16 || Value is Int64 || Value is Byte)
                     SVal = Value + "";
                 else if (Value is float)

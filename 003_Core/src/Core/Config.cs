@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using Core.DataIO;
+using SQLite;
 
 namespace Core
 {

@@ -10,7 +10,7 @@ namespace Core
 
     using Newtonsoft.Json;
 
-    using static Core.Common;
+    using Core.Common;
 
     /// <summary>
     /// Класс описывает все возможные методы-атрибуты шифровальной библиотеки
@@ -202,6 +202,9 @@ namespace Core
                 return KeyItem.CheckResult.ERROR_OVER;
             // Cleared first, so a failed check leaves no key active from an earlier login.
             Cert = null;
+            // Containers are attached to the certificates first; no key file opening with pwd is a wrong password.
+            if (FindAllMatchedKeys(pwd).Count == 0 && KeysOnDisk > 0)
+                return KeyItem.CheckResult.WRONG_PASS;
             KeyItem.CheckResult cres = KeyItem.CheckResult.ERROR_OVER;
             foreach (KeyItem key in UserCerts) {
                 cres = key.Check(Encoding.UTF8.GetBytes(pwd));
@@ -236,7 +239,7 @@ namespace Core
                     continue;
 
                 pkContainerType containerType = Provider.GetContainerType(buf, item.KeyFileName);
-                if (containerType == pkContainerType.pkCOS || containerType == pkContainerType.pkJKS) {
+                if (containerType == pkContainerType.pkASN || containerType == pkContainerType.pkJKS) {
                     // A JKS store is first opened with the password and exported, so the PFX
                     // parsing below can read it. An error at this point is treated as a wrong
                     // password.
@@ -331,7 +334,7 @@ namespace Core
                         break;
                     }
                 }
-                else if (containerType == pkContainerType.pkASN) {
+                else if (containerType == pkContainerType.pkQLB) {
                     Cert = null;
                     if (!item.SetCont(buf, keyName.Key))
                         continue;

@@ -110,7 +110,11 @@ namespace CryptoIO
             SUCCESS,
             ERROR_DATA,
             WRONG_PASS,
-            ERROR_OVER
+            ERROR_OVER,
+            OK = SUCCESS,
+            ERR_TUACERTIFICATECHECK_INCORRECTCERT = ERROR_DATA,
+            ERR_TUACERTIFICATECHECK_INCORRECTPASS = WRONG_PASS,
+            ERR_TUACERTIFICATECHECK_INVALIDPASSWORD = ERROR_OVER
         }
 
         /// <summary>
@@ -723,7 +727,7 @@ namespace CryptoIO
                 return KeyItem.CheckResult.ERROR_DATA;
             switch (ContainerType)
             {
-                case pkContainerType.pkPFX:
+                case pkContainerType.pkASN:
                 case pkContainerType.pkJKS:
                     if (ContainerType == pkContainerType.pkJKS)
                         try
@@ -839,7 +843,7 @@ namespace CryptoIO
                     }
 
                     break;
-                case pkContainerType.pkASN:
+                case pkContainerType.pkQLB:
                 case pkContainerType.pkBZ:
                     try
                     {

@@ -1,0 +1,13 @@
+namespace CryptoIO
+{
+    /// <summary>
+    /// Тип контейнера ключей (Provider.GetContainerType)
+    /// </summary>
+    public enum pkContainerType
+    {
+        pkASN,
+        pkQLB,
+        pkBZ,
+        pkJKS
+    }
+}
