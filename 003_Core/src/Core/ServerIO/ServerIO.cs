@@ -70,7 +70,7 @@ namespace Core.ServerIO
                         // order follows. A value with no '=' makes the [1] index throw.
                         signs[0] = signs[0].Trim();
                         newCookie.Name = signs[0].Split('=')[0];
-                        newCookie.Value = signs[0].Split('=', 2)[1];
+                        newCookie.Value = signs[0].Split('=')[1];
                         retColl.Add(newCookie);
                     }
                 }
@@ -709,7 +709,7 @@ namespace Core.ServerIO
                     if ((dt - threadPool[i].TimeCreate).TotalSeconds > (threadPool[i].TimeOut * 2) / 1000)
                     {
                         Logger.Write(LogLevel.WARNING, "Запрос завершон по истечению второго таймаута:" + threadPool[i].cmd, Array.Empty<object>());
-                        threadPool.Remove(threadPool[i--]);
+                        threadPool.Remove(threadPool[i]);
                     }
                 }
             }
