@@ -1,7 +1,8 @@
 using Core;
 using Core.Common;
-using Core.Common.JSON;
+using static Core.Common.JSON;
 using Core.DataIO;
+using Core.XML;
 using CSPLibNET;
 using System;
 using System.Collections.Generic;

@@ -202,6 +202,11 @@ namespace Logic.POSTerminal
         [System.Xml.Serialization.XmlIgnore]
         [JSON.Ignore]
         public StoreItem Item { get { return new StoreItem { data = this, ID = idData, RDT = DateTime.MinValue, RTYPE = StoreType.POSTickedBody }; } }
+
+        /// <summary>
+        /// Копія рядка (у чек іде копія товару номенклатури, а не він сам)
+        /// </summary>
+        public CHECKBODY Clone() { return (CHECKBODY)MemberwiseClone(); }
     }
 
 }

@@ -12,6 +12,10 @@ namespace Logic.POSTerminal
         /// <summary>
         /// Смена открыта
         /// </summary>
-        Opened
+        Opened,
+        /// <summary>
+        /// Стан невідомий (сервер ще не запитано)
+        /// </summary>
+        Undefined
     }
 }

@@ -47,6 +47,11 @@ namespace Logic.POSTerminal
         /// <summary>
         /// Конец работы в режиме офлайн
         /// </summary>
-        OfflineEnd = 103
+        OfflineEnd = 103,
+
+        /// <summary>
+        /// Тип невідомий
+        /// </summary>
+        Unknown = -1
     }
 }

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Xml.Linq;
 using Core;
 using Core.DataIO;
-using Core.Events;
+using static Core.Events;
 using Logic.ServerData;
 using Logic.ServerRes.Types;
 

@@ -1,5 +1,5 @@
 using Core;
-using Core.Config;
+using static Core.Config;
 using CryptoIO;
 using System;
 using System.IO;

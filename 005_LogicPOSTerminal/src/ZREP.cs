@@ -7,7 +7,7 @@ using Core.Common;
 using Core.XML;
 using Core.DataIO;
 using System.IO;
-using CSPLib;
+using CSPLibNET;
 
 namespace Logic.POSTerminal
 {

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Core;
+using Core.Tests;
+using CryptoIO;
+using CSPLibNET;
+using FiscalServer;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Cms;
+using Xunit;
+
+namespace Crypto.Tests
+{
+    /// <summary>
+    /// A cert folder with a cashier certificate and key container from the certification centre,
+    /// and the fiscal server stand-in answering time-stamp requests.
+    /// </summary>
+    public sealed class CashierKey : IDisposable
+    {
+        public readonly IDisposable Server;
+        public readonly string Tsp;
+
+        public CashierKey()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            string dir = TestPlatform.NewFolder();
+            Config.PlatformInfo = new TestPlatform(dir);
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Server = FiscalServer.Server.Start(port, Path.Combine(dir, "fiscalserver.json"));
+            Tsp = $"http://127.0.0.1:{port}/tsp";
+            CertificationCentre.IssueCashier(dir, Config.PlatformInfo.CertFolder, "Секрет1", port, "34554362", "ТОВ \"Світанок\"", "Петренко Олена Іванівна", "3012345678");
+            Core.Crypto.Init(null);
+        }
+
+        public void Dispose() => Server.Dispose();
+    }
+
+    public class CryptoTests : IClassFixture<CashierKey>
+    {
+        private readonly CashierKey key;
+
+        public CryptoTests(CashierKey key) { this.key = key; }
+
+        [Fact]
+        public void KeyCheck_WrongPasswordThenRightOne()
+        {
+            Assert.Equal(KeyItem.CheckResult.ERR_TUACERTIFICATECHECK_INCORRECTPASS, Core.Crypto.KeyCheck("секрет1"));
+            Assert.Null(Core.Crypto.Cert);
+
+            Assert.Equal(KeyItem.CheckResult.OK, Core.Crypto.KeyCheck("Секрет1"));
+            Assert.Equal("3012345678", Core.Crypto.Cert.DRFO);
+            Assert.Equal("34554362", Core.Crypto.Cert.EDRPOU);
+            Assert.Equal(key.Tsp, Core.Crypto.Cert.AccessTimeStamping);
+        }
+
+        [Fact]
+        public void SignP7S_1251_ParsesBackWithSignerAndTimeStamp()
+        {
+            Assert.Equal(KeyItem.CheckResult.OK, Core.Crypto.KeyCheck("Секрет1"));
+            string xml = "<?xml version=\"1.0\" encoding=\"windows-1251\"?><CHECK><NAME>Хліб житній</NAME></CHECK>";
+
+            byte[] signed = Convert.FromBase64String(Core.Crypto.SignP7S_1251(xml, true));
+            Core.Crypto.ParseP7S(signed, out List<byte[]> certs, out byte[] data);
+
+            Assert.Equal(xml, Encoding.GetEncoding(1251).GetString(data));
+            Assert.Equal(Core.Crypto.Cert.CertBuf, Assert.Single(certs));
+            var signer = new CmsSignedData(signed).GetSignerInfos().GetSigners().Single();
+            Assert.NotNull(signer.UnsignedAttributes?[PkcsObjectIdentifiers.IdAASignatureTimeStampToken]);
+        }
+
+        [Fact]
+        public void ParseP7S_TamperedContentFails()
+        {
+            Assert.Equal(KeyItem.CheckResult.OK, Core.Crypto.KeyCheck("Секрет1"));
+            byte[] signed = Convert.FromBase64String(Core.Crypto.SignP7S_1251("<CHECK><SUM>10.00</SUM></CHECK>", false));
+            byte[] sum = Encoding.ASCII.GetBytes("10.00");
+            int at = Enumerable.Range(0, signed.Length).First(i => signed.AsSpan(i).StartsWith(sum));
+            signed[at] = (byte)'9';
+
+            Assert.Throws<CryptoLibException>(() => Core.Crypto.ParseP7S(signed, out _, out _));
+        }
+    }
+}
