@@ -196,12 +196,35 @@ namespace Logic.POSTerminal
         /// <summary>
         /// Підписує й реєструє документ (CHECK або ZREP). Документ повертається в RequestDocument
         /// незбереженим: номер ORDERTAXNUM з квитанції вписує й зберігає той, хто викликав.
+        /// Сервер недоступний - документ стає офлайн-документом (перший - після документа початку
+        /// офлайн-сесії); перша операція, що знову дісталася сервера, спершу відправляє збережене
+        /// (ReturnToOnline) і реєструється з наступним за ним номером.
         /// </summary>
-        private static void Register(LoadDataDelegate callback, Func<object> make)
+        private void Register(LoadDataDelegate callback, OfflineRequestDelegate offline, long nextLocalNum, Func<long, object> make)
         {
             Run(callback, res =>
             {
-                object doc = make();
+                if (!Reachable())
+                {
+                    if (!OfflineMode)
+                    {
+                        OfflineMode = true;
+                        SetNextOfflineCheckNum(RROState.OfflineNextLocalNum ?? 1);
+                        RROState.NextLocalNumForSend = nextLocalNum;
+                        OfflineData.BeginOfflineDocID = Store.SaveCheck(MakeOfflineSessionCheck(POSCheckDocumentType.OfflineBegin, null, nextLocalNum++));
+                    }
+                    TICKET ticket = ToOffline(res.RequestDocument = make(nextLocalNum));
+                    RROState.OfflineNextLocalNum = _nextOfflineNum;
+                    Store.SaveOfflineData(OfflineData);
+                    return ticket;
+                }
+                if (OfflineMode)
+                {
+                    new ReturnToOnline().Run(offline);
+                    OfflineMode = false;
+                    nextLocalNum = NextLocalNum;
+                }
+                object doc = make(nextLocalNum);
                 res.RequestDocument = doc;
                 byte[] signed;
                 if (doc is CHECK check)
@@ -217,10 +240,30 @@ namespace Logic.POSTerminal
             });
         }
 
+        /// <summary>
+        /// Підпис документа; в офлайні - без мітки часу (її сервер недоступний).
+        /// </summary>
         private static byte[] Sign(byte[] buf)
         {
             string xml = GetXmlFromXdocument(XDocument.Parse(Encoding.GetEncoding("windows-1251").GetString(buf, 0, buf.Length)));
-            return Convert.FromBase64String(Crypto.SignP7S_1251(xml, true));
+            return Convert.FromBase64String(Crypto.SignP7S_1251(xml, !Instance().OfflineMode));
+        }
+
+        /// <summary>
+        /// Чи відповідає сервер (запит стану ПРРО); перевіряється до підпису документа, бо мітку
+        /// часу дає той самий сервер.
+        /// </summary>
+        private static bool Reachable()
+        {
+            try
+            {
+                Cmd<RequestStatusRRO>(new POSTerminalCall("TransactionsRegistrarState", CashRegisterItem.NumFiscal.ToString()));
+            }
+            catch (Exception e) when (e is HttpRequestException || e is TimeoutException)
+            {
+                return false;
+            }
+            return true;
         }
 
         public static string GetXmlFromXdocument(XDocument doc)
@@ -310,17 +353,17 @@ namespace Logic.POSTerminal
 
         public void OpenShift(LoadDataDelegate callback, OfflineRequestDelegate offline, long nextLocalNum)
         {
-            Register(callback, () => MakeCheck(POSCheckDocumentType.OpenShift, POSCheckDocumentSubType.CheckGoods, nextLocalNum));
+            Register(callback, offline, nextLocalNum, n => MakeCheck(POSCheckDocumentType.OpenShift, POSCheckDocumentSubType.CheckGoods, n));
         }
 
         public void CloseShift(LoadDataDelegate callback, OfflineRequestDelegate offline, long nextLocalNum)
         {
-            Register(callback, () => MakeCheck(POSCheckDocumentType.CloseShift, POSCheckDocumentSubType.CheckGoods, nextLocalNum));
+            Register(callback, offline, nextLocalNum, n => MakeCheck(POSCheckDocumentType.CloseShift, POSCheckDocumentSubType.CheckGoods, n));
         }
 
         public void SendFiscalCheck(LoadDataDelegate callback, OfflineRequestDelegate offline, long nextLocalNum, List<CHECKBODY> wares, List<CHECKPAY> payments)
         {
-            Register(callback, () => MakeSale(POSCheckDocumentSubType.CheckGoods, nextLocalNum, wares, payments, null));
+            Register(callback, offline, nextLocalNum, n => MakeSale(POSCheckDocumentSubType.CheckGoods, n, wares, payments, null));
         }
 
         /// <summary>
@@ -328,45 +371,46 @@ namespace Logic.POSTerminal
         /// </summary>
         public void SendExpenseCheck(LoadDataDelegate callback, OfflineRequestDelegate offline, long nextLocalNum, List<CHECKBODY> wares, string orderRetNum, List<CHECKPAY> payments = null)
         {
-            Register(callback, () => MakeSale(POSCheckDocumentSubType.CheckReturn, nextLocalNum, wares, payments, orderRetNum));
+            Register(callback, offline, nextLocalNum, n => MakeSale(POSCheckDocumentSubType.CheckReturn, n, wares, payments, orderRetNum));
         }
 
         public void SendServiceIntroductionCheck(LoadDataDelegate callback, OfflineRequestDelegate offline, long nextLocalNum, List<CHECKBODY> body)
         {
-            SendService(callback, POSCheckDocumentSubType.ServiceDeposit, nextLocalNum, body);
+            SendService(callback, offline, POSCheckDocumentSubType.ServiceDeposit, nextLocalNum, body);
         }
 
         public void SendServiceIssuanceCheck(LoadDataDelegate callback, OfflineRequestDelegate offline, long nextLocalNum, List<CHECKBODY> body)
         {
-            SendService(callback, POSCheckDocumentSubType.ServiceIssue, nextLocalNum, body);
+            SendService(callback, offline, POSCheckDocumentSubType.ServiceIssue, nextLocalNum, body);
         }
 
-        private static void SendService(LoadDataDelegate callback, POSCheckDocumentSubType subType, long nextLocalNum, List<CHECKBODY> body)
+        private void SendService(LoadDataDelegate callback, OfflineRequestDelegate offline, POSCheckDocumentSubType subType, long nextLocalNum, List<CHECKBODY> body)
         {
             // Сума приходить у _COST: геттер COST перераховує її з кількості й ціни, тому його не читаємо.
             decimal sum = body.Sum(b => b._COST);
-            Register(callback, () =>
+            Register(callback, offline, nextLocalNum, n =>
             {
-                CHECK check = MakeCheck(POSCheckDocumentType.SaleGoods, subType, nextLocalNum);
+                CHECK check = MakeCheck(POSCheckDocumentType.SaleGoods, subType, n);
                 check.CHECKTOTAL = new CHECKTOTAL { _SUM = sum };
                 return check;
             });
         }
 
         /// <summary>
-        /// Z-звіт відкритої зміни з підсумків, які зареєстрував сервер
+        /// Z-звіт відкритої зміни з підсумків, які зареєстрував сервер (офлайн - без них: їх
+        /// заповнює повернення в онлайн)
         /// </summary>
         public void RegisterZRep(LoadDataDelegate callback, OfflineRequestDelegate offline, long nextLocalNum)
         {
-            Register(callback, () =>
+            Register(callback, offline, nextLocalNum, n =>
             {
-                CHECKHEAD h = MakeCheck(POSCheckDocumentType.SaleGoods, POSCheckDocumentSubType.CheckGoods, nextLocalNum).CHECKHEAD;
+                CHECKHEAD h = MakeCheck(POSCheckDocumentType.SaleGoods, POSCheckDocumentSubType.CheckGoods, n).CHECKHEAD;
                 ZREP zRep = new ZREP
                 {
                     OFLSID = 0,
                     ZREPHEAD = new ZREPHEAD { UID = h.UID.ToString(), TIN = h.TIN, IPN = h.IPN, ORGNM = h.ORGNM, POINTNM = h.POINTNM, POINTADDR = h.POINTADDR, ORDERDATE = h.ORDERDATE, ORDERTIME = h.ORDERTIME, ORDERNUM = h.ORDERNUM, CASHDESKNUM = h.CASHDESKNUM, CASHREGISTERNUM = h.CASHREGISTERNUM, CASHIER = h.CASHIER, VER = h.VER }
                 };
-                return FillFromTotals(zRep, GetLastShiftTotals(offline)?.Totals ?? new ShiftTotals());
+                return FillFromTotals(zRep, (OfflineMode ? null : GetLastShiftTotals(offline))?.Totals ?? new ShiftTotals());
             });
         }
 
@@ -567,12 +611,32 @@ namespace Logic.POSTerminal
                 check.CHECKHEAD.ORDERDATE = dt.Value.ToString("ddMMyyyy", CultureInfo.InvariantCulture);
                 check.CHECKHEAD.ORDERTIME = dt.Value.ToString("HHmmss", CultureInfo.InvariantCulture);
             }
-            check.OFLSID = RROState.OfflineSessionId;
-            check.CHECKHEAD.OFFLINE = true;
-            check.CHECKHEAD.PREVDOCHASH = GetHash(Store.GetCheckXML(check.CHECKHEAD.ORDERNUM - 1) ?? Store.GetZRepXML(check.CHECKHEAD.ORDERNUM - 1));
-            check.CHECKHEAD.ORDERTAXNUM = MakeOfflineNum(check);
-            check.XML = Sign(check.WriteByteArray());
+            ToOffline(check);
             return check;
+        }
+
+        /// <summary>
+        /// Офлайн-документ: сесія, PREVDOCHASH попереднього документа, офлайн-номер. Чек підписується;
+        /// Z-звіт лишається непідписаним, доки повернення в онлайн не заповнить його підсумки.
+        /// Квитанція - як від сервера, з офлайн-номером.
+        /// </summary>
+        private static TICKET ToOffline(object doc)
+        {
+            if (doc is CHECK check)
+            {
+                check.OFLSID = RROState.OfflineSessionId;
+                check.CHECKHEAD.OFFLINE = true;
+                check.CHECKHEAD.PREVDOCHASH = GetHash(Store.GetCheckXML(check.CHECKHEAD.ORDERNUM - 1) ?? Store.GetZRepXML(check.CHECKHEAD.ORDERNUM - 1));
+                check.CHECKHEAD.ORDERTAXNUM = MakeOfflineNum(check);
+                check.XML = Sign(check.WriteByteArray());
+                return new TICKET { UID = check.CHECKHEAD.UID.ToString(), ORDERNUM = check.CHECKHEAD.ORDERNUM.ToString(), ORDERTAXNUM = check.CHECKHEAD.ORDERTAXNUM };
+            }
+            ZREP zRep = (ZREP)doc;
+            zRep.OFLSID = RROState.OfflineSessionId;
+            zRep.ZREPHEAD.OFFLINE = true;
+            zRep.ZREPHEAD.PREVDOCHASH = GetHash(Store.GetCheckXML(zRep.ZREPHEAD.ORDERNUM - 1));
+            zRep.ZREPHEAD.ORDERTAXNUM = MakeOfflineNum(zRep);
+            return new TICKET { UID = zRep.ZREPHEAD.UID, ORDERNUM = zRep.ZREPHEAD.ORDERNUM.ToString(), ORDERTAXNUM = zRep.ZREPHEAD.ORDERTAXNUM };
         }
 
         /// <summary>

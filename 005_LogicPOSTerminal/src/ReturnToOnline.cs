@@ -129,8 +129,8 @@ namespace Logic.POSTerminal
                 while(true)
                 {
                     this._Lst = GetDocsToPack(this._EnvService.OfflineData.RROState.NextLocalNumForSend, out this._ZRepUid, out this._ZRepLocalNum);
-                    // проверим, что отправляемый список содержит хоть один документ, номер которого больше чем последний ордера
-                    if(this._Lst.Last().OrderNum >= (POSTerminalService.GetNextCheckNum() - 1))
+                    // проверим, что среди сохранённых документов сессии (и неподписанного Z, на котором пачка останавливается) есть последний ордер
+                    if(offlineChecks.Last().OrderNum >= (POSTerminalService.GetNextCheckNum() - 1))
                         break;
 
                     // ChunkSize (100) is reused here as the sleep interval, so the list is polled
@@ -372,19 +372,22 @@ namespace Logic.POSTerminal
             zRep.XML = Convert.FromBase64String(Crypto.SignP7S_1251(xml, true));
             Store.UpdateZRep(zRep);
 
-            // The check right after the Z must chain to the Z's new signature. Its
-            // previous-document hash and offline number are rebuilt and it is signed again, or it
-            // would point at the unsigned Z.
+            // The checks after the Z (up to the next Z) must chain to the Z's new signature. Each
+            // one's previous-document hash and offline number are rebuilt and it is signed again,
+            // or the first would point at the unsigned Z and the next at the old signatures.
+            var prevXml = zRep.XML;
             var nextCheckForZ = Store.GetCheckByOrderNum(zRep.ZREPHEAD.ORDERNUM + 1);
-            if(nextCheckForZ != null)
+            while(nextCheckForZ != null)
             {
-                nextCheckForZ.CHECKHEAD.PREVDOCHASH = POSTerminalService.GetHash(zRep.XML);
+                nextCheckForZ.CHECKHEAD.PREVDOCHASH = POSTerminalService.GetHash(prevXml);
                 nextCheckForZ.CHECKHEAD.ORDERTAXNUM = POSTerminalService.MakeOfflineNum<CHECK>(nextCheckForZ);
                 nextCheckForZ.CHECKHEAD.OFFLINE = true;
                 var buf = nextCheckForZ.WriteByteArray();
                 var chXml = POSTerminalService.GetXmlFromXdocument(XDocument.Parse(Encoding.GetEncoding("windows-1251").GetString(buf, 0, buf.Length)));
                 nextCheckForZ.XML = Convert.FromBase64String(Crypto.SignP7S_1251(chXml, true));
                 Store.UpdateCheck(nextCheckForZ);
+                prevXml = nextCheckForZ.XML;
+                nextCheckForZ = Store.GetCheckByOrderNum(nextCheckForZ.CHECKHEAD.ORDERNUM + 1);
             }
 
             return true;
@@ -406,6 +409,8 @@ namespace Logic.POSTerminal
 
             // The hash chains the Z to the stored document just before it.
             zRep.ZREPHEAD.PREVDOCHASH = POSTerminalService.GetHash(Store.GetCheckXML(zRep.ZREPHEAD.ORDERNUM - 1));
+            // номер у сесії - той, що Z отримав офлайн; документи після нього нумеруються далі
+            POSTerminalService.SetNextOfflineCheckNum(POSTerminalService.ParseLocalOfflineNum(zRep.ZREPHEAD.ORDERTAXNUM));
             zRep.ZREPHEAD.ORDERTAXNUM = POSTerminalService.MakeOfflineNum<ZREP>(zRep);
             zRep.ZREPHEAD.OFFLINE = true;
             var buf = zRep.WriteByteArray();
@@ -461,9 +466,10 @@ namespace Logic.POSTerminal
                 // document in the range had null XML.
                 var tick = POSTerminalService.SendChunk(new POSPackage(chank.SelectMany(a => a).ToArray()), _offlineDelegate);
 
-                // A ticket without PackResp is not treated as an error here. The loop moves on,
-                // and FinalizeProc runs only for batches the server answered.
-                if(tick.PackResp != null)
+                // A ticket without PackResp is not treated as an error here. FinalizeProc (the
+                // server's next session) runs only after the last package of the run: until then the
+                // documents are still looked up by the current session id.
+                if(tick.PackResp != null && this._ZRepUid == null && curIndex >= this._Lst.Count)
                     ReturnToOnline.FinalizeProc(tick);
 
                 // The next batch starts right after the last document taken. Documents with null

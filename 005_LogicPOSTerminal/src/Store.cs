@@ -312,19 +312,16 @@ namespace Logic.POSTerminal
         }
 
         /// <summary>
-        /// Offline data still needs sending when the newest pending document is a receipt other
-        /// than the offline-end marker. A Z-report as the last document counts as nothing to send.
+        /// Offline data still needs sending while the session has a pending document: a Z-report or
+        /// an offline-end marker left by an interrupted return are sent too (the end marker is
+        /// remade by ReturnToOnline).
         /// </summary>
         public static bool NeedSendOfflineData(long localNum, long cashNum, long? offlineSessionId)
         {
             List<StoredDoc> checks = GetOfflineChecks(localNum, cashNum, offlineSessionId);
             if (checks?.Count > 0)
             {
-                StoredDoc doc = checks.LastOrDefault();
-                if(doc.DocClass == StoreType.CHECK && doc.CheckDocType != POSCheckDocumentType.OfflineEnd)
-                {
-                    return true;
-                }
+                return true;
             }
 
             return false;

@@ -117,26 +117,44 @@ namespace FiscalServer.Tests
             Assert.Equal(30m, t.GetProperty("serviceoutput").GetDecimal());
         }
     
-        [Fact]
-        public void OfflinePackageIsRegisteredInChainAndOpensNewSession()
+        /// <summary>Пакет офлайн-сеансу 102, продаж, 103 після відкриття зміни; badHash / badNum псують PREVDOCHASH / номер у сеансі документа з цим номером.</summary>
+        byte[] Package(long badHash = 0, long badNum = 0)
         {
-            Check(1, 100);
             var state = Cmd("TransactionsRegistrarState");
             long sid = state.GetProperty("offlinesessionid").GetInt64(), seed = state.GetProperty("offlineseed").GetInt64();
             var pkg = new MemoryStream();
             string prev = "";
             foreach (var (num, type) in new[] { (2L, 102), (3L, 0), (4L, 103) })
             {
+                prev = num == badHash ? "00" : prev;
                 var ctl = BinaryPrimitives.ReadUInt32LittleEndian(SHA256.HashData(Encoding.UTF8.GetBytes($"{seed},,,{num},4000000001,{prev}"))) % 9999 + 1;
-                var doc = Doc(num, type, 0, 7, $"<ORDERTAXNUM>{sid}.{num - 1}.{ctl}</ORDERTAXNUM><OFFLINE>true</OFFLINE><PREVDOCHASH>{prev}</PREVDOCHASH>");
+                var doc = Doc(num, type, 0, 7, $"<ORDERTAXNUM>{sid}.{(num == badNum ? num : num - 1)}.{ctl}</ORDERTAXNUM><OFFLINE>true</OFFLINE><PREVDOCHASH>{prev}</PREVDOCHASH>");
                 pkg.Write(BitConverter.GetBytes(doc.Length));
                 pkg.Write(doc);
                 prev = Convert.ToHexString(SHA256.HashData(doc)).ToLowerInvariant();
             }
-            var r = Post("pck", pkg.ToArray());
+            return pkg.ToArray();
+        }
+
+        [Fact]
+        public void OfflinePackageIsRegisteredInChainAndOpensNewSession()
+        {
+            Check(1, 100);
+            var state = Cmd("TransactionsRegistrarState");
+            long sid = state.GetProperty("offlinesessionid").GetInt64();
+            var r = Post("pck", Package());
             Assert.Equal(HttpStatusCode.OK, r.StatusCode);
             Assert.NotEqual(sid, Cmd("TransactionsRegistrarState").GetProperty("offlinesessionid").GetInt64());
             Assert.Equal(7m, Cmd("LastShiftTotals").GetProperty("totals").GetProperty("real").GetProperty("sum").GetDecimal());
+        }
+
+        [Fact]
+        public void OfflinePackageWithBrokenChainIsRefusedWhole()
+        {
+            Check(1, 100);
+            Assert.Equal("10", Code(Post("pck", Package(badHash: 4))));
+            Assert.Equal("10", Code(Post("pck", Package(badNum: 3))));
+            Assert.Equal(2, Cmd("TransactionsRegistrarState").GetProperty("nextlocalnum").GetInt64());
         }
     }
 }

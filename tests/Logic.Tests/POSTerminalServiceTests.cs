@@ -25,7 +25,8 @@ namespace Logic.Tests
     public class POSTerminalServiceTests : IDisposable
     {
         private readonly string dataFile;
-        private readonly Server.Running server;
+        private readonly int port;
+        private Server.Running server;
         private readonly POSTerminalService service;
 
         public POSTerminalServiceTests()
@@ -34,7 +35,7 @@ namespace Logic.Tests
             string dir = TestPlatform.NewFolder();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             dataFile = Path.Combine(dir, "fiscalserver.json");
             server = Server.Start(port, dataFile);
@@ -114,6 +115,32 @@ namespace Logic.Tests
             Assert.Equal(new[] { 100, 0, 0, -1, 101 }, registered.Select(d => d.DocType));
             Assert.Equal(registered.Where(d => d.Class == "Check").Select(d => d.NumFiscal), StoredCheckNumbers());
             Assert.Equal(registered[3].NumFiscal, POSTerminalService.HistoryZReps.Last().ZREPHEAD.ORDERTAXNUM);
+        }
+
+        [Fact]
+        public void ServerStopped_ShiftGoesOnOffline_NextOperationSendsItAndNumberingFollowsOn()
+        {
+            Register<CHECK>(cb => service.OpenShift(cb, null, POSTerminalService.NextLocalNum));
+            server.Dispose();
+            CHECK sale = Register<CHECK>(cb => service.SendFiscalCheck(cb, null, POSTerminalService.NextLocalNum, new List<CHECKBODY> { new CHECKBODY { CODE = "1", NAME = "Хліб", _AMOUNT = 1, _PRICE = 25.50m } }, null));
+            CHECK deposit = Register<CHECK>(cb => service.SendServiceIntroductionCheck(cb, null, POSTerminalService.NextLocalNum, new List<CHECKBODY> { new CHECKBODY { COST = "100" } }));
+            ZREP zRep = Register<ZREP>(cb => service.RegisterZRep(cb, null, POSTerminalService.NextLocalNum));
+            Register<CHECK>(cb => service.CloseShift(cb, null, POSTerminalService.NextLocalNum));
+            long session = POSTerminalService.RROState.OfflineSessionId.Value;
+            Assert.StartsWith(session + ".2.", sale.CHECKHEAD.ORDERTAXNUM);
+            Assert.StartsWith(session + ".3.", deposit.CHECKHEAD.ORDERTAXNUM);
+
+            server = Server.Start(port, dataFile);
+            CHECK open = Register<CHECK>(cb => service.OpenShift(cb, null, POSTerminalService.NextLocalNum));
+
+            List<DocRec> registered = FiscalData.Load(dataFile).Docs;
+            Assert.Equal(new[] { 100, 102, 0, 0, -1, 101, 103, 100 }, registered.Select(d => d.DocType));
+            Assert.Equal(new long[] { 1, 2, 3, 4, 5, 6, 7, 8 }, registered.Select(d => d.LocalNum));
+            Assert.Equal(new[] { sale.CHECKHEAD.ORDERTAXNUM, deposit.CHECKHEAD.ORDERTAXNUM }, registered.Skip(2).Take(2).Select(d => d.NumFiscal));
+            Assert.Equal(registered[7].NumFiscal, open.CHECKHEAD.ORDERTAXNUM);
+            Assert.Equal(9, POSTerminalService.NextLocalNum);
+            // the offline Z report was completed with the server's totals before it was sent
+            Assert.Equal(100m, ((ZREP)ServerStore.getData(zRep.idData)[0][typeof(ZREP)]).ZREPBODY._SERVICEINPUT);
         }
 
         [Fact]
