@@ -41,6 +41,17 @@ namespace ERClient.Android
 				ZXing.Net.Mobile.Forms.Android.Platform.Init ();
 				base.OnCreate (bundle);
 				global::Xamarin.Forms.Forms.Init (this, bundle);
+
+				// Start of the program: windows-1251 for the fiscal XML, the platform for pages and
+				// for Core, settings, the store (LocalStore opens the DBFile of the settings), the
+				// keys of the cert folder, then the documents, catalogue and offline state stored
+				// earlier.
+				System.Text.Encoding.RegisterProvider (System.Text.CodePagesEncodingProvider.Instance);
+				var platform = new PlatformInfo ();
+				global::Xamarin.Forms.DependencyService.RegisterSingleton<Core.IPlatformInfo> (platform);
+				Core.Config.init (platform, null, null);
+				Logic.POSTerminal.POSTerminalService.LoadStore ();
+
 				LoadApplication (new App ());
 
 				// Only permissions still denied are requested; if all are granted, no dialog is

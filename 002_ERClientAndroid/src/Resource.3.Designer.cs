@@ -2,7 +2,6 @@
 
 namespace ERClient.Android
 {
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.0.93")]
 	public partial class Resource
 	{
 		public partial class Color

@@ -43,7 +43,7 @@ namespace ERClient.Forms
                     nameLabel.SetBinding(Label.TextProperty, "Title");
                     var imageMenu = new Image
                     {
-                        Source = ImageSource.FromResource("ERClient.Images.detail.png", null),
+                        Source = ImageSource.FromResource("ERClient.Images.detail.png"),
                         Aspect = Aspect.AspectFit,
                         HorizontalOptions = LayoutOptions.Start,
                         VerticalOptions = LayoutOptions.Center,
@@ -69,7 +69,7 @@ namespace ERClient.Forms
                             },
                             new Image
                             {
-                                Source = ImageSource.FromResource("ERClient.Images.detail.png", null),
+                                Source = ImageSource.FromResource("ERClient.Images.detail.png"),
                                 Aspect = Aspect.AspectFit,
                                 HorizontalOptions = LayoutOptions.End,
                                 VerticalOptions = LayoutOptions.Center,
@@ -139,42 +139,42 @@ namespace ERClient.Forms
                 {
                     Id = 1,
                     Title = Language.POSTerminal.Menu.Newcheck,
-                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.zp.png", null),
+                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.zp.png"),
                     Act = ClickNewcheck
                 });
                 M.Add(new MyMenuItem()
                 {
                     Id = 2,
                     Title = "Повернення товару",
-                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.taxpay.png", null),
+                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.taxpay.png"),
                     Act = ClicExpenseCheck
                 });
                 M.Add(new MyMenuItem()
                 {
                     Id = 3,
                     Title = "Службове внесення",
-                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.plat_to.png", null),
+                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.plat_to.png"),
                     Act = ClicServiceIntroduction
                 });
                 M.Add(new MyMenuItem()
                 {
                     Id = 4,
                     Title = "Службова видача",
-                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.plat_from.png", null),
+                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.plat_from.png"),
                     Act = ClicServiceIssue
                 });
                 M.Add(new MyMenuItem()
                 {
                     Id = 5,
                     Title = Language.POSTerminal.Menu.CloseTheShift,
-                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.unlocked.png", null),
+                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.unlocked.png"),
                     Act = CloseShift
                 });
                 M.Add(new MyMenuItem()
                 {
                     Id = 6,
                     Title = Language.POSTerminal.Menu.Journal,
-                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.journal.png", null),
+                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.journal.png"),
                     Act = ClickSaleshistory
                 });
             }
@@ -184,14 +184,14 @@ namespace ERClient.Forms
                 {
                     Id = 1,
                     Title = Language.POSTerminal.Menu.OpenTheShift,
-                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.locked.png", null),
+                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.locked.png"),
                     Act = OpenShift
                 });
                 M.Add(new MyMenuItem()
                 {
                     Id = 2,
                     Title = Language.POSTerminal.Menu.Journal,
-                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.journal.png", null),
+                    Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.journal.png"),
                     Act = ClickSaleshistory
                 });
             }

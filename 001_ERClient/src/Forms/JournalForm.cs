@@ -110,6 +110,24 @@ namespace ERClient.Forms
                         IsItem = true
                     });
                 }
+                // Z-отчёты этой кассы встают среди документов на своё место по ORDERNUM.
+                foreach (ZREP zrep in POSTerminalService.HistoryZReps.FindAll(z => z.ZREPHEAD.CASHREGISTERNUM == cashRegisterNum && z.ZREPHEAD.ORDERNUM > checksToLoad.Last().CHECKHEAD.ORDERNUM))
+                {
+                    items.Insert(items.Count(o => ((o.Item as CHECK)?.CHECKHEAD.ORDERNUM ?? (o.Item as ZREP).ZREPHEAD.ORDERNUM) > zrep.ZREPHEAD.ORDERNUM), new MyJournaltem()
+                    {
+                        Id = i++,
+                        Title = "№ " + zrep.ZREPHEAD.ORDERTAXNUM,
+                        Subtitle = Menu.Z_report,
+                        Summa = zrep.ZREPREALIZ?.SUM ?? "0.00",
+                        Date = zrep.ZREPHEAD.DtCreate,
+                        DayMonth = zrep.ZREPHEAD.DtCreate.ToString("dd"),
+                        DayWeek = Language.DateTimes.DateDayOfWeek(zrep.ZREPHEAD.DtCreate),
+                        DayTime = zrep.ZREPHEAD.DtCreate.ToString("HH:mm"),
+                        Item = zrep,
+                        IsDetail = true,
+                        IsItem = true
+                    });
+                }
 
 
                 ObservableCollection<MyJournaltem> tempItems = new ObservableCollection<MyJournaltem>();

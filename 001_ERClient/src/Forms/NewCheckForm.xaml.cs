@@ -1,6 +1,5 @@
 using ERClient.Forms.POSTerminal;
 using ERClient.Helpers;
-using ERClient.TestLocalCommands;
 using ERClient.Views;
 using ERClient.Views.POSTerminal;
 using Logic;
@@ -53,9 +52,9 @@ namespace ERClient.Forms
             scanerView = new ScannerView(this);
             waresListView = new WaresListView(this);
             editWaresView = new EditWaresView(this);
-            // The receipt view starts with an empty CHECK; the fiscalized one is assigned to Check
-            // after the server confirms.
-            checkView = new CheckView(this, new CHECK());
+            // The receipt view starts without a check; the fiscalized one is handed to it after the
+            // server confirms.
+            checkView = new CheckView(this, null);
             SetView();
         }
 
@@ -86,7 +85,7 @@ namespace ERClient.Forms
         /// </summary>
         public void SetView()
         {
-            SetHeaderBackButton();
+            SetHeaderBackButton(true);
             IsDisabledForm = false;
             switch (viewMode)
             {
@@ -268,11 +267,11 @@ namespace ERClient.Forms
                                     }
                                     ShowMessage(null, Language.POSTerminal.Menu.FiscalizationconfirmedGFSU, (resultDialog, value2) =>
                                     {
-                                        if (resultDialog == Core.DialogResultType.OK)
+                                        if (resultDialog == Core.DialogResultType.Yes)
                                         {
                                             // Check is set and the receipt view switched to only
-                                            // after the user confirms the dialog with OK.
-                                            Check = check;
+                                            // after the user confirms the dialog.
+                                            Check = checkView.Check = check;
                                             checkView.SetDataView();
                                             viewMode = TypeView.CheckHTML;
                                         }
@@ -308,9 +307,9 @@ namespace ERClient.Forms
                                     }
                                     ShowMessage(null, Language.POSTerminal.Menu.FiscalizationconfirmedGFSU, (resultDialog, value2) =>
                                     {
-                                        if (resultDialog == Core.DialogResultType.OK)
+                                        if (resultDialog == Core.DialogResultType.Yes)
                                         {
-                                            Check = check;
+                                            Check = checkView.Check = check;
                                             checkView.SetDataView();
                                             viewMode = TypeView.CheckHTML;
                                         }

@@ -1,7 +1,7 @@
 using System;
 
 using Core;
-using Core.Events;
+using static Core.Events;
 using ERClient.Forms.MyChecks;
 using ERClient.Helpers;
 using Logic.POSTerminal;

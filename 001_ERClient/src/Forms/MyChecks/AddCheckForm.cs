@@ -6,16 +6,13 @@ namespace ERClient.Forms.MyChecks
 {
     using Xamarin.Forms;
     using Core;
-    using Core.Events;
-    using Core.Controllers;
-    using Logic.Controllers;
-    using Logic.POSTerminal.Services;
+    using static Core.Events;
     using Language.POSTerminal;
     using Logic.POSTerminal;
     using Logic;
-    using CSPLib;
+    using CSPLibNET;
 
-    using ERClient.Models;
+    using ERClient.Model;
     using ERClient.Views.POSTerminal;
     using ZXing.Net.Mobile.Forms;
     using ZXing;

@@ -480,7 +480,7 @@ namespace ERClient.Forms.MyChecks
                                             }
                                             else
                                             {
-                                                ShowMessage(message: res.Message);
+                                                ShowMessage(null, res.Message);
                                             }
                                         });
                                     }
@@ -489,7 +489,7 @@ namespace ERClient.Forms.MyChecks
                                         Device.BeginInvokeOnMainThread(() =>
                                         {
                                             HideMask();
-                                            ShowMessage(message: Errors.Err);
+                                            ShowMessage(null, Errors.Err);
                                         });
                                     }
                                 }
@@ -498,7 +498,7 @@ namespace ERClient.Forms.MyChecks
                                     Device.BeginInvokeOnMainThread(() =>
                                     {
                                         HideMask();
-                                        ShowMessage(message: res.Message);
+                                        ShowMessage(null, res.Message);
                                     });
                                 }
                             }, check.OfflineRegistrarTaxNum, check.OfflineTaxNum);

@@ -1,5 +1,4 @@
 using ERClient.Helpers;
-using ERClient.TestLocalCommands;
 using ERClient.Views;
 using Logic.POSTerminal;
 using System;
@@ -24,7 +23,7 @@ namespace ERClient.Forms.POSTerminal
 
         public void SetView()
         {
-            SetHeaderBackButton();
+            SetHeaderBackButton(true);
             WebView webView = new WebView
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,

@@ -4,7 +4,7 @@ using System.Net;
 using Logic.POSTerminal;
 using Xamarin.Forms;
 using Core;
-using Core.Events;
+using static Core.Events;
 
 namespace ERClient.Forms.POSTerminal
 {

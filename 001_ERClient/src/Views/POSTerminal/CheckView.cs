@@ -13,7 +13,7 @@ namespace ERClient.Views.POSTerminal
    public  class CheckView : ContentView
     {
         readonly BaseContentPage PageForm;
-        readonly CHECK Check;
+        public CHECK Check;
         readonly WebView browser;
         public CheckView(BaseContentPage page, CHECK check)
         {
@@ -38,7 +38,7 @@ namespace ERClient.Views.POSTerminal
                 }
             };
             Content = browser;
-            SetDataView();
+            if (Check != null) SetDataView();
         }
 
         /// <summary>

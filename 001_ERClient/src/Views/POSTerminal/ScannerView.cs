@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Core;
-using Core.Events;
+using static Core.Events;
 using ERClient.Components;
 using ERClient.Forms;
 using ERClient.Helpers;
@@ -261,9 +261,9 @@ namespace ERClient.Views.POSTerminal
             zxing.IsAnalyzing         = false;
             PageForm.HideMask();
             PageForm.IsDisabledForm     = false;
-            PageForm.CurentWare       = ware;
-            // A scanned ware always enters the receipt with amount 1 and the check price taken
-            // from its list price.
+            PageForm.CurentWare       = ware.Clone();
+            // A scanned ware enters the receipt as a copy of the catalogue ware, with amount 1 and
+            // the check price taken from its list price.
             PageForm.CurentWare._AMOUNT = 1;
             PageForm.CurentWare._PRICECHECK = PageForm.CurentWare._PRICE;
             // Switching viewMode hands the chosen ware to the form's add-wares step; the form is
@@ -468,9 +468,10 @@ namespace ERClient.Views.POSTerminal
 
             o.OnPropertyChanged();
           }
-          // Picking a row only sets the current ware; amount and check price are not set here as
-          // they are for a scanned ware.
-          PageForm.CurentWare = item.Item as CHECKBODY;
+          // Picking a row sets a copy of the ware with amount 1 and its list price, as a scan does.
+          PageForm.CurentWare = (item.Item as CHECKBODY).Clone();
+          PageForm.CurentWare._AMOUNT = 1;
+          PageForm.CurentWare._PRICECHECK = PageForm.CurentWare._PRICE;
           PageForm.SetHeaderButtonVisible(true);
         }
     }
