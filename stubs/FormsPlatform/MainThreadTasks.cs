@@ -27,7 +27,7 @@ namespace FormsPlatform
 
         protected override void OnEventWritten(EventWrittenEventArgs e)
         {
-            if (e.EventName == "TaskScheduled" && Thread.CurrentThread.ManagedThreadId == TextPlatformServices.MainThreadId)
+            if (e.EventName == "TaskScheduled" && TextPlatform.RunningAsMain)
                 lock (running) running.Add((int)e.Payload[2]);
             else if (e.EventName == "TaskCompleted")
                 lock (running) running.Remove((int)e.Payload[2]);

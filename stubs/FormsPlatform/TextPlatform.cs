@@ -64,7 +64,7 @@ namespace FormsPlatform
             }
         }
 
-        /// <summary>Runs the main-thread queue until nothing is queued and no loading mask is shown (or a dialog waits for an answer).</summary>
+        /// <summary>Runs the main-thread queue until it is idle: nothing queued, no task the app started on the main thread still running, and no loading mask shown (unless a dialog waits for an answer).</summary>
         public bool WaitIdle(TimeSpan timeout)
         {
             var end = DateTime.UtcNow + timeout;
@@ -351,16 +351,23 @@ namespace FormsPlatform
         {
             TextPlatformServices.MainThreadId = Thread.CurrentThread.ManagedThreadId;
             var outer = SynchronizationContext.Current;
+            bool wasMain = RunningAsMain;
             SynchronizationContext.SetSynchronizationContext(TextPlatformServices.Context);
+            RunningAsMain = true;
             try
             {
                 action();
             }
             finally
             {
+                RunningAsMain = wasMain;
                 SynchronizationContext.SetSynchronizationContext(outer);
             }
         }
+
+        /// <summary>True while app code runs as the main thread (not a test's own code between commands).</summary>
+        [ThreadStatic]
+        internal static bool RunningAsMain;
 
         void ShowTopPage()
         {
