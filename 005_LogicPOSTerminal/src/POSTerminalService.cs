@@ -76,6 +76,10 @@ namespace Logic.POSTerminal
         /// </summary>
         public static void LoadStore()
         {
+            // новий старт у тому ж процесі (Android лишає процес живим) не дублює вже прочитане
+            HistoryChecks.Clear();
+            HistoryZReps.Clear();
+            HistoryMyChecks.Clear();
             StoreData sdata = ServerStore.getData(new List<StoreType> { StoreType.CHECK, StoreType.ZREP, StoreType.MYCHECK, StoreType.OFLSSESSION });
             if (sdata != null)
             {

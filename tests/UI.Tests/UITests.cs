@@ -17,7 +17,7 @@ namespace UI.Tests
     /// The app started as the phone starts it (MainActivity), its pages driven through the text platform's
     /// commands, against the fiscal server stand-in; the cashier key is issued for the server's taxpayer.
     /// </summary>
-    public class UITests : IDisposable
+    public partial class UITests : IDisposable
     {
         readonly Server.Running server;
         readonly TextPlatform screen;

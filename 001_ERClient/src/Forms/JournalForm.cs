@@ -163,13 +163,12 @@ namespace ERClient.Forms
                             });
                         }
                         // Calc payments
-                        if (check.CHECKHEAD.DOCTYPE == 0)
+                        if (check.CHECKHEAD.DOCTYPE == 0 && check.CHECKHEAD.DOCSUBTYPE < 2)
                         {
-                            // Only plain sales documents (DOCTYPE 0) add to the total. Returns,
-                            // service cash-in and cash-out share DOCTYPE 0 and differ only by
-                            // DOCSUBTYPE, so they are added here too. Opening and closing
-                            // documents are not counted.
-                            paymentsSum += check.CHECKTOTAL._SUM;
+                            // The total is the shift's sales (DOCSUBTYPE 0) less its returns (1).
+                            // Service cash-in and cash-out share DOCTYPE 0 but are no sales, and
+                            // opening and closing documents are not counted.
+                            paymentsSum += check.CHECKHEAD.DOCSUBTYPE == 1 ? -check.CHECKTOTAL._SUM : check.CHECKTOTAL._SUM;
                         }
 
                         tempItems.Add(item);

@@ -335,7 +335,7 @@ namespace ERClient.Forms
 
         /// <summary>
         /// Back goes up one step inside the page; it leaves the page only from the scan and receipt
-        /// screens, and returning false keeps it open.
+        /// screens, and returning true keeps it open.
         /// </summary>
         protected override bool OnBackButtonPressed()
         {
@@ -346,15 +346,15 @@ namespace ERClient.Forms
                     return base.OnBackButtonPressed();
                 case TypeView.AddWares:
                     viewMode = TypeView.ScanStart;
-                    return false;
+                    return true;
                 case TypeView.EditWares:
                     viewMode = TypeView.List;
-                    return false;
+                    return true;
                 case TypeView.List:
                     // Back from the list goes to scanning but keeps WaresList, so items scanned
                     // next are added to the same sale.
                     viewMode = TypeView.ScanStart;
-                    return false;
+                    return true;
                 case TypeView.CheckHTML:
                     Dispose();
                    return base.OnBackButtonPressed();

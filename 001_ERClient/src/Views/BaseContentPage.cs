@@ -258,11 +258,14 @@ namespace ERClient.Views
         protected override bool OnBackButtonPressed()
         {
             // The pop is started without awaiting it. This path sets the flag but does not check
-            // it, so the device back button is not blocked by it.
+            // it, so the device back button is not blocked by it. Reporting the back as handled
+            // keeps NavigationPage from popping a second page; on the first page it is not
+            // handled, so the device back leaves the app.
             IsDisabledForm = true;
+            bool handled = Navigation.NavigationStack.Count > 1;
             Navigation.PopAsync();
 
-            return base.OnBackButtonPressed();
+            return handled;
         }
 
         /// <summary>

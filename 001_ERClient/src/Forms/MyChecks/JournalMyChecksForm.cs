@@ -359,6 +359,11 @@ namespace ERClient.Forms.MyChecks
                     // gets two headers.
                     if (item.Date.Month != checkDate.Month || item.Date.Year != checkDate.Year)
                     {
+                        // The month before closes with its own total row.
+                        if (itemsN.Count > 0)
+                        {
+                            itemsN.Add(new MyJournaltem { Title = "Сума", Summa = checkTotal.ToString("F2", CultureInfo.InvariantCulture), IsTotal = true });
+                        }
                         checkDate = item.Date;
 
                         itemsN.Add(new MyJournaltem
@@ -388,8 +393,8 @@ namespace ERClient.Forms.MyChecks
             }
 
             // itemsN is never empty here because the history list had at least one entry, so
-            // Last() cannot throw. A single total row is appended after all rows, holding the
-            // running total of the month that comes last in the order, which is the oldest.
+            // Last() cannot throw. The total row of the last (oldest) month is appended after all
+            // rows.
             if (!itemsN.Last().IsTotal)
             {
                 itemsN.Add(new MyJournaltem
