@@ -4,3 +4,4 @@ namespace Logic.ServerData { internal static class NamespaceMarker { } }
 namespace Logic.ServerRes.Types { internal static class NamespaceMarker { } }
 namespace Logic.POSTerminal.Services { internal static class NamespaceMarker { } }
 namespace Logic.Controllers { internal static class NamespaceMarker { } }
+namespace Core.Controllers { internal static class NamespaceMarker { } }

@@ -22,7 +22,7 @@ namespace CSPLibNET {
 
 		/// <summary> Запрос метки времени на подпись подписанта номер signer. </summary>
 		public byte[] createSignatureTSRequest(int signer, byte[] cert) {
-			var hash = DigestUtilities.CalculateDigest("SHA-256", Signer(signer).GetSignature());
+			var hash = DigestUtilities.CalculateDigest("SHA-256", signed.GetSignerInfos().GetSigners().ElementAt(signer).GetSignature());
 			var gen = new TimeStampRequestGenerator();
 			gen.SetCertReq(true);
 			var req = gen.Generate(TspAlgorithms.Sha256, hash, new BigInteger(64, new SecureRandom()));
@@ -46,10 +46,6 @@ namespace CSPLibNET {
 
 		public byte[] getEncoded() {
 			return signed.GetEncoded(Asn1Encodable.Der);
-		}
-
-		private SignerInformation Signer(int index) {
-			return signed.GetSignerInfos().GetSigners().ElementAt(index);
 		}
 	}
 }

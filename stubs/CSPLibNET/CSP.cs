@@ -25,8 +25,8 @@ using Org.BouncyCastle.X509;
 
 namespace CSPLibNET {
 	public static class CSP {
-		public const string OidDRFO = "1.2.804.2.1.1.1.11.1.4.1.1";
-		public const string OidEDRPOU = "1.2.804.2.1.1.1.11.1.4.2.1";
+		private const string OidDRFO = "1.2.804.2.1.1.1.11.1.4.1.1";
+		private const string OidEDRPOU = "1.2.804.2.1.1.1.11.1.4.2.1";
 		private const string PbeAlgorithm = "PBEwithSHA-1and3-keyTripleDES-CBC";
 		private static readonly SecureRandom Random = new SecureRandom();
 
@@ -158,8 +158,11 @@ namespace CSPLibNET {
 			var ext = new X509ExtensionsGenerator();
 			ext.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(info.keyUsage));
 			ext.AddExtension(X509Extensions.SubjectKeyIdentifier, false, new SubjectKeyIdentifier(KeyId(pair.Public)));
-			var sda = SubjectAttributes(info.subject);
-			if (sda != null) ext.AddExtension(X509Extensions.SubjectDirectoryAttributes, false, sda);
+			// атрибуты субъекта: ДРФО и ЕДРПОУ
+			var sda = new List<AttributeX509>();
+			if (!string.IsNullOrEmpty(info.subject.DRFO)) sda.Add(new AttributeX509(new DerObjectIdentifier(OidDRFO), new DerSet(new DerPrintableString(info.subject.DRFO))));
+			if (!string.IsNullOrEmpty(info.subject.EDRPOU)) sda.Add(new AttributeX509(new DerObjectIdentifier(OidEDRPOU), new DerSet(new DerPrintableString(info.subject.EDRPOU))));
+			if (sda.Count > 0) ext.AddExtension(X509Extensions.SubjectDirectoryAttributes, false, new SubjectDirectoryAttributes(sda));
 			var attrs = new DerSet(new AttributePkcs(PkcsObjectIdentifiers.Pkcs9AtExtensionRequest, new DerSet(ext.Generate())));
 			var req = new Pkcs10CertificationRequest(new Asn1SignatureFactory("SHA256WITHECDSA", pair.Private), SubjectName(info.subject), pair.Public, attrs);
 			return new ContRequestBlock { request = req.GetEncoded(), cont = EncryptKey(pair.Private, pass) };
@@ -259,7 +262,7 @@ namespace CSPLibNET {
 
 		#region Внутреннее
 
-		internal static X509Certificate ReadCert(byte[] cert) {
+		private static X509Certificate ReadCert(byte[] cert) {
 			try {
 				return new X509CertificateParser().ReadCertificate(cert) ?? throw new IOException("empty");
 			} catch (Exception ex) when (ex is not CryptoLibException) { throw new CryptoLibException(4, "Bad certificate", ex); }
@@ -278,7 +281,7 @@ namespace CSPLibNET {
 		}
 
 		/// <summary> Контейнер одного ключа: PKCS#8, зашифрованный паролем. </summary>
-		public static byte[] EncryptKey(AsymmetricKeyParameter key, byte[] pass) {
+		private static byte[] EncryptKey(AsymmetricKeyParameter key, byte[] pass) {
 			var salt = new byte[16];
 			Random.NextBytes(salt);
 			return EncryptedPrivateKeyInfoFactory.CreateEncryptedPrivateKeyInfo(PbeAlgorithm, Utils.Chars(pass), salt, 2048, key).GetEncoded();
@@ -290,7 +293,7 @@ namespace CSPLibNET {
 			} catch (Exception ex) { throw new CryptoLibException(CryptoLibException.WrongPassword, "Wrong password or damaged key", ex); }
 		}
 
-		internal static Pkcs12Store LoadPfx(byte[] pfx, byte[] pass) {
+		private static Pkcs12Store LoadPfx(byte[] pfx, byte[] pass) {
 			var store = new Pkcs12StoreBuilder().Build();
 			try {
 				store.Load(new MemoryStream(pfx), Utils.Chars(pass));
@@ -302,7 +305,7 @@ namespace CSPLibNET {
 			return store.Aliases.Where(store.IsKeyEntry).OrderBy(a => a, StringComparer.Ordinal).ToList();
 		}
 
-		public static AsymmetricKeyParameter PublicOf(AsymmetricKeyParameter key) {
+		private static AsymmetricKeyParameter PublicOf(AsymmetricKeyParameter key) {
 			switch (key) {
 				case ECPrivateKeyParameters ec:
 					return new ECPublicKeyParameters(ec.AlgorithmName, ec.Parameters.G.Multiply(ec.D).Normalize(), ec.Parameters);
@@ -352,14 +355,6 @@ namespace CSPLibNET {
 			oids.Add(X509Name.C);
 			values.Add("UA");
 			return new X509Name(oids, values);
-		}
-
-		/// <summary> Атрибуты субъекта: ДРФО и ЕДРПОУ (null, если обоих нет). </summary>
-		public static SubjectDirectoryAttributes SubjectAttributes(UASubjectInfo s) {
-			var list = new List<AttributeX509>();
-			if (!string.IsNullOrEmpty(s.DRFO)) list.Add(new AttributeX509(new DerObjectIdentifier(OidDRFO), new DerSet(new DerPrintableString(s.DRFO))));
-			if (!string.IsNullOrEmpty(s.EDRPOU)) list.Add(new AttributeX509(new DerObjectIdentifier(OidEDRPOU), new DerSet(new DerPrintableString(s.EDRPOU))));
-			return list.Count == 0 ? null : new SubjectDirectoryAttributes(list);
 		}
 
 		private static UASubjectInfo ReadSubject(X509Name name, Asn1Encodable attributes) {

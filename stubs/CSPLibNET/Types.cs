@@ -39,7 +39,7 @@ namespace CSPLibNET {
 
 	/// <summary> Ошибка библиотеки; 1016 - неверный пароль. </summary>
 	public class CryptoLibException : Exception {
-		public const int WrongPassword = 1016;
+		internal const int WrongPassword = 1016;
 		private readonly int code;
 		public CryptoLibException(int code, string message, Exception inner = null) : base(message, inner) { this.code = code; }
 		public int getErrorCode() { return code; }

@@ -164,7 +164,7 @@ namespace FiscalServer
                 case 100:
                     if (shift != null)
                         throw new FiscalError(ShiftAlreadyOpened, "Зміну вже відкрито");
-                    shift = new ShiftRec { Id = ++data.LastShiftId, Registrar = reg.NumFiscal, Opened = DateTime.Now };
+                    shift = new ShiftRec { Id = ++data.LastShiftId, Registrar = reg.NumFiscal };
                     data.Shifts.Add(shift);
                     break;
                 case 101:
@@ -206,8 +206,7 @@ namespace FiscalServer
             {
                 Registrar = reg.NumFiscal, ShiftId = shift?.Id ?? 0, LocalNum = num, Uid = V(head, "UID"),
                 NumFiscal = offline ? V(head, "ORDERTAXNUM") : (++data.LastFiscalNum).ToString(),
-                Class = z ? "ZRep" : "Check", DocType = type, DocSubType = sub, Offline = offline,
-                Registered = DateTime.Now, Signed = signed
+                Class = z ? "ZRep" : "Check", DocType = type, DocSubType = sub, Offline = offline, Signed = signed
             };
             if (type == 100)
                 shift.OpenFiscalNum = doc.NumFiscal;
@@ -334,8 +333,7 @@ namespace FiscalServer
                 shiftstate = open ? 1 : 0, shiftid = open ? shift.Id : 0, openshiftfiscalnum = open ? shift.OpenFiscalNum : null,
                 zreppresent = shift?.ZRep ?? false, name = r.Name, nextlocalnum = r.NextLocalNum,
                 lastfiscalnum = data.Docs.LastOrDefault(d => d.Registrar == r.NumFiscal)?.NumFiscal,
-                offlinesessionid = r.SessionId, offlineseed = r.Seed, offlinenextlocalnum = r.OfflineNextLocalNum,
-                OfflineSupported = true, ChiefCashier = false
+                offlinesessionid = r.SessionId, offlineseed = r.Seed, offlinenextlocalnum = r.OfflineNextLocalNum
             };
         }
 

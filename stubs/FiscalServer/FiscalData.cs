@@ -66,7 +66,6 @@ namespace FiscalServer
     public class ShiftRec
     {
         public long Id, Registrar;
-        public DateTime Opened;
         public DateTime? Closed;
         public string OpenFiscalNum;
         public bool ZRep;
@@ -78,7 +77,6 @@ namespace FiscalServer
         public string NumFiscal, Class, Uid;
         public int DocType, DocSubType;
         public bool Offline, Revoked;
-        public DateTime Registered;
         public byte[] Signed;
     }
 }

@@ -2,7 +2,7 @@
 // Application as text (see ScreenPrinter), takes alerts, prompts and action sheets through Xamarin.Forms'
 // own messages, and acts on typed commands as a person would on the phone's screen:
 //   tap N | tap TEXT, type N TEXT, header, back, yes, no, ok, answer TEXT, choose N, scan TEXT, quit.
-// The thread that calls Init, Do, WaitIdle, Screen or Run is the main thread: they drain its queue on it.
+// The thread that calls Init, Do, Screen or Run is the main thread: they drain its queue on it.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -22,11 +22,11 @@ namespace FormsPlatform
         static readonly object subscriber = new object();
         static bool initialized;
 
-        /// <summary>How long Do waits for the screen to become idle.</summary>
-        public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(30);
+        /// <summary>How long Do waits for the screen to become idle, and Run before it shows a screen still busy.</summary>
+        static readonly TimeSpan timeout = TimeSpan.FromSeconds(30);
 
         /// <summary>True once the app was left (quit, back on the first page, QuitApplication).</summary>
-        public bool Closed => closed || TextPlatformServices.QuitRequested;
+        bool Closed => closed || TextPlatformServices.QuitRequested;
 
         bool closed;
         Page shownPage;
@@ -65,7 +65,7 @@ namespace FormsPlatform
         }
 
         /// <summary>Runs the main-thread queue until it is idle: nothing queued, no task the app started on the main thread still running, and no loading mask shown (unless a dialog waits for an answer).</summary>
-        public bool WaitIdle(TimeSpan timeout)
+        bool WaitIdle(TimeSpan timeout)
         {
             var end = DateTime.UtcNow + timeout;
             while (true)
@@ -80,31 +80,14 @@ namespace FormsPlatform
             }
         }
 
-        public bool WaitIdle() => WaitIdle(Timeout);
-
         /// <summary>Waits until idle, carries out one command, waits until idle again.</summary>
         public void Do(string command)
         {
-            if (!WaitIdle())
+            if (!WaitIdle(timeout))
                 throw new TimeoutException("the screen stays busy, before: " + command);
             OnMainThread(() => Execute(command));
-            if (!WaitIdle())
+            if (!WaitIdle(timeout))
                 throw new TimeoutException("the screen stays busy after: " + command + "\n" + Print().Text);
-        }
-
-        /// <summary>Runs code as the main thread would (e.g. `new App()`, an activity's OnCreate), then waits until idle.</summary>
-        public void Invoke(Action action)
-        {
-            OnMainThread(action);
-            if (!WaitIdle())
-                throw new TimeoutException("the screen stays busy\n" + Print().Text);
-        }
-
-        /// <summary>The number of the usable thing with this text (see tap TEXT), or -1.</summary>
-        public int Find(string text)
-        {
-            Pump();
-            return Find(Print(), text);
         }
 
         /// <summary>A thing whose text (after "button: "/"entry: ") is this text, else the first that contains it.</summary>
@@ -140,7 +123,7 @@ namespace FormsPlatform
                     output.WriteLine("! " + e.GetType().Name + ": " + e.Message);
                     continue;
                 }
-                if (!idle && DateTime.UtcNow - busySince < Timeout)
+                if (!idle && DateTime.UtcNow - busySince < timeout)
                     continue;
                 string screen = Print().Text;
                 if (screen != shown)

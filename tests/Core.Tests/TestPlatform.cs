@@ -13,7 +13,7 @@ namespace Core.Tests
     class TestPlatform : IPlatformInfo
     {
         public TestPlatform(string folder) { AppFolder = folder; }
-        public event NetworkStatusChanged OnNetworkStatusChanged;
+        public event NetworkStatusChanged OnNetworkStatusChanged { add { } remove { } }
         public bool NetworkEnabled => false;
         public string AppFolder { get; }
         public string CertFolder => Path.Combine(AppFolder, "cert");

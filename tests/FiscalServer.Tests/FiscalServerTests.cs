@@ -116,7 +116,7 @@ namespace FiscalServer.Tests
             Assert.Equal(100m, t.GetProperty("serviceinput").GetDecimal());
             Assert.Equal(30m, t.GetProperty("serviceoutput").GetDecimal());
         }
-    
+
         /// <summary>Пакет офлайн-сеансу 102, продаж, 103 після відкриття зміни; badHash / badNum псують PREVDOCHASH / номер у сеансі документа з цим номером.</summary>
         byte[] Package(long badHash = 0, long badNum = 0)
         {

@@ -110,7 +110,7 @@ namespace ERClient.Forms
                         IsItem = true
                     });
                 }
-                // Z-отчёты этой кассы встают среди документов на своё место по ORDERNUM.
+                // The Z reports of this register take their place among the documents by ORDERNUM.
                 foreach (ZREP zrep in POSTerminalService.HistoryZReps.FindAll(z => z.ZREPHEAD.CASHREGISTERNUM == cashRegisterNum && z.ZREPHEAD.ORDERNUM > checksToLoad.Last().CHECKHEAD.ORDERNUM))
                 {
                     items.Insert(items.Count(o => ((o.Item as CHECK)?.CHECKHEAD.ORDERNUM ?? (o.Item as ZREP).ZREPHEAD.ORDERNUM) > zrep.ZREPHEAD.ORDERNUM), new MyJournaltem()

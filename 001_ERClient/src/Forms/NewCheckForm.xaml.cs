@@ -1,5 +1,6 @@
 using ERClient.Forms.POSTerminal;
 using ERClient.Helpers;
+using ERClient.TestLocalCommands;
 using ERClient.Views;
 using ERClient.Views.POSTerminal;
 using Logic;
@@ -85,7 +86,7 @@ namespace ERClient.Forms
         /// </summary>
         public void SetView()
         {
-            SetHeaderBackButton(true);
+            SetHeaderBackButton();
             IsDisabledForm = false;
             switch (viewMode)
             {

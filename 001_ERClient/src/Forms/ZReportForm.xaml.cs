@@ -1,6 +1,7 @@
 using ERClient.Forms.POSTerminal;
 using ERClient.Helpers;
 using ERClient.Images;
+using ERClient.TestLocalCommands;
 using ERClient.Views;
 using ERClient.Views.POSTerminal;
 using Logic.POSTerminal;
@@ -27,7 +28,7 @@ namespace ERClient.Forms
 
         public void SetView()
         {
-            SetHeaderBackButton(true);
+            SetHeaderBackButton();
             WebView webView = new WebView
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,

@@ -306,7 +306,7 @@ namespace ERClient.Views
         /// Показать скрыть левую кнопку
         /// </summary>
         /// <param name="isVisible">видимость</param>
-        public void SetHeaderBackButton(bool isVisible)
+        public void SetHeaderBackButton(bool isVisible = true)
         {
             if (contentBack != null)
             {
@@ -342,11 +342,11 @@ namespace ERClient.Views
             }
         }
 
-        public async void ShowMessage(string title, string descr, DialogResultDelegate callback = null)
+        public async void ShowMessage(string title = null, string message = null, DialogResultDelegate callback = null)
         {
             // With no accept button, DisplayAlert returns false when OK is tapped, so the callback
             // then gets Yes.
-            var result = await DisplayAlert(title, descr, null, "OK");
+            var result = await DisplayAlert(title, message, null, "OK");
 
             if (result == false)
             {

@@ -317,7 +317,7 @@ namespace Core
                     }
                 }
                 else if (containerType == pkContainerType.pkBZ) {
-                    // For BZ and ASN files the active Cert is cleared before each try, so a failed
+                    // For BZ and QLB files the active Cert is cleared before each try, so a failed
                     // try leaves no key active.
                     Cert = null;
                     if (!item.SetCont(buf, keyName.Key))

@@ -11,8 +11,6 @@ namespace Android.Content
 {
 	public class Context : Java.Lang.Object
 	{
-		public const string ConnectivityService = "connectivity";
-		public const string LocationService = "location";
 		public const string TelephonyService = "phone";
 
 		public PackageManager PackageManager { get; } = new PackageManager();
@@ -31,8 +29,8 @@ namespace Android.Content
 		{
 			switch (name)
 			{
-				case ConnectivityService: return new Android.Net.ConnectivityManager();
-				case LocationService: return new Android.Locations.LocationManager();
+				case "connectivity": return new Android.Net.ConnectivityManager();
+				case "location": return new Android.Locations.LocationManager();
 				case TelephonyService: return new Android.Telephony.TelephonyManager();
 			}
 			return null;
@@ -89,10 +87,8 @@ namespace Android.Content.PM
 		ScreenSize = 1024
 	}
 
-	[Flags]
 	public enum PackageInfoFlags
 	{
-		None = 0
 	}
 
 	public class PackageInfo

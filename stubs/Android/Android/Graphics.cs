@@ -13,14 +13,9 @@ namespace Android.Graphics
 			Png
 		}
 
-		public enum Config
-		{
-			Argb8888
-		}
+		internal int[] pixels;
 
-		int[] pixels;
-
-		Bitmap(int width, int height)
+		internal Bitmap(int width, int height)
 		{
 			Width = width;
 			Height = height;
@@ -29,22 +24,6 @@ namespace Android.Graphics
 
 		public int Width { get; }
 		public int Height { get; }
-
-		public static Bitmap CreateBitmap(int width, int height, Config config)
-		{
-			return new Bitmap(width, height);
-		}
-
-		public int GetPixel(int x, int y)
-		{
-			return pixels[y * Width + x];
-		}
-
-		public void SetPixels(int[] colors, int offset, int stride, int x, int y, int width, int height)
-		{
-			for (var row = 0; row < height; row++)
-				Array.Copy(colors, offset + row * stride, pixels, (y + row) * Width + x, width);
-		}
 
 		public void Recycle()
 		{
@@ -109,7 +88,7 @@ namespace Android.Graphics
 			var res = new Bitmap((width + sample - 1) / sample, (height + sample - 1) / sample);
 			for (var y = 0; y < res.Height; y++)
 				for (var x = 0; x < res.Width; x++)
-					res.pixels[y * res.Width + x] = full.GetPixel(x * sample, y * sample);
+					res.pixels[y * res.Width + x] = full.pixels[y * sample * width + x * sample];
 			return res;
 		}
 	}

@@ -10,14 +10,11 @@ namespace Android.Media
 {
 	public class MediaPlayer : Java.Lang.Object
 	{
-		int position;
-
 		public bool Looping { get; set; }
 		public bool IsPlaying { get; private set; }
 
 		public void SeekTo(int msec)
 		{
-			position = msec;
 		}
 
 		public void SetVolume(float leftVolume, float rightVolume)

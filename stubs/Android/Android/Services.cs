@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
-using Android.OS;
 
 namespace Android.Net
 {
@@ -74,7 +73,6 @@ namespace Android.Locations
 
 	public enum Availability
 	{
-		Available = 2
 	}
 
 	public class Criteria : Java.Lang.Object
@@ -88,12 +86,8 @@ namespace Android.Locations
 		public double Longitude { get; }
 	}
 
-	public interface ILocationListener : IDisposable
+	public interface ILocationListener
 	{
-		void OnLocationChanged(Location location);
-		void OnProviderDisabled(string provider);
-		void OnProviderEnabled(string provider);
-		void OnStatusChanged(string provider, Availability status, Bundle extras);
 	}
 
 	public class LocationManager : Java.Lang.Object

@@ -23,12 +23,10 @@ namespace ZXing.Mobile
 
 		public Bitmap Render(BitMatrix matrix, BarcodeFormat format, string content, EncodingOptions options)
 		{
-			var pixels = new int[matrix.Width * matrix.Height];
+			var bitmap = new Bitmap(matrix.Width, matrix.Height);
 			for (var y = 0; y < matrix.Height; y++)
 				for (var x = 0; x < matrix.Width; x++)
-					pixels[y * matrix.Width + x] = matrix[x, y] ? Black : White;
-			var bitmap = Bitmap.CreateBitmap(matrix.Width, matrix.Height, Bitmap.Config.Argb8888);
-			bitmap.SetPixels(pixels, 0, matrix.Width, 0, 0, matrix.Width, matrix.Height);
+					bitmap.pixels[y * matrix.Width + x] = matrix[x, y] ? Black : White;
 			return bitmap;
 		}
 	}

@@ -485,7 +485,7 @@ namespace ERClient.Forms.MyChecks
                                             }
                                             else
                                             {
-                                                ShowMessage(null, res.Message);
+                                                ShowMessage(message: res.Message);
                                             }
                                         });
                                     }
@@ -494,7 +494,7 @@ namespace ERClient.Forms.MyChecks
                                         Device.BeginInvokeOnMainThread(() =>
                                         {
                                             HideMask();
-                                            ShowMessage(null, Errors.Err);
+                                            ShowMessage(message: Errors.Err);
                                         });
                                     }
                                 }
@@ -503,7 +503,7 @@ namespace ERClient.Forms.MyChecks
                                     Device.BeginInvokeOnMainThread(() =>
                                     {
                                         HideMask();
-                                        ShowMessage(null, res.Message);
+                                        ShowMessage(message: res.Message);
                                     });
                                 }
                             }, check.OfflineRegistrarTaxNum, check.OfflineTaxNum);

@@ -1,4 +1,5 @@
 using ERClient.Helpers;
+using ERClient.TestLocalCommands;
 using ERClient.Views;
 using Logic.POSTerminal;
 using System;
@@ -23,7 +24,7 @@ namespace ERClient.Forms.POSTerminal
 
         public void SetView()
         {
-            SetHeaderBackButton(true);
+            SetHeaderBackButton();
             WebView webView = new WebView
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,

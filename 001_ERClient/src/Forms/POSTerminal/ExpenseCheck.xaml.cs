@@ -20,7 +20,7 @@ namespace ERClient.Forms.POSTerminal
         }
         public void SetView()
         {
-            this.SetHeaderBackButton(true);
+            this.SetHeaderBackButton();
 
             var Label_sumField = new Label
             {
