@@ -90,9 +90,8 @@ namespace ERClient.Forms.MyChecks
                 IsDisabledForm = false;
                 return;
             }
-            // контейнеры ключей, которые открывает этот пароль, связываются со своими сертификатами
-            Crypto.FindAllMatchedKeys(pass);
-            KeyItem key = Crypto.Certificates.FirstOrDefault(k => Crypto.KeyCheck(k, pass) == KeyItem.CheckResult.OK);
+            // ключ, который открывает этот пароль, становится ключом подписи Crypto.Cert
+            KeyItem key = Crypto.KeyCheck(pass) == KeyItem.CheckResult.OK ? Crypto.Cert : null;
             if (key == null)
             {
                 IsDisabledForm = false;
