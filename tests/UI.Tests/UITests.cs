@@ -81,9 +81,9 @@ namespace UI.Tests
         public void Sale_OfTwoWares_EndsOnTheReceiptOfThisSale()
         {
             OpenShift();
-            // scanned 3, scanned again 2, then one picked by name
-            Do("tap Новий чек", "scan 1", "tap +", "tap +", "header", "tap addproduct", "scan 1", "tap +");
-            Do("header", "tap addproduct", "type 2 молок", "tap Молоко", "header");
+            // scanned 3, one picked by name, then the first scanned again 2
+            Do("tap Новий чек", "scan 1", "tap +", "tap +", "header", "tap addproduct", "type 2 молок", "tap Молоко");
+            Do("header", "header", "tap addproduct", "scan 1", "tap +");
             string list = Do("header");
             Assert.Contains("х 5.000", list);
             Assert.Contains("СУМА  165.50", list);

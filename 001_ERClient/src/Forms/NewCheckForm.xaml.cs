@@ -183,6 +183,7 @@ namespace ERClient.Forms
                 // кнопка сканировать начать
                 case TypeView.ScanStart:
                     // кнопка сканировать начать
+                    scanerView.ClearDataView();
                     scanerView.BuildView();
                     viewMode = TypeView.AddWares;
                     break;
