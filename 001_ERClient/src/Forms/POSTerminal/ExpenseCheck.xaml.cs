@@ -1,6 +1,7 @@
 using ERClient.Views;
 using Logic.POSTerminal;
 using System;
+using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -124,7 +125,7 @@ namespace ERClient.Forms.POSTerminal
                     });
 
                 }
-            }, null, POSTerminalService.NextLocalNum, null, null);
+            }, null, POSTerminalService.NextLocalNum, new List<CHECKBODY>() { new CHECKBODY() { _AMOUNT = 1, PRICE = sumField.Text } }, null);
         }
 
         protected override bool OnBackButtonPressed()
