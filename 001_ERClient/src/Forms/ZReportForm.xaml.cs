@@ -34,17 +34,17 @@ namespace ERClient.Forms
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand
             };
-            // Local file URLs load inside the page; any other URL the system can open is cancelled
-            // here and opened outside the app.
+            // Local file URLs load inside the page; any other URL is cancelled here, before the
+            // first await, and opened outside the app when the system can open it.
             webView.Navigating += async (s, e) =>
             {
                 if (e.Url.StartsWith("file://"))
                 {
                     return;
                 }
+                e.Cancel = true;
                 if (await Launcher.CanOpenAsync(e.Url))
                 {
-                    e.Cancel = true;
                     await Launcher.OpenAsync(e.Url);
                 }
             };

@@ -32,18 +32,18 @@ namespace ERClient.Forms.POSTerminal
                 Source = MyHelpers.GetHtmlWebViewSourceCheck(this, Check)
             };
             
-            // Non-file links are handed to the system; here e.Cancel is set after the await, so it
-            // may come too late to stop the WebView from following the link itself.
+            // Non-file links are handed to the system; e.Cancel is set before the first await, while
+            // the WebView still reads it, so the WebView does not follow the link itself.
             webView.Navigating += async (s, e) =>
             {
                 if (e.Url.StartsWith("file://"))
                 {
                     return;
                 }
+                e.Cancel = true;
                 if (await Launcher.CanOpenAsync(e.Url))
                 {
                     await Launcher.OpenAsync(e.Url);
-                    e.Cancel = true;
                 }
             };
 

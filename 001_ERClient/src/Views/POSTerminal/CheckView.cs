@@ -29,12 +29,12 @@ namespace ERClient.Views.POSTerminal
             browser.Navigating += async (s, e) =>
             {
                 if (e.Url.StartsWith("file://")) return;
-                // Other addresses go to a device app when one can open them. If none can, the web
-                // view loads them itself.
+                // Other addresses go to a device app when one can open them. The web view reads
+                // Cancel when the handler returns at its first await, so it is set before it.
+                e.Cancel = true;
                 if (await Launcher.CanOpenAsync(e.Url))
                 {
                     await Launcher.OpenAsync(e.Url);
-                    e.Cancel = true;
                 }
             };
             Content = browser;
