@@ -232,12 +232,11 @@ namespace ERClient.Views.POSTerminal
             return;
           }
           CHECKBODY ware = null;
-          // The code is uppercased before comparing but the scanned text is not, so a match needs
-          // the scanned text already in upper case. The first ware with an equal code wins; later
-          // duplicates are ignored.
+          // The code and the scanned text are both uppercased before comparing. The first ware
+          // with an equal code wins; later duplicates are ignored.
           if (POSTerminalService.NomenclatureWares != null)
             foreach (var w in POSTerminalService.NomenclatureWares)
-              if (!string.IsNullOrWhiteSpace(w.CODE) && w.CODE.ToUpper() == text)
+              if (!string.IsNullOrWhiteSpace(w.CODE) && w.CODE.ToUpper() == text.ToUpper())
               {
                 ware = w;
                 break;
