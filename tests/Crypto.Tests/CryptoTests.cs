@@ -87,5 +87,35 @@ namespace Crypto.Tests
 
             Assert.Throws<CryptoLibException>(() => Core.Crypto.ParseP7S(signed, out _, out _));
         }
+
+        [Fact]
+        public void Parse_KeptTimeStampBlockParsesAgain()
+        {
+            byte[] data = Encoding.UTF8.GetBytes("<CHECK/>"), hash = CSP.HashBlockData(data, null), cert = { 1, 2 }, ts = { 3, 4, 5 };
+            var ms = new MemoryStream();
+            using (var w = new EnvelopeOutputStream(ms))
+            {
+                w.Write(Envelope.QLB_STAMP);
+                w.WriteIntValue(4 + 1 + 1 + hash.Length + 4 + cert.Length + 4 + ts.Length + 4 + data.Length);
+                w.WriteIntValue(0);
+                w.Write(Envelope.CSP_LIB_VER);
+                w.WriteBufByteSize(hash);
+                w.WriteBufIntSize(cert);
+                w.WriteBufIntSize(ts);
+                w.WriteBufIntSize(data);
+            }
+
+            byte[] kept = new EnvelopeParser(null, null).Parse(ms.ToArray(), false, true, false, false, null);
+
+            Assert.Equal(data, new EnvelopeParser(null, null).Parse(kept, false, false, false, false, null));
+        }
+
+        [Fact]
+        public void Parse_TransportableBlockKeptAsItCame()
+        {
+            byte[] block = new TransportableBlock(Encoding.ASCII.GetBytes("FILENAME=check.xml\r\n\0"), Encoding.UTF8.GetBytes("<CHECK/>")).Encode();
+
+            Assert.Equal(block, new EnvelopeParser(null, null).Parse(block, false, false, true, false, null));
+        }
     }
 }

@@ -165,10 +165,12 @@ namespace CryptoIO {
         }
 
         public byte[] Encode() {
+            int val = 4 + 1 + 1 + hash.Length + 4 + cert.Length + 4 + ts.Length + 4 + data.Length;
 			using (var ms = new MemoryStream(Envelope.QLB_STAMP.Length + 4 + 1 + 1 + hash.Length + 4 + cert.Length + 4 + ts.Length + 4 + data.Length))
 			using( var outp = new EnvelopeOutputStream( ms ) ) {
 				outp.Write( Envelope.QLB_STAMP );
-				outp.WriteIntValue( 0 ); // long val
+				outp.WriteIntValue( val ); // long val
+				outp.WriteIntValue( 0 );
 				outp.Write( Envelope.CSP_LIB_VER );
 				outp.WriteBufByteSize( hash ); //len
 				outp.WriteBufIntSize( cert ); //cert
@@ -195,7 +197,7 @@ namespace CryptoIO {
             if( Envelope.CheckSignature( GetSignature(), buf ) ) {
 				using( var ms = new MemoryStream( buf ) )
 				using( var inp = new EnvelopeInputStream( ms ) ) {
-					inp.SkipBytes( GetSignature().Length + 1 );
+					inp.SkipBytes( GetSignature().Length );
 					header = inp.ReadBufIntSize();
 					data = inp.ReadAllBytes();
 				}
