@@ -89,6 +89,27 @@ namespace Crypto.Tests
         }
 
         [Fact]
+        public void SignP7S_1251_CopyOfKeyStampsAtItsOwnServer()
+        {
+            Assert.Equal(KeyItem.CheckResult.OK, Core.Crypto.KeyCheck("Секрет1"));
+            Core.Crypto.Cert = new KeyItem(Core.Crypto.Cert) { Pass = "Секрет1" };
+
+            byte[] signed = Convert.FromBase64String(Core.Crypto.SignP7S_1251("<CHECK/>", true));
+
+            var signer = new CmsSignedData(signed).GetSignerInfos().GetSigners().Single();
+            Assert.NotNull(signer.UnsignedAttributes?[PkcsObjectIdentifiers.IdAASignatureTimeStampToken]);
+        }
+
+        [Fact]
+        public void SignUA1_NoSigningKeyOpensWithThePassword_GivesEmpty()
+        {
+            Assert.Equal(KeyItem.CheckResult.OK, Core.Crypto.KeyCheck("Секрет1"));
+            Core.Crypto.Init(null); // keys read again, none linked to its container yet
+
+            Assert.Equal(string.Empty, Core.Crypto.SignUA1("<CHECK/>"));
+        }
+
+        [Fact]
         public void Parse_KeptTimeStampBlockParsesAgain()
         {
             byte[] data = Encoding.UTF8.GetBytes("<CHECK/>"), hash = CSP.HashBlockData(data, null), cert = { 1, 2 }, ts = { 3, 4, 5 };

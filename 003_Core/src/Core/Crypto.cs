@@ -499,8 +499,10 @@ namespace Core
                 return string.Empty;
 
             // Takes the first key that accepts the active password and can sign, which may differ
-            // from Cert. If none is found, key is null and the next line throws.
+            // from Cert. If none is found, nothing is signed.
             KeyItem key = GetSignKey(Cert.Pass);
+            if (key == null)
+                return string.Empty;
 
             key.Pass = Cert.Pass;
             return SignUA1(data, key, key.Pass);

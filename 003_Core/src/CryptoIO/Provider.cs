@@ -248,6 +248,7 @@ namespace CryptoIO {
 				if( data == null || key == null || pass == null || certRecipient == null ) {
 					throw new Exception( "Wrong input parameter" );
 				}
+				key.ConvertContToQL( pass );
 				return CSP.EncryptData( data, key.ContBuf, pass, certRecipient, null, 2 );
 			} catch( Exception ex ) { ErrorLogger.Log( ex ); }
 			return null;

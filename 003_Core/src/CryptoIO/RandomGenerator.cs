@@ -317,6 +317,7 @@ namespace CryptoIO
             }
 
             SerialNumber = ki.SerialNumber;
+            AccessTimeStamping = ki.AccessTimeStamping;
         }
 
         public void setContFileName(string fn)
