@@ -71,9 +71,12 @@ namespace Logic.POSTerminal
                     success(-10, Language.Desktop.Authentication.WrongKeyPass);
                     return;
                 default:
-                    // Any other nonzero result returns without calling success, so the caller gets
-                    // no callback at all.
-                    if (checkResult != 0) return;
+                    // Any other nonzero result is reported to the caller as a wrong certificate.
+                    if (checkResult != 0)
+                    {
+                        success(-10, Language.Desktop.Authentication.WrongCert);
+                        return;
+                    }
                     break;
             }
 
@@ -172,8 +175,13 @@ namespace Logic.POSTerminal
                     success(-10, Language.Desktop.Authentication.WrongKeyPass);
                     return;
                 default:
-                    // Unknown nonzero results return silently, as in the other overload.
-                    if (checkResult != 0) return;
+                    // Unknown nonzero results are reported as a wrong certificate, as in the other
+                    // overload.
+                    if (checkResult != 0)
+                    {
+                        success(-10, Language.Desktop.Authentication.WrongCert);
+                        return;
+                    }
                     break;
             }
 
@@ -319,12 +327,14 @@ namespace Logic.POSTerminal
 		}
 
 		/// <summary>
-		/// Replaces all stored settings with the current user's entry alone, so other users' saved
-		/// settings are dropped.
+		/// Stores the current user's entry in place of its earlier one; other users' saved settings
+		/// are kept, as LoadUserSettings keeps them.
 		/// </summary>
 		public static void SaveUserSettings()
 		{
 			var sett = new List<UserSettings>();
+			foreach (var item in LocalStore.Get(StoreType.settings))
+				sett.AddRange(((List<UserSettings>)JSON.Deserialize(item.data, typeof(List<UserSettings>))).Where(o => o.user_id != CurentUser.userid));
 			var u = new UserSettings{ user_id = CurentUser.userid, ShowTips = CurentUser.ShowTips, ShowSetup = CurentUser.ShowSetup};
 			sett.Add(u);
 			LocalStore.Delete(StoreType.settings);

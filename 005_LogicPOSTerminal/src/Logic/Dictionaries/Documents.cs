@@ -34,12 +34,12 @@ namespace Logic.Dictionaries
 				{
 					if (!result.isError)
 					{
+						byte[] doc;
 						try
 						{
 							// The server's data field is returned as text and handed on as UTF-8
 							// bytes.
-							byte[] doc = UTF8Encoding.UTF8.GetBytes(result.data.ToString());
-							success(false,doc);
+							doc = UTF8Encoding.UTF8.GetBytes(result.data.ToString());
 						}
 						catch (Exception e)
 						{
@@ -48,7 +48,9 @@ namespace Logic.Dictionaries
 							// debug mode; the caller still gets the error flag.
 							if(Config.isDebugMode)Events.ShowErrorMsg(Errors.ConvertResponseErr);
 							success(true,null);
+							return;
 						}
+						success(false,doc);
 					}
 					else
 					{
