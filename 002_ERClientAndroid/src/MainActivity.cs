@@ -77,6 +77,7 @@ namespace ERClient.Android
 			catch (Exception ex)
 			{
 				Core.Logger.LogException ("AppDelegate", ex);
+				throw;
 			}
 		}
 
@@ -126,8 +127,7 @@ namespace ERClient.Android
 			}
 			catch (Exception ex) {
 				Core.Logger.LogException ("AppDelegate", ex);
-				// The exception is logged and then rethrown, unlike in OnCreate, where it is only
-				// logged.
+				// The exception is logged and then rethrown, as in OnCreate.
 				throw;
 			}
 		}

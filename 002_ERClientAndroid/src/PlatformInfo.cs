@@ -353,7 +353,8 @@ namespace ERClient.Android
 		}
 		public StreamWriter ExternalCreateWriter(string fileName, Encoding enc)
 		{
-			return new StreamWriter(fileName, false, enc);
+			var ext = Application.Context.GetExternalFilesDir(null);
+			return ext != null ? new StreamWriter(Path.Combine(ext.AbsolutePath, fileName), false, enc) : null;
 		}
 
         public void ExternalFileWriteAllBytes(string fileName, byte[] buf)
@@ -393,7 +394,9 @@ namespace ERClient.Android
         }
         public void ExternalFileDelete(string fileName)
         {
-            File.Delete(fileName);
+            var ext = Application.Context.GetExternalFilesDir(null);
+            if (ext != null)
+                File.Delete(Path.Combine(ext.AbsolutePath, fileName));
         }
         public void FileDelete(string fileName)
         {
@@ -453,8 +456,8 @@ namespace ERClient.Android
             StopTaxiClient();
 
             IPAddress ip;
-            // Host names are resolved and the first address is used; it must be IPv4 because the
-            // socket is made for InterNetwork.
+            // Host names are resolved and the first address is used; the socket is made for that
+            // address's family, IPv4 or IPv6.
             if (!IPAddress.TryParse(hostAddr, out ip))
             {
                 try
@@ -524,9 +527,8 @@ namespace ERClient.Android
             {
                 using (var outStream = new MemoryStream())
                 {
-                    // With a negative count the length is data.Length, so a non-zero index with
-                    // count -1 makes the range go past the end and returns null.
-                    using (var inStream = new MemoryStream(data, index, count < 0 ? data.Length : count))
+                    // With a negative count the rest of the array from index is read.
+                    using (var inStream = new MemoryStream(data, index, count < 0 ? data.Length - index : count))
                     using (var tinyStream = new GZipStream(inStream, CompressionMode.Decompress))
                     {
                         tinyStream.CopyTo(outStream);
@@ -681,15 +683,14 @@ namespace ERClient.Android
             this._dataDelimeter = dataDelimeter;
 
             this._socket = new Socket(
-                AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
+                this._host.AddressFamily, SocketType.Stream, ProtocolType.Tcp)
             { SendTimeout = sendTimeout };
             this._socket.Connect(this._host);
             // Non-blocking is set after the blocking Connect, so connecting can wait up to the
             // system timeout.
             this._socket.Blocking = false;
             this._socket.NoDelay = true;
-            this._socket.SetSocketOption(
-                SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
+            this._socket.LingerState = new LingerOption(false, 0);
             this._socket.SetSocketOption(
                 SocketOptionLevel.Socket, SocketOptionName.OutOfBandInline, true);
 
