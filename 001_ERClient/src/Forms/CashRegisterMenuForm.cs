@@ -280,6 +280,14 @@ namespace ERClient.Forms
                                             if (resClose.StatusCode == HttpStatusCode.OK)
                                             {
                                                 var resultClose = (resClose.Response as TICKET);
+                                                // As with the Z report, a 200 response whose body is
+                                                // not a TICKET is treated as a failed close.
+                                                if (resultClose == null)
+                                                {
+                                                    IsDisabledForm = false;
+                                                    ShowMessage("Помилка!", "Сталася помилка. Спробуйте ще!", null);
+                                                    return;
+                                                }
                                                 // The counter moves on again from the close ticket's
                                                 // ORDERNUM. The server also generated numbers while
                                                 // closing, so the next local check must follow them.
@@ -325,16 +333,22 @@ namespace ERClient.Forms
                                 {
                                     // A 200 response whose body is not a TICKET is treated as a
                                     // failure, and the shift is not closed.
-                                    HideMask();
-                                    IsDisabledForm = false;
-                                    ShowMessage("Помилка!", "Сталася помилка. Спробуйте ще!", null);
+                                    Device.BeginInvokeOnMainThread(() =>
+                                    {
+                                        HideMask();
+                                        IsDisabledForm = false;
+                                        ShowMessage("Помилка!", "Сталася помилка. Спробуйте ще!", null);
+                                    });
                                 }
                             }
                             else
                             {
-                                HideMask();
-                                IsDisabledForm = false;
-                                ShowMessage("Помилка!", resRegisterZREP.Message, null);
+                                Device.BeginInvokeOnMainThread(() =>
+                                {
+                                    HideMask();
+                                    IsDisabledForm = false;
+                                    ShowMessage("Помилка!", resRegisterZREP.Message, null);
+                                });
                             }
                         }, null, POSTerminalService.NextLocalNum);
                     });
@@ -374,6 +388,14 @@ namespace ERClient.Forms
                             if (resultOpenShift.StatusCode == HttpStatusCode.OK)
                             {
                                 var resultCheck = (resultOpenShift.Response as TICKET);
+                                // A 200 response whose body is not a TICKET is treated as a failed
+                                // open.
+                                if (resultCheck == null)
+                                {
+                                    IsDisabledForm = false;
+                                    ShowMessage("Помилка!", "Сталася помилка. Спробуйте ще!", null);
+                                    return;
+                                }
                                 // Opening a shift also returns a check ticket, so the local number
                                 // continues from its ORDERNUM plus one before any sale is made.
                                 POSTerminalService.NextLocalNum = Convert.ToInt64(resultCheck.ORDERNUM) + 1; //в случаии ответа чекового от сервера на запрос OPENSHIFT увеличиваем локальный номер чека
