@@ -45,6 +45,21 @@ namespace UI.Tests
         }
 
         [Fact]
+        public void Archive_ShowsAReturnReceiptAsAReturn_AndTakesItOffTheMonthsSum()
+        {
+            OpenShift();
+            Sell("scan 1");
+            string sale = LastFiscalNumber;
+            Do("tap POS-термінал", "answer pass", "choose 1", "tap Повернення товару", "scan 1", "header", "header", "ok", "header", "back");
+            string ret = LastFiscalNumber;
+            Do("tap Додати чек", "scan " + Registrar + "/" + sale, "back", "tap Додати чек", "scan " + Registrar + "/" + ret, "back");
+
+            string archive = Rows(Do("tap Архів"));
+            Assert.Contains("№ " + ret + "  Повернення товару  25.50", archive);
+            Assert.Contains("Сума  0.00", archive);
+        }
+
+        [Fact]
         public void Archive_ByMonthWithEachMonthsSum_OpensAReceipt_AndAPendingOneOnceRegistered()
         {
             Assert.Contains("АРХІВ ПОРОЖНІЙ", Do("tap Архів"));

@@ -317,9 +317,9 @@ namespace ERClient.Forms.MyChecks
                 else
                 {
                     var title = $"№ {check.DocumentTaxNum}";
-                    // Type 3 is labelled as a cash withdrawal. Every other type, including a
-                    // missing head, is labelled as a purchase.
-                    var subt = check.CHECKHEAD?.DOCTYPE == 3 ? "Видача готівки" : "Придбання товару";
+                    // Type 3 is labelled as a cash withdrawal and subtype 1 as a return. Every
+                    // other type, including a missing head, is labelled as a purchase.
+                    var subt = check.CHECKHEAD?.DOCTYPE == 3 ? "Видача готівки" : check.CHECKHEAD?.DOCSUBTYPE == 1 ? "Повернення товару" : "Придбання товару";
 
                     obsCol.Add(new MyJournaltem
                     {
@@ -376,14 +376,15 @@ namespace ERClient.Forms.MyChecks
                         checkTotal = 0.00M;
                     }
 
-                    // Type 0 adds its sum and type 3 subtracts it. Other types, and rows with no
-                    // head (such as those awaiting registration), leave the total unchanged. For
-                    // example, sales of 100.00 and 50.00 with one type 3 row of 30.00 give 120.00.
-                    if (check.CHECKHEAD?.DOCTYPE == 0)
+                    // Type 0 adds its sum, while a return (type 0, subtype 1) and type 3 subtract
+                    // it. Other types, and rows with no head (such as those awaiting
+                    // registration), leave the total unchanged. For example, sales of 100.00 and
+                    // 50.00 with one type 3 row of 30.00 give 120.00.
+                    if (check.CHECKHEAD?.DOCTYPE == 0 && check.CHECKHEAD.DOCSUBTYPE != 1)
                     {
                         checkTotal += check.CHECKTOTAL?._SUM ?? 0.0M;
                     }
-                    else if (check.CHECKHEAD?.DOCTYPE == 3)
+                    else if (check.CHECKHEAD?.DOCTYPE == 0 || check.CHECKHEAD?.DOCTYPE == 3)
                     {
                         checkTotal -= check.CHECKTOTAL?._SUM ?? 0.0M;
                     }
@@ -508,7 +509,7 @@ namespace ERClient.Forms.MyChecks
                                 }
                             }, check.OfflineRegistrarTaxNum, check.OfflineTaxNum);
                         }
-                        else if (check.CHECKHEAD.DOCTYPE == 0 || check.CHECKHEAD.DOCTYPE == 3)
+                        else if (check.CHECKHEAD?.DOCTYPE == 0 || check.CHECKHEAD?.DOCTYPE == 3)
                         {
                             Navigation.PushAsync(new CheckForm(check), true);
                         }
