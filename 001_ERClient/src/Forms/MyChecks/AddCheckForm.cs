@@ -217,15 +217,15 @@ namespace ERClient.Forms.MyChecks
                                                 viewMode = TypeView.CheckHTML;
                                             else
                                             {
-                                                // If the check is still NotLoaded and the message is
-                                                // empty, no dialog appears, so scanning stays paused
-                                                // and the form stays disabled.
-                                                if (!String.IsNullOrEmpty(res.Message))
-                                                    ShowMessage(null, res.Message, (DialogResultType e, object o) =>
-                                                    {
-                                                        zxing.IsAnalyzing = true;
-                                                        IsDisabledForm = false;
-                                                    });
+                                                // If the check is still NotLoaded, the dialog shows the
+                                                // server's message, or that the check awaits
+                                                // registration when the message is empty; scanning
+                                                // resumes once it is closed.
+                                                ShowMessage(null, String.IsNullOrEmpty(res.Message) ? "Очікується реєстрація" : res.Message, (DialogResultType e, object o) =>
+                                                {
+                                                    zxing.IsAnalyzing = true;
+                                                    IsDisabledForm = false;
+                                                });
                                             }
                                         }
                                         else
