@@ -260,11 +260,13 @@ namespace ERClient.Forms
                                         // request document before saving, so the stored receipt
                                         // carries the server's fiscal number.
                                         check.CHECKHEAD.ORDERTAXNUM = tiket.ORDERTAXNUM;
-                                        // Saving is not awaited and its result is ignored; the
-                                        // confirmation dialog is shown straight away.
+                                        // Saving is not awaited; a failed save shows its own
+                                        // message, and the confirmation dialog is shown straight
+                                        // away.
                                         _EnvrService.SaveCheck(check, (eventType, obj) =>
                                         {
-
+                                            if (eventType)
+                                                ShowMessage("Помилка!", "Чек не збережено на пристрої");
                                         });
                                     }
                                     ShowMessage(null, Language.POSTerminal.Menu.FiscalizationconfirmedGFSU, (resultDialog, value2) =>
@@ -304,7 +306,8 @@ namespace ERClient.Forms
                                         check.CHECKHEAD.ORDERTAXNUM = tiket.ORDERTAXNUM;
                                         _EnvrService.SaveCheck(check, (eventType, obj) =>
                                         {
-
+                                            if (eventType)
+                                                ShowMessage("Помилка!", "Чек не збережено на пристрої");
                                         });
                                     }
                                     ShowMessage(null, Language.POSTerminal.Menu.FiscalizationconfirmedGFSU, (resultDialog, value2) =>

@@ -111,9 +111,12 @@ namespace ERClient.Forms.POSTerminal
                                 _EnvrService.SaveCheck(check, (bool saveRes, object saveResObj) => 
                                 {
                                     HideMask();
-                                    // Navigation back happens after saving regardless of whether
-                                    // the save succeeded.
-                                    OnBackButtonPressed();
+                                    // Navigation back happens after saving; a failed save (saveRes is
+                                    // true) is shown first, and the page closes once its message is closed.
+                                    if (saveRes)
+                                        ShowMessage("Помилка!", "Чек не збережено на пристрої", (DialogResultType r, object v) => OnBackButtonPressed());
+                                    else
+                                        OnBackButtonPressed();
                                 });
                             }
                             else
