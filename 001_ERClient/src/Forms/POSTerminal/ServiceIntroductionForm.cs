@@ -121,8 +121,11 @@ namespace ERClient.Forms.POSTerminal
                                     HideMask();
                                     // Leaving the page after the save callback runs, whatever the
                                     // save result, so a failed save does not keep the cashier on
-                                    // this page.
-                                    OnBackButtonPressed();
+                                    // this page; a failed save (saveRes is true) is shown first.
+                                    if (saveRes)
+                                        ShowMessage("Помилка!", "Чек не збережено на пристрої", (DialogResultType r, object v) => OnBackButtonPressed());
+                                    else
+                                        OnBackButtonPressed();
                                 });
                             }
                             else
