@@ -8,20 +8,25 @@ using Core.DataIO;
 namespace Core.Tests
 {
     /// <summary>
-    /// Platform of the tests: a folder on disk, no network, everything on the calling thread.
+    /// Platform of the tests: a folder on disk, no network unless turned on, everything on the
+    /// calling thread unless a main-thread queue is given.
     /// </summary>
     class TestPlatform : IPlatformInfo
     {
         public TestPlatform(string folder) { AppFolder = folder; }
         public event NetworkStatusChanged OnNetworkStatusChanged { add { } remove { } }
-        public bool NetworkEnabled => false;
+        public bool NetworkEnabled { get; set; }
+        public System.Collections.Concurrent.ConcurrentQueue<Action> MainThread;
         public string AppFolder { get; }
         public string CertFolder => Path.Combine(AppFolder, "cert");
         public string SdcardCertFolder => CertFolder;
         public bool AndroidQorLater => true;
         public string DeviceUUID => "test";
         public string GetVersion() => "1";
-        public void InvokeOnMainThread(Action proc, bool immediately = false) => proc();
+        public void InvokeOnMainThread(Action proc, bool immediately = false)
+        {
+            if (MainThread != null) MainThread.Enqueue(proc); else proc();
+        }
         public string PathCombine(params string[] paths) => Path.Combine(paths);
         public string GetFileName(string path) => Path.GetFileName(path);
         public bool FileExists(string file) => File.Exists(file);

@@ -37,6 +37,7 @@ namespace Core.DataIO {
 				// Blocks the worker until the response callback fires, so EndGetResponse below has
 				// a completed result to read.
 				wait.WaitOne();
+				wait.Dispose();
 				using( HttpWebResponse response = request.EndGetResponse( result ) as HttpWebResponse ){
 					using( StreamReader reader = new StreamReader( response.GetResponseStream() ) ){
 						// Only the "results" array is read; a missing or empty array leaves res
@@ -74,6 +75,7 @@ namespace Core.DataIO {
 				AutoResetEvent wait    = new AutoResetEvent( false );
 				IAsyncResult   result  = request.BeginGetResponse( new AsyncCallback( ar => wait.Set() ), null );
 				wait.WaitOne();
+				wait.Dispose();
 				using( HttpWebResponse response = request.EndGetResponse( result ) as HttpWebResponse ){
 					using( StreamReader reader = new StreamReader( response.GetResponseStream() ) ){
 						List<GooogleGeoResult> list = (List<GooogleGeoResult>) Common.JSON.Deserialize( Common.JSON.Parse( reader.ReadToEnd() )["results"], typeof( List<GooogleGeoResult> ) );

@@ -69,6 +69,7 @@ namespace Core.DataIO
                  });
                 var ar = request.BeginGetResponse(icb, null);
                 wait.WaitOne();
+                wait.Dispose();
 
                 // EndGetResponse throws on network or HTTP errors. That happens outside the try
                 // below, so those errors are not logged here.
@@ -87,6 +88,9 @@ namespace Core.DataIO
                         ret.Address = (string)JSON.Deserialize(JSON.Parse(text)["response"]["GeoObjectCollection"]["featureMember"][0]["GeoObject"]["name"], typeof(string));
                         ret.Country = (string)JSON.Deserialize(JSON.Parse(text)["response"]["GeoObjectCollection"]["featureMember"][0]["GeoObject"]["metaDataProperty"]["GeocoderMetaData"]["AddressDetails"]["Country"]["CountryName"], typeof(string));
                         ret.City = (string)JSON.Deserialize(JSON.Parse(text)["response"]["GeoObjectCollection"]["featureMember"][0]["GeoObject"]["metaDataProperty"]["GeocoderMetaData"]["AddressDetails"]["Country"]["AdministrativeArea"]["AdministrativeAreaName"], typeof(string));
+                        // The area's name stands for the city only until the locality inside it is
+                        // read.
+                        ret.City = (string)JSON.Deserialize(JSON.Parse(text)["response"]["GeoObjectCollection"]["featureMember"][0]["GeoObject"]["metaDataProperty"]["GeocoderMetaData"]["AddressDetails"]["Country"]["AdministrativeArea"]["SubAdministrativeArea"]["Locality"]["LocalityName"], typeof(string));
                         ret.Street = (string)JSON.Deserialize(JSON.Parse(text)["response"]["GeoObjectCollection"]["featureMember"][0]["GeoObject"]["metaDataProperty"]["GeocoderMetaData"]["AddressDetails"]["Country"]["AdministrativeArea"]["SubAdministrativeArea"]["Locality"]["Thoroughfare"]["ThoroughfareName"], typeof(string));
                         ret.Num = (string)JSON.Deserialize(JSON.Parse(text)["response"]["GeoObjectCollection"]["featureMember"][0]["GeoObject"]["metaDataProperty"]["GeocoderMetaData"]["AddressDetails"]["Country"]["AdministrativeArea"]["SubAdministrativeArea"]["Locality"]["Thoroughfare"]["Premise"]["PremiseNumber"], typeof(string));
                                                 
@@ -130,10 +134,9 @@ namespace Core.DataIO
 
             t.wrk.DoWork = (a) =>
             {
-                var adrstr = name;
+                var adrstr = Uri.EscapeDataString(name ?? string.Empty);
                  
-                // The address text is put into the query without escaping and always asks for
-                // Ukrainian output.
+                // The address text is escaped for the query and always asks for Ukrainian output.
                 var request = WebRequest.Create(new Uri($"http://geocode-maps.yandex.ru/1.x/?lang=uk_UA&format=json&geocode={adrstr}"));                
 
                 // Bypasses the cache so that repeated lookups of the same text always reach the
@@ -148,6 +151,7 @@ namespace Core.DataIO
                 });
                 var ar = request.BeginGetResponse(icb, null);
                 wait.WaitOne();
+                wait.Dispose();
 
                 using (var response = (request.EndGetResponse(ar) as HttpWebResponse))
                 using (var streamReader = new StreamReader(response.GetResponseStream()))

@@ -32,8 +32,9 @@ namespace Core.ServerIO
                         // expires date also has a comma after the weekday. This drops that comma
                         // so the split on ',' below separates cookies only, e.g. "a=1;
                         // expires=Wed, 09-Jun-YYYY 10:18:14 GMT, b=2" gives "expires=Wed
-                        // 09-Jun-..." followed by "b=2".
-                        string pattern = @"(?<day>expires=[A-Z,a-z]{3}),(?<date>\s\d{2}-[A-Z,a-z]{3}-\d{4}\s\d{2}:\d{2}:\d{2}\sgmt)";
+                        // 09-Jun-..." followed by "b=2". The date parts may also be separated by
+                        // spaces ("Wed, 09 Jun YYYY 10:18:14 GMT").
+                        string pattern = @"(?<day>expires=[A-Z,a-z]{3}),(?<date>\s\d{2}[\s-][A-Z,a-z]{3}[\s-]\d{4}\s\d{2}:\d{2}:\d{2}\sgmt)";
                         string replacement = @"${day}${date}";
                         cookie = Regex.Replace(cookie, pattern, replacement, RegexOptions.IgnoreCase);
                     }
@@ -67,10 +68,11 @@ namespace Core.ServerIO
                             }
                         }
                         // The first ';' segment is always taken as name=value, whatever attribute
-                        // order follows. A value with no '=' makes the [1] index throw.
+                        // order follows. Only the first '=' splits name from value. A value with no
+                        // '=' makes the [1] index throw.
                         signs[0] = signs[0].Trim();
                         newCookie.Name = signs[0].Split('=')[0];
-                        newCookie.Value = signs[0].Split('=')[1];
+                        newCookie.Value = signs[0].Split(new[] { '=' }, 2)[1];
                         retColl.Add(newCookie);
                     }
                 }
@@ -100,8 +102,8 @@ namespace Core.ServerIO
         private static void Alive(object e)
         {
             if (Config.isOffline) return;
-            // This flag keeps keep-alive requests from overlapping. It is cleared only inside the
-            // success branch of the callback.
+            // This flag keeps keep-alive requests from overlapping. It is cleared when the callback
+            // runs, whatever the result.
             if (_WaitResp) return;
             _WaitResp = true;
 
@@ -115,8 +117,8 @@ namespace Core.ServerIO
                     {
                         OnIncomingMessage(messages);
                     }
-                    _WaitResp = false;
                 }
+                _WaitResp = false;
             });
         }
 
@@ -158,8 +160,8 @@ namespace Core.ServerIO
                     {
                         OnIncomingMessage(messages);
                     }
-                    _WaitResp = false;
                 }
+                _WaitResp = false;
             }, new Dictionary<string, object>()
             {
                 {"PCSessionKey", CurentUser.PCsessionKey }
@@ -497,10 +499,12 @@ namespace Core.ServerIO
                 DoCmd(cmd, rtype, results.Add, parameter);
             }
             // This waits for the whole pool to empty, not only the requests added here, so
-            // unrelated commands delay the callback. Results are sorted by indx, which comes from
-            // the pool position at send time. Error responses built without a JSON body keep indx
-            // 0 and sort first.
-            waitAll(() => success(results.OrderBy(x => x.indx).ToList()));
+            // unrelated commands delay the callback. A request leaves the pool only after its
+            // results.Add is queued on the main thread, so success, queued there too, runs after
+            // every result is added. Results are sorted by indx, which comes from the pool
+            // position at send time. Error responses built without a JSON body keep indx 0 and
+            // sort first.
+            waitAll(() => Config.PlatformInfo.InvokeOnMainThread(() => success(results.OrderBy(x => x.indx).ToList()), false));
         }
 
         public static void DoCmd(ServerCmd cmd, EncryptRequestType rtype, CmdResult success, Dictionary<string, object> parameters, int timeOut, bool waitAll, IsoDateTimeConverter converter)
@@ -574,10 +578,6 @@ namespace Core.ServerIO
             // thread object again.
             athr.wrk.RunWorkerCompleted = null;
             athr.wrk.DoWork = null;
-            lock (threadPool)
-            {
-                threadPool.Remove(athr);
-            }
             if (athr.callback != null)
             {
                 if (Config.isDebugMode && athr.cmd != ServerCmd.ping)
@@ -590,6 +590,12 @@ namespace Core.ServerIO
             {
                 if (athr.cmd != ServerCmd.ping)
                     Logger.Write(LogLevel.TRACE, "Cancel CMD: " + athr.cmd, Array.Empty<object>());
+            }
+            // Removed only after the callback is queued, so an empty pool means every callback is
+            // queued on the main thread.
+            lock (threadPool)
+            {
+                threadPool.Remove(athr);
             }
         }
 
@@ -666,19 +672,18 @@ namespace Core.ServerIO
                 athr.reqParams.Add(EncryptRequestType.scrypt.ToString(), enc);
             }
 
-            // With EncryptRequestType.none the caller's values go out as they are. Strings are not
-            // URL-encoded, so only '+' is escaped, at the end of this method.
+            // With EncryptRequestType.none the caller's values go out as they are, URL-encoded.
             foreach (KeyValuePair<string, object> item in athr.reqParams)
             {
                 if (!string.IsNullOrWhiteSpace(item.Key))
                 {
                     if (item.Value is string)
                     {
-                        retStr += item.Key + "=" + (string)item.Value;
+                        retStr += item.Key + "=" + Uri.EscapeDataString((string)item.Value);
                     }
                     else
                     {
-                        retStr += item.Key + "=" + JSON.Serialize(item.Value);
+                        retStr += item.Key + "=" + Uri.EscapeDataString(JSON.Serialize(item.Value));
                     }
                     retStr += "&";
                 }
@@ -709,7 +714,7 @@ namespace Core.ServerIO
                     if ((dt - threadPool[i].TimeCreate).TotalSeconds > (threadPool[i].TimeOut * 2) / 1000)
                     {
                         Logger.Write(LogLevel.WARNING, "Запрос завершон по истечению второго таймаута:" + threadPool[i].cmd, Array.Empty<object>());
-                        threadPool.Remove(threadPool[i]);
+                        threadPool.RemoveAt(i--);
                     }
                 }
             }
@@ -773,6 +778,8 @@ namespace Core.ServerIO
                         throw new WebException(string.Empty, WebExceptionStatus.ConnectFailure);
                     }
 
+                    wait.Dispose();
+
                     using (HttpWebResponse webResponse = webReq.EndGetResponse(res) as HttpWebResponse)
                     {
                         if (webResponse == null)
@@ -790,16 +797,24 @@ namespace Core.ServerIO
                             }
 
                             bool isread = true;
-                            byte[] resBuffer = new byte[webResponse.ContentLength];
+                            byte[] resBuffer = new byte[Math.Max(webResponse.ContentLength, 0)];
                             using (Stream stream = webResponse.GetResponseStream())
                             {
                                 if (stream != null)
                                 {
                                     int pos = 0;
+                                    // Without a length (-1, e.g. a chunked answer) the stream is
+                                    // read to its end.
+                                    if (webResponse.ContentLength < 0)
+                                        using (MemoryStream ms = new MemoryStream())
+                                        {
+                                            stream.CopyTo(ms);
+                                            resBuffer = ms.ToArray();
+                                        }
                                     
-                                    // Exactly ContentLength bytes are read. A stream that ends
-                                    // early is reported as a read failure rather than a partial
-                                    // body.
+                                    // Otherwise exactly ContentLength bytes are read. A stream
+                                    // that ends early is reported as a read failure rather than a
+                                    // partial body.
                                     while (pos < webResponse.ContentLength)
                                     {
                                         int read = stream.Read(resBuffer, pos, (int)(webResponse.ContentLength - pos));

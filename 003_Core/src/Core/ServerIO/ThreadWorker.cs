@@ -25,9 +25,9 @@ namespace Core.ServerIO {
             }
             catch (System.Exception ex) {
                 Logger.LogException("ThreadWorker.Exception", ex);
-                // Task.Exception is still null while the task is running, so this line normally
-                // logs nothing useful.
-                Logger.LogException("ThreadWorker.TaskException", _Task.Exception);
+                // Task.Exception is still null while the task is running, and the task field may
+                // not be set yet, so this line normally logs nothing useful.
+                Logger.LogException("ThreadWorker.TaskException", _Task?.Exception);
             }
         }
     }
