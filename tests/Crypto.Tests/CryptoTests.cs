@@ -110,6 +110,21 @@ namespace Crypto.Tests
         }
 
         [Fact]
+        public void ChangePass_SigningGoesOnWithTheNewPassword()
+        {
+            Assert.Equal(KeyItem.CheckResult.OK, Core.Crypto.KeyCheck("Секрет1"));
+            Assert.True(Core.Crypto.ChangePass("Секрет1", "Секрет2"));
+            try
+            {
+                Assert.NotEmpty(Core.Crypto.SignP7S_1251("<CHECK/>", false));
+            }
+            finally
+            {
+                Core.Crypto.ChangePass("Секрет2", "Секрет1");
+            }
+        }
+
+        [Fact]
         public void Parse_KeptTimeStampBlockParsesAgain()
         {
             byte[] data = Encoding.UTF8.GetBytes("<CHECK/>"), hash = CSP.HashBlockData(data, null), cert = { 1, 2 }, ts = { 3, 4, 5 };

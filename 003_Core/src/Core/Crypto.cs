@@ -718,7 +718,11 @@ namespace Core
             if (!isHasKey || Cert == null)
                 return false;
 
-            return Cert.ChangePass(Encoding.UTF8.GetBytes(oldpwd), Encoding.UTF8.GetBytes(newpwd));
+            // The active password follows the container, so signing goes on with the new one.
+            if (!Cert.ChangePass(Encoding.UTF8.GetBytes(oldpwd), Encoding.UTF8.GetBytes(newpwd)))
+                return false;
+            Cert.Pass = newpwd;
+            return true;
         }
 
         /// <summary>
