@@ -18,10 +18,10 @@ namespace ERClient.Forms
         /// When true, the full menu with sales and shift close is built. When false, only opening a
         /// shift and the journal are offered. The header title reads the same flag.
         /// </summary>
-        bool StateIsClose;
-        public CashRegisterMenuForm(bool stateIsClose)
+        bool ShiftIsOpen;
+        public CashRegisterMenuForm(bool shiftIsOpen)
         {
-            StateIsClose = stateIsClose;
+            ShiftIsOpen = shiftIsOpen;
             SetView();
         }
         public void SetView()
@@ -102,8 +102,8 @@ namespace ERClient.Forms
         void SetHeaderTitle()
         {
             // The title shows the register's local number followed by a shift-state text chosen by
-            // StateIsClose.
-            PageTitle = Language.POSTerminal.Menu.Cashbox + " № " + POSTerminalService.CashRegisterItem.NumLocal.ToString() + ", " + (!StateIsClose ? Language.POSTerminal.Menu.CloseShift : Language.POSTerminal.Menu.OpenShift);
+            // ShiftIsOpen.
+            PageTitle = Language.POSTerminal.Menu.Cashbox + " № " + POSTerminalService.CashRegisterItem.NumLocal.ToString() + ", " + (!ShiftIsOpen ? Language.POSTerminal.Menu.CloseShift : Language.POSTerminal.Menu.OpenShift);
         }
         protected override void OnAppearing()
         {
@@ -132,45 +132,45 @@ namespace ERClient.Forms
         {
             // Ids restart from 1 in each branch, so an Id identifies a row only within the current
             // menu state.
-            ObservableCollection<MyMenuItem> M = new ObservableCollection<MyMenuItem>();
-            if (StateIsClose)
+            ObservableCollection<MyMenuItem> menuItems = new ObservableCollection<MyMenuItem>();
+            if (ShiftIsOpen)
             {
-                M.Add(new MyMenuItem()
+                menuItems.Add(new MyMenuItem()
                 {
                     Id = 1,
                     Title = Language.POSTerminal.Menu.Newcheck,
                     Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.zp.png"),
                     Act = ClickNewcheck
                 });
-                M.Add(new MyMenuItem()
+                menuItems.Add(new MyMenuItem()
                 {
                     Id = 2,
                     Title = "Повернення товару",
                     Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.taxpay.png"),
                     Act = ClicExpenseCheck
                 });
-                M.Add(new MyMenuItem()
+                menuItems.Add(new MyMenuItem()
                 {
                     Id = 3,
                     Title = "Службове внесення",
                     Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.plat_to.png"),
                     Act = ClicServiceIntroduction
                 });
-                M.Add(new MyMenuItem()
+                menuItems.Add(new MyMenuItem()
                 {
                     Id = 4,
                     Title = "Службова видача",
                     Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.plat_from.png"),
                     Act = ClicServiceIssue
                 });
-                M.Add(new MyMenuItem()
+                menuItems.Add(new MyMenuItem()
                 {
                     Id = 5,
                     Title = Language.POSTerminal.Menu.CloseTheShift,
                     Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.unlocked.png"),
                     Act = CloseShift
                 });
-                M.Add(new MyMenuItem()
+                menuItems.Add(new MyMenuItem()
                 {
                     Id = 6,
                     Title = Language.POSTerminal.Menu.Journal,
@@ -180,14 +180,14 @@ namespace ERClient.Forms
             }
             else
             {
-                M.Add(new MyMenuItem()
+                menuItems.Add(new MyMenuItem()
                 {
                     Id = 1,
                     Title = Language.POSTerminal.Menu.OpenTheShift,
                     Icon = ImageSource.FromResource("ERClient.Images.POSTerminal.locked.png"),
                     Act = OpenShift
                 });
-                M.Add(new MyMenuItem()
+                menuItems.Add(new MyMenuItem()
                 {
                     Id = 2,
                     Title = Language.POSTerminal.Menu.Journal,
@@ -195,7 +195,7 @@ namespace ERClient.Forms
                     Act = ClickSaleshistory
                 });
             }
-            return M;
+            return menuItems;
         }
         public void SetMenu()
         {
@@ -292,16 +292,16 @@ namespace ERClient.Forms
                                                 // ORDERNUM. The server also generated numbers while
                                                 // closing, so the next local check must follow them.
                                                 POSTerminalService.NextLocalNum = Convert.ToInt64(resultClose.ORDERNUM) + 1; // после успешного закрытия смены зрепом увеличиваем кол-во чеков, так как на сервере они также сгенерированы после ответа
-                                                ShowMessage(null, Language.POSTerminal.Menu.FiscalizationconfirmedGFSU + " " + Language.POSTerminal.Menu.TheShiftClosed, (resultDialog2, value2) =>
+                                                ShowMessage(null, Language.POSTerminal.Menu.FiscalizationconfirmedGFSU + " " + Language.POSTerminal.Menu.TheShiftClosed, (closedDialogResult, closedDialogValue) =>
                                                 {
-                                                    if (resultDialog2 == Core.DialogResultType.Yes)
+                                                    if (closedDialogResult == Core.DialogResultType.Yes)
                                                     {
-                                                        // After a successful close, StateIsClose becomes
+                                                        // After a successful close, ShiftIsOpen becomes
                                                         // false. This switches the menu to the two-item list
                                                         // (open shift and journal) and updates the header
                                                         // text. It happens only when the cashier confirms
                                                         // the message with Yes.
-                                                        StateIsClose = false;
+                                                        ShiftIsOpen = false;
                                                         SetHeaderTitle();
                                                         SetMenu();
                                                         IsDisabledForm = false;
@@ -399,9 +399,9 @@ namespace ERClient.Forms
                                 // Opening a shift also returns a check ticket, so the local number
                                 // continues from its ORDERNUM plus one before any sale is made.
                                 POSTerminalService.NextLocalNum = Convert.ToInt64(resultCheck.ORDERNUM) + 1; //в случаии ответа чекового от сервера на запрос OPENSHIFT увеличиваем локальный номер чека
-                                // StateIsClose set to true means the shift is open. GetMenu then
-                                // shows the sale, return, cash in/out, close and journal items.
-                                StateIsClose = true;
+                                // With the shift open, GetMenu shows the sale, return, cash in/out,
+                                // close and journal items.
+                                ShiftIsOpen = true;
                                 SetHeaderTitle();
                                 SetMenu();
                                 IsDisabledForm = false;
@@ -414,7 +414,7 @@ namespace ERClient.Forms
                             }
                             else
                             {
-                                // A failed open leaves StateIsClose unchanged, so the open-shift
+                                // A failed open leaves ShiftIsOpen unchanged, so the open-shift
                                 // item stays available.
                                 IsDisabledForm = false;
                                 ShowMessage("Помилка!", resultOpenShift.Message, null);

@@ -269,7 +269,7 @@ namespace ERClient.Forms
                                                 ShowMessage("Помилка!", "Чек не збережено на пристрої");
                                         });
                                     }
-                                    ShowMessage(null, Language.POSTerminal.Menu.FiscalizationconfirmedGFSU, (resultDialog, value2) =>
+                                    ShowMessage(null, Language.POSTerminal.Menu.FiscalizationconfirmedGFSU, (resultDialog, value) =>
                                     {
                                         if (resultDialog == Core.DialogResultType.Yes)
                                         {
@@ -310,7 +310,7 @@ namespace ERClient.Forms
                                                 ShowMessage("Помилка!", "Чек не збережено на пристрої");
                                         });
                                     }
-                                    ShowMessage(null, Language.POSTerminal.Menu.FiscalizationconfirmedGFSU, (resultDialog, value2) =>
+                                    ShowMessage(null, Language.POSTerminal.Menu.FiscalizationconfirmedGFSU, (resultDialog, value) =>
                                     {
                                         if (resultDialog == Core.DialogResultType.Yes)
                                         {
