@@ -137,8 +137,8 @@ namespace ERClient.Forms
                 // document. If that document is not a shift closing (101), the newest shift is
                 // still open and has no closing row to start its header, so a header is added
                 // here, dated by the newest item.
-                var lastScope = items.OrderByDescending(o => o.Date).ToList().First().Item;
-                if (lastScope is CHECK && ((CHECK)lastScope).CHECKHEAD.DOCTYPE != 101 || !(lastScope is CHECK))
+                var newestDocument = items.OrderByDescending(o => o.Date).ToList().First().Item;
+                if (newestDocument is CHECK && ((CHECK)newestDocument).CHECKHEAD.DOCTYPE != 101 || !(newestDocument is CHECK))
                 {
                     tempItems.Add(new MyJournaltem()
                     {
@@ -229,7 +229,7 @@ namespace ERClient.Forms
                     ItemTemplate = new DataTemplate(() =>
                     {
 
-                        var titleLabel = new Label
+                        var totalTitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             HorizontalOptions = LayoutOptions.StartAndExpand,
@@ -237,9 +237,9 @@ namespace ERClient.Forms
                             FontAttributes = FontAttributes.Bold,
                             FontSize = 14
                         };
-                        titleLabel.SetBinding(Label.TextProperty, "Title");
+                        totalTitleLabel.SetBinding(Label.TextProperty, "Title");
 
-                        var summaLabel = new Label
+                        var totalSummaLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             HorizontalOptions = LayoutOptions.End,
@@ -247,16 +247,16 @@ namespace ERClient.Forms
                             FontAttributes = FontAttributes.Bold,
                             FontSize = 14
                         };
-                        summaLabel.SetBinding(Label.TextProperty, "Summa");
+                        totalSummaLabel.SetBinding(Label.TextProperty, "Summa");
 
-                        var titleTitleLabel = new Label
+                        var shiftTitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             HorizontalOptions = LayoutOptions.CenterAndExpand,
                             TextColor = Color.FromRgba(0, 0, 0, 250),
                             FontSize = 15
                         };
-                        titleTitleLabel.SetBinding(Label.TextProperty, "Title");
+                        shiftTitleLabel.SetBinding(Label.TextProperty, "Title");
 
                         var dayMonthLabel = new Label
                         {
@@ -297,33 +297,33 @@ namespace ERClient.Forms
                             Children = { dayMonthLabel, dayWeekLabel, dayTimeLabel }
                         };
 
-                        var subtitleLabel = new Label
+                        var itemTitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             TextColor = Color.FromRgba(0, 0, 0, 250),
                             FontAttributes = FontAttributes.Bold,
                             FontSize = 14
                         };
-                        subtitleLabel.SetBinding(Label.TextProperty, "Title");
+                        itemTitleLabel.SetBinding(Label.TextProperty, "Title");
 
-                        var subtitleTitleLabel = new Label
+                        var itemSubtitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             TextColor = Color.FromRgba(0, 0, 0, 200),
                             FontSize = 12,
                             LineBreakMode = LineBreakMode.TailTruncation
                         };
-                        subtitleTitleLabel.SetBinding(Label.TextProperty, "Subtitle");
+                        itemSubtitleLabel.SetBinding(Label.TextProperty, "Subtitle");
 
-                        var summaTitleLabel = new Label
+                        var itemSummaLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             TextColor = Color.FromRgba(0, 122, 255, 255),
                             FontSize = 12,
                             LineBreakMode = LineBreakMode.TailTruncation
                         };
-                        summaTitleLabel.SetBinding(Label.TextProperty, "Summa");
-                        summaTitleLabel.SetBinding(Label.IsVisibleProperty, "IsDetail");
+                        itemSummaLabel.SetBinding(Label.TextProperty, "Summa");
+                        itemSummaLabel.SetBinding(Label.IsVisibleProperty, "IsDetail");
 
                         var detailImage = new Image
                         {
@@ -335,7 +335,7 @@ namespace ERClient.Forms
                         };
                         detailImage.SetBinding(Image.IsVisibleProperty, "IsDetail");
 
-                        var subtitleStack = new StackLayout
+                        var itemStack = new StackLayout
                         {
                             Padding = new Thickness(0),
                             Orientation = StackOrientation.Horizontal,
@@ -352,17 +352,17 @@ namespace ERClient.Forms
                                     Padding = new Thickness(10, 0),
                                     Children =
                                     {
-                                        subtitleLabel,
-                                        subtitleTitleLabel
+                                        itemTitleLabel,
+                                        itemSubtitleLabel
                                     }
                                 },
-                                summaTitleLabel,
+                                itemSummaLabel,
                                 detailImage
                             }
                         };
                         // Each stack's visibility is bound to one row-kind flag, so only the
                         // matching part of the shared cell template is shown.
-                        subtitleStack.SetBinding(Label.IsVisibleProperty, "IsItem");
+                        itemStack.SetBinding(Label.IsVisibleProperty, "IsItem");
 
                         var titleStack = new StackLayout
                         {
@@ -373,7 +373,7 @@ namespace ERClient.Forms
                             BackgroundColor = Color.FromRgba(204, 204, 204, 50),
                             Children =
                             {
-                                titleTitleLabel
+                                shiftTitleLabel
                             }
                         };
                         titleStack.SetBinding(Label.IsVisibleProperty, "IsTitle");
@@ -386,8 +386,8 @@ namespace ERClient.Forms
                             VerticalOptions = LayoutOptions.Start,
                             Children =
                             {
-                                titleLabel,
-                                summaLabel
+                                totalTitleLabel,
+                                totalSummaLabel
                             }
                         };
                         totalStack.SetBinding(Label.IsVisibleProperty, "IsTotal");
@@ -406,7 +406,7 @@ namespace ERClient.Forms
                                 Orientation = StackOrientation.Vertical,
                                 Children =
                                 {
-                                    subtitleStack,
+                                    itemStack,
                                     titleStack,
                                     totalStack,
                                     line
@@ -422,7 +422,7 @@ namespace ERClient.Forms
 
                 _journalListView.ItemSelected += OnSelectedItem;
                 _journalListView.BackgroundColor = Color.FromHex("#FFffffff");
-                var _mainLayout = new ContentView
+                var mainLayout = new ContentView
                 {
                     Padding = new Thickness(0),
                     Content = _journalListView
@@ -431,7 +431,7 @@ namespace ERClient.Forms
                 var pageContent = new StackLayout
                 {
                     VerticalOptions = LayoutOptions.FillAndExpand,
-                    Children = { _mainLayout }
+                    Children = { mainLayout }
                 };
 
                 PageContent = pageContent;

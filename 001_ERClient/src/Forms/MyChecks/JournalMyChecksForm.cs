@@ -37,7 +37,7 @@ namespace ERClient.Forms.MyChecks
                     HasUnevenRows = true,
                     ItemTemplate = new DataTemplate(() =>
                     {
-                        var lbl1 = new Label
+                        var totalTitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             HorizontalOptions = LayoutOptions.StartAndExpand,
@@ -45,9 +45,9 @@ namespace ERClient.Forms.MyChecks
                             FontAttributes = FontAttributes.Bold,
                             FontSize = 14
                         };
-                        lbl1.SetBinding(Label.TextProperty, "Title");
+                        totalTitleLabel.SetBinding(Label.TextProperty, "Title");
 
-                        var lbl2 = new Label
+                        var totalSummaLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             HorizontalOptions = LayoutOptions.End,
@@ -55,18 +55,18 @@ namespace ERClient.Forms.MyChecks
                             FontAttributes = FontAttributes.Bold,
                             FontSize = 14
                         };
-                        lbl2.SetBinding(Label.TextProperty, "Summa");
+                        totalSummaLabel.SetBinding(Label.TextProperty, "Summa");
 
-                        var lbl3 = new Label
+                        var monthTitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             HorizontalOptions = LayoutOptions.CenterAndExpand,
                             TextColor = Color.FromRgba(0, 0, 0, 250),
                             FontSize = 15
                         };
-                        lbl3.SetBinding(Label.TextProperty, "Title");
+                        monthTitleLabel.SetBinding(Label.TextProperty, "Title");
 
-                        var lbl4 = new Label
+                        var dayMonthLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.End,
                             HorizontalOptions = LayoutOptions.Center,
@@ -74,27 +74,27 @@ namespace ERClient.Forms.MyChecks
                             FontAttributes = FontAttributes.Bold,
                             FontSize = 14
                         };
-                        lbl4.SetBinding(Label.TextProperty, "DayMonth");
-                        lbl4.SetBinding(Label.TextColorProperty, "DayOfWeekColor");
+                        dayMonthLabel.SetBinding(Label.TextProperty, "DayMonth");
+                        dayMonthLabel.SetBinding(Label.TextColorProperty, "DayOfWeekColor");
 
-                        var lbl5 = new Label
+                        var dayWeekLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             HorizontalOptions = LayoutOptions.Center,
                             TextColor = Color.FromRgba(0, 0, 0, 200),
                             FontSize = 10
                         };
-                        lbl5.SetBinding(Label.TextProperty, "DayWeek");
-                        lbl5.SetBinding(Label.TextColorProperty, "DayOfWeekColor");
+                        dayWeekLabel.SetBinding(Label.TextProperty, "DayWeek");
+                        dayWeekLabel.SetBinding(Label.TextColorProperty, "DayOfWeekColor");
 
-                        var lbl6 = new Label
+                        var dayTimeLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Start,
                             HorizontalOptions = LayoutOptions.Center,
                             TextColor = Color.FromRgba(0, 0, 0, 200),
                             FontSize = 10
                         };
-                        lbl6.SetBinding(Label.TextProperty, "DayTime");
+                        dayTimeLabel.SetBinding(Label.TextProperty, "DayTime");
 
                         var box_left = new StackLayout
                         {
@@ -103,39 +103,39 @@ namespace ERClient.Forms.MyChecks
                             Spacing = 0,
                             Padding = new Thickness(0)
                         };
-                        box_left.Children.Add(lbl4);
-                        box_left.Children.Add(lbl5);
-                        box_left.Children.Add(lbl6);
+                        box_left.Children.Add(dayMonthLabel);
+                        box_left.Children.Add(dayWeekLabel);
+                        box_left.Children.Add(dayTimeLabel);
 
-                        var lbl7 = new Label
+                        var itemTitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             TextColor = Color.FromRgba(0, 0, 0, 250),
                             FontAttributes = FontAttributes.Bold,
                             FontSize = 14
                         };
-                        lbl7.SetBinding(Label.TextProperty, "Title");
+                        itemTitleLabel.SetBinding(Label.TextProperty, "Title");
 
-                        var lbl8 = new Label
+                        var itemSubtitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             TextColor = Color.FromRgba(0, 0, 0, 200),
                             FontSize = 12,
                             LineBreakMode = LineBreakMode.TailTruncation
                         };
-                        lbl8.SetBinding(Label.TextProperty, "Subtitle");
+                        itemSubtitleLabel.SetBinding(Label.TextProperty, "Subtitle");
 
-                        var lbl9 = new Label
+                        var itemSummaLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             TextColor = Color.FromRgba(0, 122, 255, 255),
                             FontSize = 12,
                             LineBreakMode = LineBreakMode.TailTruncation
                         };
-                        lbl9.SetBinding(Label.TextProperty, "Summa");
-                        lbl9.SetBinding(IsVisibleProperty, "IsDetail");
+                        itemSummaLabel.SetBinding(Label.TextProperty, "Summa");
+                        itemSummaLabel.SetBinding(IsVisibleProperty, "IsDetail");
 
-                        var image = new Image
+                        var detailImage = new Image
                         {
                             Source = ImageSource.FromResource("ERClient.Images.detail.png"),
                             Aspect = Aspect.AspectFit,
@@ -143,7 +143,7 @@ namespace ERClient.Forms.MyChecks
                             VerticalOptions = LayoutOptions.Center,
                             HeightRequest = 17
                         };
-                        image.SetBinding(Image.IsVisibleProperty, "IsDetail");
+                        detailImage.SetBinding(Image.IsVisibleProperty, "IsDetail");
 
                         var box_item = new StackLayout
                         {
@@ -162,14 +162,14 @@ namespace ERClient.Forms.MyChecks
                                     Padding = new Thickness(10, 0),
                                     Children =
                                     {
-                                        lbl7,
-                                        lbl8
+                                        itemTitleLabel,
+                                        itemSubtitleLabel
                                     }
                                 },
 
-                                lbl9,
+                                itemSummaLabel,
 
-                                image
+                                detailImage
                             }
                         };
                         // Receipt rows show the date column, the number and subtitle, and, for
@@ -185,13 +185,13 @@ namespace ERClient.Forms.MyChecks
                             BackgroundColor = Color.FromRgba(204, 204, 204, 50),
                             Children =
                             {
-                                lbl3
+                                monthTitleLabel
                             }
                         };
                         // Month header rows show only the title on a tinted band.
                         box_title.SetBinding(StackLayout.IsVisibleProperty, "IsTitle");
 
-                        var box_body = new StackLayout
+                        var box_total = new StackLayout
                         {
                             Padding = new Thickness(5, 10),
                             Orientation = StackOrientation.Horizontal,
@@ -199,17 +199,17 @@ namespace ERClient.Forms.MyChecks
                             VerticalOptions = LayoutOptions.Start,
                             Children =
                             {
-                                lbl1,
-                                lbl2
+                                totalTitleLabel,
+                                totalSummaLabel
                             }
                         };
                         // The total row shows its label on the left and the sum on the right.
-                        box_body.SetBinding(StackLayout.IsVisibleProperty, "IsTotal");
+                        box_total.SetBinding(StackLayout.IsVisibleProperty, "IsTotal");
 
-                        var view = MyHelpers.GetLine(1);
+                        var line = MyHelpers.GetLine(1);
                         // The separator line is drawn under receipt rows only, since the list's
                         // own separators are turned off.
-                        view.SetBinding(StackLayout.IsVisibleProperty, "IsItem");
+                        line.SetBinding(StackLayout.IsVisibleProperty, "IsItem");
 
                         return new ViewCell
                         {
@@ -223,8 +223,8 @@ namespace ERClient.Forms.MyChecks
                                 {
                                     box_item,
                                     box_title,
-                                    box_body,
-                                    view
+                                    box_total,
+                                    line
                                 }
                             },
                             Height = 55
@@ -283,7 +283,7 @@ namespace ERClient.Forms.MyChecks
                 return null;
             }
 
-            var obsCol = new ObservableCollection<MyJournaltem>();
+            var checkItems = new ObservableCollection<MyJournaltem>();
             int i = 0;
 
             // Newest first. Each row gets a sequential Id in this order.
@@ -296,7 +296,7 @@ namespace ERClient.Forms.MyChecks
                 {
                     var title = $"№ {check.OfflineTaxNum}";
 
-                    obsCol.Add(new MyJournaltem
+                    checkItems.Add(new MyJournaltem
                     {
                         Id = i++,
                         Title = $"{title}",
@@ -319,13 +319,13 @@ namespace ERClient.Forms.MyChecks
                     var title = $"№ {check.DocumentTaxNum}";
                     // Type 3 is labelled as a cash withdrawal and subtype 1 as a return. Every
                     // other type, including a missing head, is labelled as a purchase.
-                    var subt = check.CHECKHEAD?.DOCTYPE == 3 ? "Видача готівки" : check.CHECKHEAD?.DOCSUBTYPE == 1 ? "Повернення товару" : "Придбання товару";
+                    var subtitle = check.CHECKHEAD?.DOCTYPE == 3 ? "Видача готівки" : check.CHECKHEAD?.DOCSUBTYPE == 1 ? "Повернення товару" : "Придбання товару";
 
-                    obsCol.Add(new MyJournaltem
+                    checkItems.Add(new MyJournaltem
                     {
                         Id = i++,
                         Title = $"{title}",
-                        Subtitle = $"{subt}",
+                        Subtitle = $"{subtitle}",
                         Summa = check.CHECKTOTAL?.SUM ?? "0.00",
                         Date = check.DocumentDtCreate,
                         DayMonth = check.DocumentDtCreate.ToString("dd"),
@@ -342,7 +342,7 @@ namespace ERClient.Forms.MyChecks
                 }
             }
 
-            var itemsN = new ObservableCollection<MyJournaltem>();
+            var items = new ObservableCollection<MyJournaltem>();
 
             DateTime checkDate = DateTime.MinValue;
             decimal checkTotal = 0.00M;
@@ -350,7 +350,7 @@ namespace ERClient.Forms.MyChecks
             // Sort again by Date, because rows awaiting registration carry their offline creation
             // time while the first sort used the document time, so those rows could be out of
             // place.
-            foreach (var item in obsCol.OrderByDescending(o => o.Date))
+            foreach (var item in checkItems.OrderByDescending(o => o.Date))
             {
                 if (item.Item is CHECK check)
                 {
@@ -360,13 +360,13 @@ namespace ERClient.Forms.MyChecks
                     if (item.Date.Month != checkDate.Month || item.Date.Year != checkDate.Year)
                     {
                         // The month before closes with its own total row.
-                        if (itemsN.Count > 0)
+                        if (items.Count > 0)
                         {
-                            itemsN.Add(new MyJournaltem { Title = "Сума", Summa = checkTotal.ToString("F2", CultureInfo.InvariantCulture), IsTotal = true });
+                            items.Add(new MyJournaltem { Title = "Сума", Summa = checkTotal.ToString("F2", CultureInfo.InvariantCulture), IsTotal = true });
                         }
                         checkDate = item.Date;
 
-                        itemsN.Add(new MyJournaltem
+                        items.Add(new MyJournaltem
                         {
                             Title = DateTimes.MonthDateToString(item.Date),
                             IsTitle = true
@@ -390,15 +390,15 @@ namespace ERClient.Forms.MyChecks
                     }
                 }
 
-                itemsN.Add(item);
+                items.Add(item);
             }
 
-            // itemsN is never empty here because the history list had at least one entry, so
+            // items is never empty here because the history list had at least one entry, so
             // Last() cannot throw. The total row of the last (oldest) month is appended after all
             // rows.
-            if (!itemsN.Last().IsTotal)
+            if (!items.Last().IsTotal)
             {
-                itemsN.Add(new MyJournaltem
+                items.Add(new MyJournaltem
                 {
                     Title = "Сума",
                     Summa = checkTotal.ToString("F2", CultureInfo.InvariantCulture),
@@ -406,7 +406,7 @@ namespace ERClient.Forms.MyChecks
                 });
             }
 
-            return itemsN;
+            return items;
         }
 
         protected override void OnAppearing()
@@ -434,9 +434,9 @@ namespace ERClient.Forms.MyChecks
             // OnAppearing and at the end of SetView.
             if (!IsDisabledForm)
             {
-                if (e.SelectedItem is MyJournaltem obj)
+                if (e.SelectedItem is MyJournaltem selectedItem)
                 {
-                    if (obj.Item is CHECK check)
+                    if (selectedItem.Item is CHECK check)
                     {
                         // A receipt awaiting registration is fetched from the service by registrar
                         // number and offline number before it can be opened.
