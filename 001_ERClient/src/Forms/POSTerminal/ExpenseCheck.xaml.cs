@@ -23,7 +23,7 @@ namespace ERClient.Forms.POSTerminal
         {
             this.SetHeaderBackButton();
 
-            var Label_sumField = new Label
+            var sumLabel = new Label
             {
                 VerticalOptions = LayoutOptions.Center,
                 TextColor = Color.FromRgb(0, 0, 0),
@@ -45,13 +45,13 @@ namespace ERClient.Forms.POSTerminal
             };
             sumField.TextChanged += this.sumFieldTextChanged;
 
-            var _sumField= new StackLayout
+            var sumRow= new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Spacing = 15,
                 Padding = new Thickness(15),
-                Children = { Label_sumField, sumField }
+                Children = { sumLabel, sumField }
 
             };
 
@@ -62,7 +62,7 @@ namespace ERClient.Forms.POSTerminal
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 Children = {
-                    _sumField
+                    sumRow
                 }
 
             };

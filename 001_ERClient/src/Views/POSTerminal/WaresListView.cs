@@ -27,8 +27,8 @@ namespace ERClient.Views.POSTerminal {
                 HasUnevenRows = true,
                 ItemTemplate = new DataTemplate(() => {
 
-                    // labelIconPay
-                    Label labelIconPay = new Label {
+                    // labelTotalTitle
+                    Label labelTotalTitle = new Label {
                         VerticalOptions = LayoutOptions.Center,
                         HorizontalOptions = LayoutOptions.StartAndExpand,
                         TextColor = Color.FromRgba(0, 0, 0, 250),
@@ -36,17 +36,17 @@ namespace ERClient.Views.POSTerminal {
                         FontSize = 20,
                     };
                     // In the total row this label shows Title, which SetDataView sets to "СУМА".
-                    labelIconPay.SetBinding(Label.TextProperty, "Title");
+                    labelTotalTitle.SetBinding(Label.TextProperty, "Title");
 
-                    // labelIconPayType
-                    Label labelIconPayType = new Label {
+                    // labelTotalSum
+                    Label labelTotalSum = new Label {
                         VerticalOptions = LayoutOptions.Center,
                         HorizontalOptions = LayoutOptions.End,
                         TextColor = Color.FromRgba(0, 122, 255, 255),
                         FontAttributes = FontAttributes.Bold,
                         FontSize = 20,
                     };
-                    labelIconPayType.SetBinding(Label.TextProperty, "Sum");
+                    labelTotalSum.SetBinding(Label.TextProperty, "Sum");
 
                     // labeltitle
                     Label labeltitle = new Label {
@@ -69,13 +69,13 @@ namespace ERClient.Views.POSTerminal {
 
                     labeltitlesub.SetBinding(Label.TextProperty, "Subtitle");
 
-                    // labelSummDataDet
-                    Label labelSummDataDet = new Label {
+                    // labelSum
+                    Label labelSum = new Label {
                         VerticalOptions = LayoutOptions.Center,
                         TextColor = Color.FromRgba(0, 122, 255, 255),
                         FontSize = 14,
                     };
-                    labelSummDataDet.SetBinding(Label.TextProperty, "Sum");
+                    labelSum.SetBinding(Label.TextProperty, "Sum");
 
                     // stackViewCell
                     StackLayout stackViewCell = new StackLayout {
@@ -97,7 +97,7 @@ namespace ERClient.Views.POSTerminal {
                                    }
 
                                },
-                               labelSummDataDet,
+                               labelSum,
                                new Image {
                                    Source =  ImageSource.FromResource("ERClient.Images.detail.png"),
                                    Aspect = Aspect.AspectFit,
@@ -119,8 +119,8 @@ namespace ERClient.Views.POSTerminal {
                         VerticalOptions = LayoutOptions.Start,
                         Children =
                             {
-                                labelIconPay,
-                                labelIconPayType,
+                                labelTotalTitle,
+                                labelTotalSum,
                             }
                     };
 
@@ -157,14 +157,14 @@ namespace ERClient.Views.POSTerminal {
             WaresList.ItemSelected += OnSelectedItem;
             WaresList.BackgroundColor = Color.FromHex("#FFffffff");
 
-            Image iToTrace = new Image {
+            Image imageTrash = new Image {
                 WidthRequest = 50,
                 HeightRequest = 50,
                 HorizontalOptions = LayoutOptions.CenterAndExpand,
                 Source = ImageSource.FromResource("ERClient.Images.totrash.png")
             };
 
-            iToTrace.GestureRecognizers.Add(new TapGestureRecognizer {
+            imageTrash.GestureRecognizers.Add(new TapGestureRecognizer {
                 Command = new Command((o) => {
 
                     // Nothing is cleared unless the user confirms with Yes. The form is then
@@ -182,14 +182,14 @@ namespace ERClient.Views.POSTerminal {
                 })
             });
 
-            Image iAdd = new Image {
+            Image imageAdd = new Image {
                 WidthRequest = 50,
                 HeightRequest = 50,
                 HorizontalOptions = LayoutOptions.CenterAndExpand,
                 Source = ImageSource.FromResource("ERClient.Images.addproduct.png")
             };
 
-            iAdd.GestureRecognizers.Add(new TapGestureRecognizer {
+            imageAdd.GestureRecognizers.Add(new TapGestureRecognizer {
                 Command = new Command((o) => {
                     // This view never adds rows itself. Adding goes through the form's scan mode,
                     // and the rows are rebuilt later by SetDataView.
@@ -202,7 +202,7 @@ namespace ERClient.Views.POSTerminal {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Orientation = StackOrientation.Horizontal,
                 Padding = new Thickness(0, 0, 0, 25),
-                Children = { iToTrace, iAdd },
+                Children = { imageTrash, imageAdd },
             };
 
             StackLayout stackPage = new StackLayout {
@@ -223,8 +223,8 @@ namespace ERClient.Views.POSTerminal {
             MyMenuItem item = e.SelectedItem as MyMenuItem;
             if(item != null) {
                 // The total row has no Item, so taps on it do nothing.
-                if(item.Item is Logic.POSTerminal.CHECKBODY CurentWare) {
-                    PageForm.CurentWare = CurentWare;
+                if(item.Item is Logic.POSTerminal.CHECKBODY ware) {
+                    PageForm.CurentWare = ware;
                     PageForm.viewMode = NewCheckForm.TypeView.EditWares;
                 }
             }
