@@ -65,22 +65,22 @@ namespace ERClient.Forms
                     string subtitle;
                     switch (check.CHECKHEAD.DOCTYPE)
                     {
-                        case 100:
+                        case (int)POSCheckDocumentType.OpenShift:
                             subtitle = Menu.OpeningShift;
                             break;
-                        case 101:
+                        case (int)POSCheckDocumentType.CloseShift:
                             subtitle = Menu.ClosingShift;
                             break;
                         default:
                             switch (check.CHECKHEAD.DOCSUBTYPE)
                             {
-                                case 1:
+                                case (int)POSCheckDocumentSubType.CheckReturn:
                                     subtitle = "Повернення товару";
                                     break;
-                                case 2:
+                                case (int)POSCheckDocumentSubType.ServiceDeposit:
                                     subtitle = "Службове внесення";
                                     break;
-                                case 4:
+                                case (int)POSCheckDocumentSubType.ServiceIssue:
                                     subtitle = "Службова видача";
                                     break;
                                 default:
@@ -106,7 +106,7 @@ namespace ERClient.Forms
                             : Color.FromRgba(0, 122, 255, 255),
                         Item = check,
 
-                        IsDetail = check.CHECKHEAD.DOCTYPE == 0,
+                        IsDetail = check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.SaleGoods,
                         IsItem = true
                     });
                 }
@@ -138,7 +138,7 @@ namespace ERClient.Forms
                 // still open and has no closing row to start its header, so a header is added
                 // here, dated by the newest item.
                 var newestDocument = items.OrderByDescending(o => o.Date).ToList().First().Item;
-                if (newestDocument is CHECK && ((CHECK)newestDocument).CHECKHEAD.DOCTYPE != 101 || !(newestDocument is CHECK))
+                if (newestDocument is CHECK && ((CHECK)newestDocument).CHECKHEAD.DOCTYPE != (int)POSCheckDocumentType.CloseShift || !(newestDocument is CHECK))
                 {
                     tempItems.Add(new MyJournaltem()
                     {
@@ -154,7 +154,7 @@ namespace ERClient.Forms
                     {
                         // A closing document (101) begins a shift group when reading newest to
                         // oldest, so its "Зміна" header goes in before the closing row itself.
-                        if (check.CHECKHEAD.DOCTYPE == 101)
+                        if (check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CloseShift)
                         {
                             tempItems.Add(new MyJournaltem()
                             {
@@ -163,12 +163,12 @@ namespace ERClient.Forms
                             });
                         }
                         // Calc payments
-                        if (check.CHECKHEAD.DOCTYPE == 0 && check.CHECKHEAD.DOCSUBTYPE < 2)
+                        if (check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.SaleGoods && check.CHECKHEAD.DOCSUBTYPE < 2)
                         {
                             // The total is the shift's sales (DOCSUBTYPE 0) less its returns (1).
                             // Service cash-in and cash-out share DOCTYPE 0 but are no sales, and
                             // opening and closing documents are not counted.
-                            paymentsSum += check.CHECKHEAD.DOCSUBTYPE == 1 ? -check.CHECKTOTAL._SUM : check.CHECKTOTAL._SUM;
+                            paymentsSum += check.CHECKHEAD.DOCSUBTYPE == (int)POSCheckDocumentSubType.CheckReturn ? -check.CHECKTOTAL._SUM : check.CHECKTOTAL._SUM;
                         }
 
                         tempItems.Add(item);
@@ -177,7 +177,7 @@ namespace ERClient.Forms
                         // total is emitted after it and the sum is reset, so every shift gets
                         // exactly one total row. For example, sales of 10.00 and 5.50 between a
                         // closing and an opening give "Сума 15.50".
-                        if (check.CHECKHEAD.DOCTYPE == 100)
+                        if (check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.OpenShift)
                         {
                             tempItems.Add(new MyJournaltem()
                             {
@@ -516,7 +516,7 @@ namespace ERClient.Forms
                     else
                     {
                         var selectedCheck = selectedItem.Item as CHECK;
-                        if (selectedCheck is CHECK && selectedCheck.CHECKHEAD.DOCTYPE == 0)
+                        if (selectedCheck is CHECK && selectedCheck.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.SaleGoods)
                         {
                             Navigation.PushAsync(new ERClient.Forms.POSTerminal.CheckForm(selectedCheck), true);
                         }

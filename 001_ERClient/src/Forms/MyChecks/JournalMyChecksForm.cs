@@ -319,7 +319,7 @@ namespace ERClient.Forms.MyChecks
                     var title = $"№ {check.DocumentTaxNum}";
                     // Type 3 is labelled as a cash withdrawal and subtype 1 as a return. Every
                     // other type, including a missing head, is labelled as a purchase.
-                    var subtitle = check.CHECKHEAD?.DOCTYPE == 3 ? "Видача готівки" : check.CHECKHEAD?.DOCSUBTYPE == 1 ? "Повернення товару" : "Придбання товару";
+                    var subtitle = check.CHECKHEAD?.DOCTYPE == (int)POSCheckDocumentType.CashWithdrawal ? "Видача готівки" : check.CHECKHEAD?.DOCSUBTYPE == (int)POSCheckDocumentSubType.CheckReturn ? "Повернення товару" : "Придбання товару";
 
                     checkItems.Add(new MyJournaltem
                     {
@@ -336,7 +336,7 @@ namespace ERClient.Forms.MyChecks
 
                         Item = check,
 
-                        IsDetail = check.CHECKHEAD?.DOCTYPE == 0 || check.CHECKHEAD?.DOCTYPE == 3,
+                        IsDetail = check.CHECKHEAD?.DOCTYPE == (int)POSCheckDocumentType.SaleGoods || check.CHECKHEAD?.DOCTYPE == (int)POSCheckDocumentType.CashWithdrawal,
                         IsItem = true
                     });
                 }
@@ -380,11 +380,11 @@ namespace ERClient.Forms.MyChecks
                     // it. Other types, and rows with no head (such as those awaiting
                     // registration), leave the total unchanged. For example, sales of 100.00 and
                     // 50.00 with one type 3 row of 30.00 give 120.00.
-                    if (check.CHECKHEAD?.DOCTYPE == 0 && check.CHECKHEAD.DOCSUBTYPE != 1)
+                    if (check.CHECKHEAD?.DOCTYPE == (int)POSCheckDocumentType.SaleGoods && check.CHECKHEAD.DOCSUBTYPE != (int)POSCheckDocumentSubType.CheckReturn)
                     {
                         checkTotal += check.CHECKTOTAL?._SUM ?? 0.0M;
                     }
-                    else if (check.CHECKHEAD?.DOCTYPE == 0 || check.CHECKHEAD?.DOCTYPE == 3)
+                    else if (check.CHECKHEAD?.DOCTYPE == (int)POSCheckDocumentType.SaleGoods || check.CHECKHEAD?.DOCTYPE == (int)POSCheckDocumentType.CashWithdrawal)
                     {
                         checkTotal -= check.CHECKTOTAL?._SUM ?? 0.0M;
                     }
@@ -509,7 +509,7 @@ namespace ERClient.Forms.MyChecks
                                 }
                             }, check.OfflineRegistrarTaxNum, check.OfflineTaxNum);
                         }
-                        else if (check.CHECKHEAD?.DOCTYPE == 0 || check.CHECKHEAD?.DOCTYPE == 3)
+                        else if (check.CHECKHEAD?.DOCTYPE == (int)POSCheckDocumentType.SaleGoods || check.CHECKHEAD?.DOCTYPE == (int)POSCheckDocumentType.CashWithdrawal)
                         {
                             Navigation.PushAsync(new CheckForm(check), true);
                         }
