@@ -89,14 +89,13 @@ namespace ERClient.Forms
                 Content = CashRegisterMenuView
             };
             SetHeaderTitle();
-            var stackLayout = new StackLayout()
+            PageContent = new StackLayout()
             {
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 Children = {
                     MaincontentView
                 }
             };
-            PageContent = stackLayout;
             IsDisabledForm = false;
         }
         void SetHeaderTitle()
@@ -199,10 +198,9 @@ namespace ERClient.Forms
         }
         public void SetMenu()
         {
-            ObservableCollection<MyMenuItem> Menu = GetMenu();
             // Replacing ItemsSource rebuilds the list. This is called again whenever the shift
             // state changes.
-            CashRegisterMenuView.ItemsSource = Menu;
+            CashRegisterMenuView.ItemsSource = GetMenu();
         }
         private void ClickNewcheck(object sender, SelectedItemChangedEventArgs e)
         {

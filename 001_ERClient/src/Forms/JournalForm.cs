@@ -395,7 +395,7 @@ namespace ERClient.Forms
                         var line = MyHelpers.GetLine(1);
                         line.SetBinding(Label.IsVisibleProperty, "IsItem");
 
-                        var viewCell = new ViewCell
+                        return new ViewCell
                         {
                             Height = 55,
                             View = new StackLayout
@@ -413,8 +413,6 @@ namespace ERClient.Forms
                                 }
                             },
                         };
-
-                        return viewCell;
                     })
                 };
 
@@ -428,17 +426,15 @@ namespace ERClient.Forms
                     Content = _journalListView
                 };
 
-                var pageContent = new StackLayout
+                PageContent = new StackLayout
                 {
                     VerticalOptions = LayoutOptions.FillAndExpand,
                     Children = { mainLayout }
                 };
-
-                PageContent = pageContent;
             }
             else
             {
-                var pageContent = new StackLayout
+                PageContent = new StackLayout
                 {
                     VerticalOptions = LayoutOptions.FillAndExpand,
                     Children =
@@ -454,8 +450,6 @@ namespace ERClient.Forms
                         }
                     }
                 };
-
-                PageContent = pageContent;
             }
 
             // The title uses the local register number, while the filter above uses the fiscal

@@ -34,7 +34,7 @@ namespace ERClient.Helpers {
 
         public static ViewCell GetViewCell(StackLayout stackViewCell) {
 
-            ViewCell cell = new ViewCell() {
+            return new ViewCell() {
                 Height = 55,
                 View = new StackLayout {
                     BackgroundColor = Color.White,
@@ -48,8 +48,6 @@ namespace ERClient.Helpers {
                     }
                 }
             };
-
-            return cell;
         }
 
         /// <summary>
@@ -57,14 +55,12 @@ namespace ERClient.Helpers {
         /// heightBorder.
         /// </summary>
         public static ContentView GetLine(int heightBorder = 1) {
-            ContentView viewWareBorder = new ContentView {
+            return new ContentView {
                 BackgroundColor = Color.FromRgba(0, 0, 0, 30),
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.Start,
                 HeightRequest = heightBorder
             };
-
-            return viewWareBorder;
         }
 
         /// <summary>
@@ -76,8 +72,7 @@ namespace ERClient.Helpers {
 
             byte[] data = ERClient.Images.Resources.GetBytes("ERClient.Images.Info.Check2.html");
             if(data != null) {
-                int length = data.Length;
-                string htmForm = System.Text.Encoding.UTF8.GetString(data, 0, length);
+                string htmForm = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
 
                 if(check != null) {
                     // The verification link opened from the QR code. fn carries CASHREGISTERNUM

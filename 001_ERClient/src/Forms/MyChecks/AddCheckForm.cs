@@ -196,8 +196,7 @@ namespace ERClient.Forms.MyChecks
                                     if (res.StatusCode == HttpStatusCode.OK)
                                     {
                                         // Load Check
-                                        var obj = res.Response;
-                                        if (obj is CHECK check)
+                                        if (res.Response is CHECK check)
                                         {
                                             HideMask();
                                             check.CertList = res.CertList;

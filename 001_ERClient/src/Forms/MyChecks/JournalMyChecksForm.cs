@@ -449,9 +449,7 @@ namespace ERClient.Forms.MyChecks
                             {
                                 if (res.StatusCode == System.Net.HttpStatusCode.OK)
                                 {
-                                    var responseObj = res.Response;
-
-                                    if (responseObj is CHECK newCheck)
+                                    if (res.Response is CHECK newCheck)
                                     {
                                         // The callback may run off the UI thread, so mask, storage
                                         // and navigation work is marshalled to the main thread.

@@ -215,7 +215,7 @@ namespace ERClient.Views.POSTerminal
                 }
             };
 
-            StackLayout content = new StackLayout
+            Content = new StackLayout
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Orientation = StackOrientation.Vertical,
@@ -232,8 +232,6 @@ namespace ERClient.Views.POSTerminal
                     summaTotalData,
                 }
             };
-
-            Content = content;
         }
 
         private void AmountChange(object sender, int e)

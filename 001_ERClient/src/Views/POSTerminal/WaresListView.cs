@@ -132,7 +132,7 @@ namespace ERClient.Views.POSTerminal {
                     // The separator line is drawn only under ware rows, never under the total.
                     viewWareBorder.SetBinding(VisualElement.IsVisibleProperty, "IsItem");
 
-                    ViewCell cell = new ViewCell() {
+                    return new ViewCell() {
                         Height = 55,
                         View = new StackLayout {
                             BackgroundColor = Color.FromHex("#FFffffff"),
@@ -147,8 +147,6 @@ namespace ERClient.Views.POSTerminal {
                             }
                         }
                     };
-
-                    return cell;
                 })
             };
             // SetDataView replaces WaresListSource with a new collection, so it must assign
@@ -205,13 +203,11 @@ namespace ERClient.Views.POSTerminal {
                 Children = { imageTrash, imageAdd },
             };
 
-            StackLayout stackPage = new StackLayout {
+            Content = new StackLayout {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Orientation = StackOrientation.Vertical,
                 Children = { WaresList, stackBtn },
             };
-
-            Content = stackPage;
         }
 
         public void OnSelectedItem(object sender, SelectedItemChangedEventArgs e) {
