@@ -385,10 +385,10 @@ namespace ERClient.Forms
                         {
                             if (resultOpenShift.StatusCode == HttpStatusCode.OK)
                             {
-                                var resultCheck = (resultOpenShift.Response as TICKET);
+                                var resultOpen = (resultOpenShift.Response as TICKET);
                                 // A 200 response whose body is not a TICKET is treated as a failed
                                 // open.
-                                if (resultCheck == null)
+                                if (resultOpen == null)
                                 {
                                     IsDisabledForm = false;
                                     ShowMessage("Помилка!", "Сталася помилка. Спробуйте ще!", null);
@@ -396,7 +396,7 @@ namespace ERClient.Forms
                                 }
                                 // Opening a shift also returns a check ticket, so the local number
                                 // continues from its ORDERNUM plus one before any sale is made.
-                                POSTerminalService.NextLocalNum = Convert.ToInt64(resultCheck.ORDERNUM) + 1; //в случаии ответа чекового от сервера на запрос OPENSHIFT увеличиваем локальный номер чека
+                                POSTerminalService.NextLocalNum = Convert.ToInt64(resultOpen.ORDERNUM) + 1; //в случаии ответа чекового от сервера на запрос OPENSHIFT увеличиваем локальный номер чека
                                 // With the shift open, GetMenu shows the sale, return, cash in/out,
                                 // close and journal items.
                                 ShiftIsOpen = true;
@@ -406,7 +406,7 @@ namespace ERClient.Forms
                                 var req = resultOpenShift.RequestDocument as CHECK;
                                 if (req != null)
                                 {
-                                    req.CHECKHEAD.ORDERTAXNUM = resultCheck.ORDERTAXNUM;
+                                    req.CHECKHEAD.ORDERTAXNUM = resultOpen.ORDERTAXNUM;
                                     _EnvrService.SaveCheck(req, (d, o) => { });
                                 }
                             }

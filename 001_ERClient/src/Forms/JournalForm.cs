@@ -130,7 +130,7 @@ namespace ERClient.Forms
                 }
 
 
-                ObservableCollection<MyJournaltem> tempItems = new ObservableCollection<MyJournaltem>();
+                ObservableCollection<MyJournaltem> groupedItems = new ObservableCollection<MyJournaltem>();
 
 
                 // Journal items are sorted newest first, so the first item by Date is the latest
@@ -140,7 +140,7 @@ namespace ERClient.Forms
                 var newestDocument = items.OrderByDescending(o => o.Date).ToList().First().Item;
                 if (newestDocument is CHECK && ((CHECK)newestDocument).CHECKHEAD.DOCTYPE != (int)POSCheckDocumentType.CloseShift || !(newestDocument is CHECK))
                 {
-                    tempItems.Add(new MyJournaltem()
+                    groupedItems.Add(new MyJournaltem()
                     {
                         Title = "Зміна " + items.First().Date.ToString("dd.MM.yyyy"),
                         IsTitle = true
@@ -156,7 +156,7 @@ namespace ERClient.Forms
                         // oldest, so its "Зміна" header goes in before the closing row itself.
                         if (check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CloseShift)
                         {
-                            tempItems.Add(new MyJournaltem()
+                            groupedItems.Add(new MyJournaltem()
                             {
                                 Title = "Зміна " + item.Date.ToString("dd.MM.yyyy"),
                                 IsTitle = true
@@ -171,7 +171,7 @@ namespace ERClient.Forms
                             paymentsSum += check.CHECKHEAD.DOCSUBTYPE == (int)POSCheckDocumentSubType.CheckReturn ? -check.CHECKTOTAL._SUM : check.CHECKTOTAL._SUM;
                         }
 
-                        tempItems.Add(item);
+                        groupedItems.Add(item);
 
                         // An opening document (100) is the oldest row of its shift. The sales
                         // total is emitted after it and the sum is reset, so every shift gets
@@ -179,7 +179,7 @@ namespace ERClient.Forms
                         // closing and an opening give "Сума 15.50".
                         if (check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.OpenShift)
                         {
-                            tempItems.Add(new MyJournaltem()
+                            groupedItems.Add(new MyJournaltem()
                             {
                                 Title = "Сума",
                                 Summa = paymentsSum.ToString("F2", CultureInfo.InvariantCulture),
@@ -190,15 +190,15 @@ namespace ERClient.Forms
                     }
                     else
                     {
-                        tempItems.Add(item);
+                        groupedItems.Add(item);
                     }
                 }
                 // If the oldest loaded document is not a shift opening, for example because the
                 // list was cut at ItemsToLoad, the last group still needs its total. This is the
                 // sum gathered since the last reset.
-                if (!tempItems.Last().IsTotal)
+                if (!groupedItems.Last().IsTotal)
                 {
-                    tempItems.Add(new MyJournaltem()
+                    groupedItems.Add(new MyJournaltem()
                     {
                         Title = "Сума",
                         Summa = paymentsSum.ToString("F2", CultureInfo.InvariantCulture),
@@ -210,7 +210,7 @@ namespace ERClient.Forms
                 // document.
                 if (checksToLoad.Count < checksOrdered.Count)
                 {
-                    tempItems.Add(new MyJournaltem()
+                    groupedItems.Add(new MyJournaltem()
                     {
                         Id = LoadFullButtonId,
                         Title = "Показати повний перелік",
@@ -219,7 +219,7 @@ namespace ERClient.Forms
                 }
 
 
-                items = tempItems;
+                items = groupedItems;
 
                 _journalListView = new ListView
                 {

@@ -193,7 +193,7 @@ namespace ERClient.Views
                 IsVisible = false,
                 WidthRequest = 90,
             };
-            headerButton.Clicked += (object e, EventArgs o) =>
+            headerButton.Clicked += (object s, EventArgs e) =>
             {
                 // The button stays dimmed until HeaderButtonClick sets Opacity back. An override
                 // that skips the base call leaves it at 0.5.

@@ -52,7 +52,7 @@ namespace ERClient.Forms.POSTerminal
             sumField.TextChanged += sumFieldTextChanged;
 
 
-            var ticketPageContent = new StackLayout()
+            var sumRow = new StackLayout()
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Orientation = StackOrientation.Horizontal,
@@ -73,7 +73,7 @@ namespace ERClient.Forms.POSTerminal
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 Children =
                 {
-                    ticketPageContent
+                    sumRow
                 }
             };
 

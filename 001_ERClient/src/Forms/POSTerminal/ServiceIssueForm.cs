@@ -50,7 +50,7 @@ namespace ERClient.Forms.POSTerminal
             // The header send button is shown only while the sum field holds non-blank text.
             sumField.TextChanged += sumFieldTextChanged;
 
-            var ticketPageContent = new StackLayout()
+            var sumRow = new StackLayout()
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Orientation = StackOrientation.Horizontal,
@@ -71,7 +71,7 @@ namespace ERClient.Forms.POSTerminal
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 Children =
                 {
-                    ticketPageContent
+                    sumRow
                 }
             };
 
