@@ -112,7 +112,7 @@ namespace ERClient.Android
 			try {
 				// Only the storage request made with PERMISSION_REQUEST_CODE reaches this branch,
 				// and it looks only at the first result.
-				if (requestCode == 1) {
+				if (requestCode == PERMISSION_REQUEST_CODE) {
 					if ((grantResults.Length > 0) && (grantResults [0] == Permission.Granted)) {
 						Log.Info ("value", "Надано дозволу, тепер можна використовувати локальний диск");
 					}
