@@ -58,7 +58,7 @@ namespace ERClient.Android
 				// shown.
 				var permissionRequests = new List<string> ();
 
-				foreach (var p in PermissionsLocation)
+				foreach (var p in RequiredPermissions)
 				{
 					if (CheckSelfPermission (p) == Permission.Denied)
 					{
@@ -81,7 +81,7 @@ namespace ERClient.Android
 			}
 		}
 
-		readonly string[] PermissionsLocation = {
+		readonly string[] RequiredPermissions = {
 			Manifest.Permission.ReadExternalStorage,
 			Manifest.Permission.WriteExternalStorage,
 			Manifest.Permission.Camera
