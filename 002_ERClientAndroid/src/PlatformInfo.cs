@@ -242,28 +242,28 @@ namespace ERClient.Android
             // factor.
             opt.InJustDecodeBounds = true;
 
-            using (var outter = BitmapFactory.DecodeByteArray(data, 0, data.Length, opt))
+            using (var boundsOnly = BitmapFactory.DecodeByteArray(data, 0, data.Length, opt))
             {
-                var imageHeight = opt.OutWidth;
-                var imageWidth = opt.OutHeight;
+                var imageWidth = opt.OutWidth;
+                var imageHeight = opt.OutHeight;
                 // The +1 makes the factor at least 1. For example, a 1200×800 image with a 300×300
                 // target gives min(4,2)+1 = 3. Android rounds the sample size down to a power of
                 // two.
-                var sample = Math.Min((int)(imageHeight / width), (int)(imageWidth / height)) + 1;
+                var sample = Math.Min((int)(imageWidth / width), (int)(imageHeight / height)) + 1;
 
                 opt.InJustDecodeBounds = false;
                 opt.InSampleSize = sample;
 
-                using (var outter2 = BitmapFactory.DecodeByteArray(data, 0, data.Length, opt))
+                using (var sampled = BitmapFactory.DecodeByteArray(data, 0, data.Length, opt))
                 {
                     using (var stream = new MemoryStream())
                     {
                         // The output is PNG; the quality value 75 has no effect on a lossless
                         // format.
-                        outter2.Compress(Bitmap.CompressFormat.Png, 75, stream);
+                        sampled.Compress(Bitmap.CompressFormat.Png, 75, stream);
 
                         data = stream.ToArray();
-                        outter2.Recycle();
+                        sampled.Recycle();
                     }
                 }
             }
