@@ -249,7 +249,7 @@ namespace ERClient.Android
                 // The +1 makes the factor at least 1. For example, a 1200×800 image with a 300×300
                 // target gives min(4,2)+1 = 3. Android rounds the sample size down to a power of
                 // two.
-                var sample = Math.Min((int)(imageWidth / width), (int)(imageHeight / height)) + 1;
+                var sample = Math.Min(imageWidth / width, imageHeight / height) + 1;
 
                 opt.InJustDecodeBounds = false;
                 opt.InSampleSize = sample;
