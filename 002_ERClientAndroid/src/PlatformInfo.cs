@@ -181,16 +181,16 @@ namespace ERClient.Android
                 // mobile, then Wi-Fi, for a connected state.
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                 {
-                    var extraInfo = conMgr.ActiveNetwork;
-                    return extraInfo != null;
+                    var activeNetwork = conMgr.ActiveNetwork;
+                    return activeNetwork != null;
                 }
                 else
                 {
-                    var extraInfo = conMgr.GetNetworkInfo(ConnectivityType.Mobile);
-                    if (extraInfo != null && extraInfo.GetState() == NetworkInfo.State.Connected)
+                    var networkInfo = conMgr.GetNetworkInfo(ConnectivityType.Mobile);
+                    if (networkInfo != null && networkInfo.GetState() == NetworkInfo.State.Connected)
                         return true;
-                    extraInfo = conMgr.GetNetworkInfo(ConnectivityType.Wifi);
-                    return (extraInfo != null && extraInfo.GetState() == NetworkInfo.State.Connected);
+                    networkInfo = conMgr.GetNetworkInfo(ConnectivityType.Wifi);
+                    return (networkInfo != null && networkInfo.GetState() == NetworkInfo.State.Connected);
                 }
             }
         }
