@@ -420,11 +420,11 @@ namespace ERClient.Android
         {
             Launcher.TryOpenAsync(new System.Uri("tel:" + strNumbPhone));
         }
-        public void OpenURL(string strNumbPhone)
+        public void OpenURL(string url)
         {
-            if (strNumbPhone.IndexOf("://") <= 0)
-                strNumbPhone = "http://" + strNumbPhone;
-            Launcher.TryOpenAsync(new System.Uri(strNumbPhone, UriKind.RelativeOrAbsolute));
+            if (url.IndexOf("://") <= 0)
+                url = "http://" + url;
+            Launcher.TryOpenAsync(new System.Uri(url, UriKind.RelativeOrAbsolute));
         }
         public void GetMyPhoneNumber(Obj success)
         {
