@@ -741,9 +741,9 @@ namespace ERClient.Android
                         continue;
                     }
 
-                    var r = this._socket.Receive(tempBytes);
-                    if (r > 0)
-                        this._callback(false, tempBytes, r);
+                    var received = this._socket.Receive(tempBytes);
+                    if (received > 0)
+                        this._callback(false, tempBytes, received);
                 }
             }
             catch 
@@ -774,12 +774,12 @@ namespace ERClient.Android
                         try
                         {
                             var handler = (Socket)ar.AsyncState;
-                            var r = handler.EndSend(ar);
+                            var sent = handler.EndSend(ar);
                             // A partial send counts as a failure; the delimiter framing would
                             // break if only part went out.
-                            if (r != totalSize)
+                            if (sent != totalSize)
                                 throw new global::Android.Accounts.NetworkErrorException(
-                                    "Transferred " + r + " bytes from " + totalSize);
+                                    "Transferred " + sent + " bytes from " + totalSize);
                         }
                         catch (Exception ex)
                         {
