@@ -273,10 +273,10 @@ namespace CryptoIO
                 {
                     if (EDRPOU.Length >= 10)
                         return false;
-                    var array = EDRPOU.ToCharArray();
-                    if (array.Length >= 1 && !char.IsDigit(array[0]))
+                    var chars = EDRPOU.ToCharArray();
+                    if (chars.Length >= 1 && !char.IsDigit(chars[0]))
                         return false;
-                    if (array.Length >= 2 && !char.IsDigit(array[1]))
+                    if (chars.Length >= 2 && !char.IsDigit(chars[1]))
                         return false;
                 }
                 return true;
@@ -362,12 +362,12 @@ namespace CryptoIO
             try
             {
                 ConvertContToQL(oldPass);
-                var numArray = CSP.ChangeKeystoragePassword(ContBuf, oldPass, newPass);
-                var newZS2Cont = GetNewZS2Cont(numArray);
+                var newCont = CSP.ChangeKeystoragePassword(ContBuf, oldPass, newPass);
+                var newZS2Cont = GetNewZS2Cont(newCont);
                 // The file is written before ContBuf is updated, so if the write throws ContBuf
                 // keeps the old-password container.
                 Core.Config.PlatformInfo.FileWriteAllBytes(KeyFileName, newZS2Cont);
-                ContBuf = Util.GetClone(numArray);
+                ContBuf = Util.GetClone(newCont);
                 return true;
             }
             catch (CryptoLibException ex)
@@ -389,32 +389,32 @@ namespace CryptoIO
         /// </summary>
         public KeyItem(byte[] cert, string fileName)
         {
-            var uACertificateInfo = CSP.GetCertificateInfo(cert);
-            Id = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(uACertificateInfo.issuer + uACertificateInfo.serialNumber));
+            var certInfo = CSP.GetCertificateInfo(cert);
+            Id = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(certInfo.issuer + certInfo.serialNumber));
             CertBuf = Util.GetClone(cert);
             CertFileName = Util.GetClone(fileName);
             // When commonName equals this marker, ignoring case, the organisation name is shown
             // instead.
-            Name = Util.GetClone(uACertificateInfo.subject.commonName.Equals("$$$NameOrg$$$", StringComparison.OrdinalIgnoreCase) ? uACertificateInfo.subject.organizationName : uACertificateInfo.subject.commonName);
-            Surname = Util.GetClone(uACertificateInfo.subject.surname);
-            GivenName = Util.GetClone(uACertificateInfo.subject.givenName);
-            DRFO = Util.GetClone(uACertificateInfo.subject.DRFO);
-            EDRPOU = Util.GetClone(uACertificateInfo.subject.EDRPOU);
+            Name = Util.GetClone(certInfo.subject.commonName.Equals("$$$NameOrg$$$", StringComparison.OrdinalIgnoreCase) ? certInfo.subject.organizationName : certInfo.subject.commonName);
+            Surname = Util.GetClone(certInfo.subject.surname);
+            GivenName = Util.GetClone(certInfo.subject.givenName);
+            DRFO = Util.GetClone(certInfo.subject.DRFO);
+            EDRPOU = Util.GetClone(certInfo.subject.EDRPOU);
             // An empty DRFO takes the EDRPOU value.
             if (DRFO.Length == 0) DRFO = EDRPOU;
-            OrgName = Util.GetClone(uACertificateInfo.subject.organizationName);
-            SubjectKeyId = Util.GetClone(uACertificateInfo.subjectKeyIdentifier);
-            CertType = GetCertType(uACertificateInfo);
+            OrgName = Util.GetClone(certInfo.subject.organizationName);
+            SubjectKeyId = Util.GetClone(certInfo.subjectKeyIdentifier);
+            CertType = GetCertType(certInfo);
             // A missing validity bound becomes the current local time.
-            DateTimeBeg = uACertificateInfo.validAfterLocal ?? DateTime.Now;
-            DateTimeEnd = uACertificateInfo.validBeforeLocal ?? DateTime.Now;
-            IsUSCCertificate = (uACertificateInfo.issuerID.Length >= "UA-36865753-03".Length && uACertificateInfo.issuerID.StartsWith("UA-36865753-03"));
+            DateTimeBeg = certInfo.validAfterLocal ?? DateTime.Now;
+            DateTimeEnd = certInfo.validBeforeLocal ?? DateTime.Now;
+            IsUSCCertificate = (certInfo.issuerID.Length >= "UA-36865753-03".Length && certInfo.issuerID.StartsWith("UA-36865753-03"));
             // CanCrypt needs either bit of mask 40; CanSign needs both bits of mask 192.
-            CanCrypt = ((uACertificateInfo.keyUsage & 40) != 0);
-            CanSign = ((uACertificateInfo.keyUsage & 192) == 192);
-            IssuerID = uACertificateInfo.issuerID;
-            SerialNumber = Util.GetClone(uACertificateInfo.subject.serialNumber);
-            AccessTimeStamping = uACertificateInfo.accessTimeStamping;
+            CanCrypt = ((certInfo.keyUsage & 40) != 0);
+            CanSign = ((certInfo.keyUsage & 192) == 192);
+            IssuerID = certInfo.issuerID;
+            SerialNumber = Util.GetClone(certInfo.subject.serialNumber);
+            AccessTimeStamping = certInfo.accessTimeStamping;
         }
 
         public bool HasCont()
@@ -435,34 +435,34 @@ namespace CryptoIO
             try
             {
                 if (CertBuf == null) return false;
-                var flag = false;
-                int num = 0;
+                var isBZ = false;
+                int signatureLength = 0;
                 if (Envelope.CheckSignature(Envelope.QLB_PRIVATE_KEY, data))
-                    num = Envelope.QLB_PRIVATE_KEY.Length;
+                    signatureLength = Envelope.QLB_PRIVATE_KEY.Length;
                 else if (Envelope.CheckSignature(Envelope.BZ_PRIVATE_KEY, data))
                 {
-                    num = Envelope.BZ_PRIVATE_KEY.Length;
-                    flag = true;
+                    signatureLength = Envelope.BZ_PRIVATE_KEY.Length;
+                    isBZ = true;
                 }
                 else
                     return false;
 
-                using (var input2 = new System.IO.MemoryStream(data))
+                using (var input = new System.IO.MemoryStream(data))
                 {
-                    using (var envelopeInputStream = new EnvelopeInputStream(input2))
+                    using (var envelopeInputStream = new EnvelopeInputStream(input))
                     {
-                        envelopeInputStream.SkipBytes(num);
-                        var data2 = envelopeInputStream.ReadBufIntSize();
+                        envelopeInputStream.SkipBytes(signatureLength);
+                        var cont = envelopeInputStream.ReadBufIntSize();
                         var id = envelopeInputStream.ReadBufIntSize();
                         var bytes = System.Text.Encoding.UTF8.GetBytes(SubjectKeyId);
                         // Only the first bytes.Length bytes of the stored id are compared, so a
                         // longer id sharing SubjectKeyId as a prefix still matches.
                         if (Util.Equals(id, bytes, bytes.Length))
                         {
-                            ContBuf = Util.GetClone(data2);
+                            ContBuf = Util.GetClone(cont);
                             // A BZ container is kept as is and converted on the next Check or
                             // ChangePass.
-                            isContBZ = flag;
+                            isContBZ = isBZ;
                             KeyFileName = Util.GetClone(fileName);
                             return true;
                         }
@@ -485,8 +485,8 @@ namespace CryptoIO
         {
             if (isContBZ && ContBuf != null && CertBuf != null)
             {
-                var objArray = CSP.ConvertOldContainer(ContBuf, pass, null, CertBuf);
-                ContBuf = Util.GetClone(objArray);
+                var converted = CSP.ConvertOldContainer(ContBuf, pass, null, CertBuf);
+                ContBuf = Util.GetClone(converted);
                 isContBZ = false;
             }
         }
@@ -506,21 +506,21 @@ namespace CryptoIO
                     envelopeOutputStream.WriteStrIntSize(SubjectKeyId);
                     try
                     {
-                        var uACertificateInfo = CSP.GetCertificateInfo(CertBuf);
+                        var certInfo = CSP.GetCertificateInfo(CertBuf);
                         var data = new System.Text.StringBuilder(1024)
-                            .Append("CN=" + Util.GetStr(uACertificateInfo.subject.surname) + " " + Util.GetStr(uACertificateInfo.subject.givenName) + ";")
-                            .Append("T=" + Util.GetStr(uACertificateInfo.subject.title) + ";")
+                            .Append("CN=" + Util.GetStr(certInfo.subject.surname) + " " + Util.GetStr(certInfo.subject.givenName) + ";")
+                            .Append("T=" + Util.GetStr(certInfo.subject.title) + ";")
                             .Append("C=UA;")
-                            .Append("O=" + Util.GetStr(uACertificateInfo.subject.organizationName) + ";")
-                            .Append("OU=" + Util.GetStr(uACertificateInfo.subject.EDRPOU) + ";")
-                            .Append("Qualifier=" + Util.GetStr(uACertificateInfo.subject.qualifier) + ";")
-                            .Append("SN=" + Util.GetStr(uACertificateInfo.subject.surname) + ";")
-                            .Append("GN=" + Util.GetStr(uACertificateInfo.subject.givenName) + ";")
-                            .Append("Postal code=" + Util.GetStr(uACertificateInfo.subject.postalCode) + ";")
-                            .Append("L=" + Util.GetStr(uACertificateInfo.subject.locality) + ";")
-                            .Append("P=" + Util.GetStr(uACertificateInfo.subject.province) + ";")
-                            .Append("Postal address=" + Util.GetStr(uACertificateInfo.subject.address) + ";")
-                            .Append("Serial number=" + Util.GetStr(uACertificateInfo.subject.serialNumber) + ";")
+                            .Append("O=" + Util.GetStr(certInfo.subject.organizationName) + ";")
+                            .Append("OU=" + Util.GetStr(certInfo.subject.EDRPOU) + ";")
+                            .Append("Qualifier=" + Util.GetStr(certInfo.subject.qualifier) + ";")
+                            .Append("SN=" + Util.GetStr(certInfo.subject.surname) + ";")
+                            .Append("GN=" + Util.GetStr(certInfo.subject.givenName) + ";")
+                            .Append("Postal code=" + Util.GetStr(certInfo.subject.postalCode) + ";")
+                            .Append("L=" + Util.GetStr(certInfo.subject.locality) + ";")
+                            .Append("P=" + Util.GetStr(certInfo.subject.province) + ";")
+                            .Append("Postal address=" + Util.GetStr(certInfo.subject.address) + ";")
+                            .Append("Serial number=" + Util.GetStr(certInfo.subject.serialNumber) + ";")
                             .ToString();
                         envelopeOutputStream.WriteStrIntSize(data);
                     }
@@ -566,14 +566,14 @@ namespace CryptoIO
         {
             get
             {
-                var empty = "";
-                var num = CertFileName.IndexOf("FC_", StringComparison.OrdinalIgnoreCase);
-                var num2 = CertFileName.IndexOf("FS_", StringComparison.OrdinalIgnoreCase);
-                if (num >= 0)
-                    empty = CertFileName.Substring(0, num) + "_" + CertFileName.Substring(num + 3);
-                else if (num2 >= 0) empty = CertFileName.Substring(0, num2) + "_" + CertFileName.Substring(num2 + 3);
+                var result = "";
+                var fcIndex = CertFileName.IndexOf("FC_", StringComparison.OrdinalIgnoreCase);
+                var fsIndex = CertFileName.IndexOf("FS_", StringComparison.OrdinalIgnoreCase);
+                if (fcIndex >= 0)
+                    result = CertFileName.Substring(0, fcIndex) + "_" + CertFileName.Substring(fcIndex + 3);
+                else if (fsIndex >= 0) result = CertFileName.Substring(0, fsIndex) + "_" + CertFileName.Substring(fsIndex + 3);
 
-                return empty;
+                return result;
             }
         }
 
@@ -723,7 +723,7 @@ namespace CryptoIO
         public KeyItem.CheckResult CheckPassword(string pass)
         {
             KeyItem.CheckResult checkResult = KeyItem.CheckResult.WRONG_PASS;
-            var bytes = System.Text.Encoding.UTF8.GetBytes(pass);
+            var passBytes = System.Text.Encoding.UTF8.GetBytes(pass);
             if (Key == null)
                 return KeyItem.CheckResult.ERROR_DATA;
             switch (ContainerType)
@@ -735,13 +735,13 @@ namespace CryptoIO
                         {
                             // The JKS data is replaced by its exported form and then read as PFX
                             // below. Later calls take the pkASN branch.
-                            var p10 = CSP.LoadPBKey(Key, bytes).Export();
+                            var p10 = CSP.LoadPBKey(Key, passBytes).Export();
                             Key = p10;
                             ContainerType = pkContainerType.pkASN;
                         }
-                        catch (Exception ex8)
+                        catch (Exception ex)
                         {
-                            Core.Logger.LogException("pkJKS", ex8);
+                            Core.Logger.LogException("pkJKS", ex);
                             return KeyItem.CheckResult.WRONG_PASS;
                         }
 
@@ -749,26 +749,26 @@ namespace CryptoIO
                     {
                         // A count of zero gives ERROR_DATA; an exception moves on to the IIT
                         // conversion attempt below.
-                        int num = CSP.PfxGetFileCount(Key, bytes, 2);
-                        if (num != 0)
+                        int fileCount = CSP.PfxGetFileCount(Key, passBytes, 2);
+                        if (fileCount != 0)
                         {
                             checkResult = KeyItem.CheckResult.SUCCESS;
-                            for (int nindex = 0; nindex < num; nindex++)
+                            for (int nindex = 0; nindex < fileCount; nindex++)
                             {
-                                var pfxcont = CSP.PfxGetFile(Key, bytes, 2, nindex);
-                                var pfxid = CSP.PfxGetId(Key, bytes, 2, nindex);
+                                var pfxcont = CSP.PfxGetFile(Key, passBytes, 2, nindex);
+                                var pfxid = CSP.PfxGetId(Key, passBytes, 2, nindex);
                                 PublicKeyId = Codec.toHexString(pfxid);
                                 if (checkResult == KeyItem.CheckResult.SUCCESS && pfxcont != null)
                                 {
-                                    byte[] array = null;
+                                    byte[] reencrypted = null;
                                     // With no id in the PFX, the id is taken from a user
                                     // certificate whose key pair matches. The last match wins.
                                     if (string.IsNullOrWhiteSpace(PublicKeyId))
                                         if (Core.Crypto.UserCerts?.Count > 0)
-                                            foreach (var certs in Core.Crypto.UserCerts)
+                                            foreach (var cert in Core.Crypto.UserCerts)
                                                 try
                                                 {
-                                                    if (CSP.CheckKeyPair(certs.CertBuf, pfxcont, bytes)) PublicKeyId = certs.SubjectKeyId;
+                                                    if (CSP.CheckKeyPair(cert.CertBuf, pfxcont, passBytes)) PublicKeyId = cert.SubjectKeyId;
                                                 }
                                                 catch
                                                 {
@@ -778,14 +778,14 @@ namespace CryptoIO
                                         // Re-encrypting with the same password serves as the
                                         // password check. A throw ends the whole call with
                                         // WRONG_PASS.
-                                        array = CSP.ChangeKeystoragePassword(pfxcont, bytes, bytes);
+                                        reencrypted = CSP.ChangeKeystoragePassword(pfxcont, passBytes, passBytes);
                                     }
                                     catch
                                     {
                                         return KeyItem.CheckResult.WRONG_PASS;
                                     }
 
-                                    if (array == null)
+                                    if (reencrypted == null)
                                     {
                                         checkResult = KeyItem.CheckResult.WRONG_PASS;
                                     }
@@ -810,20 +810,20 @@ namespace CryptoIO
                             return KeyItem.CheckResult.ERROR_DATA;
                         }
                     }
-                    catch (Exception ex7)
+                    catch (Exception ex)
                     {
-                        Core.Logger.LogException("PfxGetFileCount", ex7);
+                        Core.Logger.LogException("PfxGetFileCount", ex);
                         try
                         {
                             // The result alternates container and id, so pairs are read at even
                             // indexes. The first accepted pair ends the call; an empty result
                             // leaves WRONG_PASS.
-                            var array2 = CSP.ConvertIITContainerToQL(Key, bytes);
-                            for (var num2 = 0; num2 < array2.Length; num2 += 2)
+                            var converted = CSP.ConvertIITContainerToQL(Key, passBytes);
+                            for (var i = 0; i < converted.Length; i += 2)
                             {
-                                var numArray2 = CSP.ChangeKeystoragePassword(array2[num2], bytes, bytes);
-                                var text = Codec.toHexString(array2[num2 + 1]);
-                                if (numArray2 == null)
+                                var reencrypted = CSP.ChangeKeystoragePassword(converted[i], passBytes, passBytes);
+                                var keyId = Codec.toHexString(converted[i + 1]);
+                                if (reencrypted == null)
                                 {
                                     checkResult = KeyItem.CheckResult.WRONG_PASS;
                                     continue;
@@ -831,15 +831,15 @@ namespace CryptoIO
 
                                 checkResult = KeyItem.CheckResult.SUCCESS;
                                 Pass = pass;
-                                Keys.Add(array2[num2]);
-                                SubjectKeyIdentifiers.Add(text);
+                                Keys.Add(converted[i]);
+                                SubjectKeyIdentifiers.Add(keyId);
                                 return checkResult;
                             }
                         }
-                        catch (Exception ex5)
+                        catch (Exception ex2)
                         {
                             checkResult = KeyItem.CheckResult.WRONG_PASS;
-                            Core.Logger.LogException("PfxGetFileCount", ex5);
+                            Core.Logger.LogException("PfxGetFileCount", ex2);
                         }
                     }
 
@@ -855,18 +855,18 @@ namespace CryptoIO
                             ptr = Envelope.BZ_PRIVATE_KEY.Length;
                         else
                             return KeyItem.CheckResult.ERROR_DATA;
-                        using (var input2 = new System.IO.MemoryStream(Key))
+                        using (var input = new System.IO.MemoryStream(Key))
                         {
-                            using (var envelopeInputStream = new EnvelopeInputStream(input2))
+                            using (var envelopeInputStream = new EnvelopeInputStream(input))
                             {
                                 envelopeInputStream.SkipBytes(ptr);
-                                var bytes2 = envelopeInputStream.ReadBufIntSize();
-                                var array3 = envelopeInputStream.ReadBufIntSize();
+                                var cont = envelopeInputStream.ReadBufIntSize();
+                                var keyId = envelopeInputStream.ReadBufIntSize();
                                 // The key id is stored as UTF-8 text, unlike the hex ids from the
                                 // PFX paths.
-                                PublicKeyId = System.Text.Encoding.UTF8.GetString(array3, 0, array3.Length);
-                                var array4 = CSP.ChangeKeystoragePassword(bytes2, bytes, bytes);
-                                if (array4 == null)
+                                PublicKeyId = System.Text.Encoding.UTF8.GetString(keyId, 0, keyId.Length);
+                                var reencrypted = CSP.ChangeKeystoragePassword(cont, passBytes, passBytes);
+                                if (reencrypted == null)
                                 {
                                     checkResult = KeyItem.CheckResult.WRONG_PASS;
                                 }
@@ -874,10 +874,10 @@ namespace CryptoIO
                                 {
                                     checkResult = KeyItem.CheckResult.SUCCESS;
                                     Pass = pass;
-                                    Keys.Add(bytes2);
+                                    Keys.Add(cont);
                                     // Key now holds the bare container with no signature, so a
                                     // repeated call on this object returns ERROR_DATA.
-                                    Key = bytes2;
+                                    Key = cont;
                                     SubjectKeyIdentifiers.Add(PublicKeyId);
                                 }
                             }
@@ -947,10 +947,10 @@ namespace CryptoIO
 
         public static byte[] Concat(byte[] buf1, byte[] buf2)
         {
-            var array = new byte[buf1.Length + buf2.Length];
-            Buffer.BlockCopy(buf1, 0, array, 0, buf1.Length);
-            Buffer.BlockCopy(buf2, 0, array, buf1.Length, buf2.Length);
-            return array;
+            var result = new byte[buf1.Length + buf2.Length];
+            Buffer.BlockCopy(buf1, 0, result, 0, buf1.Length);
+            Buffer.BlockCopy(buf2, 0, result, buf1.Length, buf2.Length);
+            return result;
         }
 
         /// <summary>
@@ -958,14 +958,14 @@ namespace CryptoIO
         /// </summary>
         public static string HexStrFromBytes(byte[] inBuf)
         {
-            var text = string.Empty;
+            var hex = string.Empty;
             for (var i = 0; i < inBuf.Length; i++)
             {
-                var text2 = Convert.ToString(inBuf[i], 16).ToUpper();
-                text = text + ((text2.Length < 2) ? ("0" + text2) : text2);
+                var digits = Convert.ToString(inBuf[i], 16).ToUpper();
+                hex = hex + ((digits.Length < 2) ? ("0" + digits) : digits);
             }
 
-            return text;
+            return hex;
         }
     }
 }
