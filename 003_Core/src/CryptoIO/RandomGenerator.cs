@@ -408,7 +408,7 @@ namespace CryptoIO
             // A missing validity bound becomes the current local time.
             DateTimeBeg = certInfo.validAfterLocal ?? DateTime.Now;
             DateTimeEnd = certInfo.validBeforeLocal ?? DateTime.Now;
-            IsUSCCertificate = (certInfo.issuerID.Length >= "UA-36865753-03".Length && certInfo.issuerID.StartsWith("UA-36865753-03"));
+            IsUSCCertificate = (certInfo.issuerID.Length >= IssuerID_ACSK_USC.Length && certInfo.issuerID.StartsWith(IssuerID_ACSK_USC));
             // CanCrypt needs either bit of mask 40; CanSign needs both bits of mask 192.
             CanCrypt = ((certInfo.keyUsage & 40) != 0);
             CanSign = ((certInfo.keyUsage & 192) == 192);
@@ -545,9 +545,9 @@ namespace CryptoIO
         private int GetCertType(UACertificateInfo ci)
         {
             var certificateType = CertificateType.get(ci.extKeyUsage);
-            if (certificateType != -1) return certificateType;
-            if (string.IsNullOrWhiteSpace(ci.subject.qualifier)) return -1;
-            return int.TryParse(ci.subject.qualifier, out certificateType) ? certificateType : -1;
+            if (certificateType != CertificateType.enCertTypeUndef) return certificateType;
+            if (string.IsNullOrWhiteSpace(ci.subject.qualifier)) return CertificateType.enCertTypeUndef;
+            return int.TryParse(ci.subject.qualifier, out certificateType) ? certificateType : CertificateType.enCertTypeUndef;
         }
 
         public string FileName
@@ -606,13 +606,13 @@ namespace CryptoIO
         /// </summary>
         public static int get(int ExtKeyUsage)
         {
-            if ((ExtKeyUsage & 65536) != 0) return 0;
-            if ((ExtKeyUsage & 131072) != 0) return 1;
-            if ((ExtKeyUsage & 262144) != 0) return 2;
-            if ((ExtKeyUsage & 524288) != 0) return 3;
-            if ((ExtKeyUsage & 1048576) != 0) return 5;
-            if ((ExtKeyUsage & 2097152) != 0) return 6;
-            return -1;
+            if ((ExtKeyUsage & ekuCertTypeDir) != 0) return enCertTypeDir;
+            if ((ExtKeyUsage & ekuCertTypeBuhg) != 0) return enCertTypeBuhg;
+            if ((ExtKeyUsage & ekuCertTypeStamp) != 0) return enCertTypeStamp;
+            if ((ExtKeyUsage & ekuCertTypeSgNlNk) != 0) return enCertTypeSgNlNk;
+            if ((ExtKeyUsage & ekuCertTypeAdmReg) != 0) return enCertTypeAdmReg;
+            if ((ExtKeyUsage & ekuCertTypePhys) != 0) return enCertTypePhys;
+            return enCertTypeUndef;
         }
     }
 
