@@ -39,11 +39,11 @@ namespace CryptoIO {
 							//jks может содержать больше одного "Ключ-Сертификат"
 							var pbKeyCertBlocks = CSP.GetPBKeyCerts( buff, true );
 							if( pbKeyCertBlocks != null && pbKeyCertBlocks.Length > 0 ) {
-								foreach( var buff5207 in pbKeyCertBlocks ) {
-									var info = CSP.GetCertificateInfo( buff5207 );
+								foreach( var keyCert in pbKeyCertBlocks ) {
+									var info = CSP.GetCertificateInfo( keyCert );
 									if( ( info.keyUsage & 192 ) != 192 ) { continue; }
-									var newFile5207 = Core.Config.PlatformInfo.PathCombine( certFolder, info.subjectKeyIdentifier + ".crt" );
-									Core.Config.PlatformInfo.FileWriteAllBytes( newFile5207, buff5207 );
+									var newCertFile = Core.Config.PlatformInfo.PathCombine( certFolder, info.subjectKeyIdentifier + ".crt" );
+									Core.Config.PlatformInfo.FileWriteAllBytes( newCertFile, keyCert );
 								}
 							} else {
 								continue;
@@ -84,8 +84,8 @@ namespace CryptoIO {
 						s.EndsWith( ".dat", StringComparison.OrdinalIgnoreCase ) ||
 						s.EndsWith( ".jks", StringComparison.OrdinalIgnoreCase ) ) ) {
 				try {
-					var contFileXX = Core.Config.PlatformInfo.FileReadAllBytes( fileName );
-					ret.Add( fileName, contFileXX );
+					var keyFile = Core.Config.PlatformInfo.FileReadAllBytes( fileName );
+					ret.Add( fileName, keyFile );
 				} catch { }
 			}
 			return ret;
@@ -105,16 +105,16 @@ namespace CryptoIO {
 			foreach( var fileName in Core.Config.PlatformInfo.DirectoryGetFiles( keysDirPath, "*.*", false )
 				.Where( s => s.EndsWith( ".cer", StringComparison.OrdinalIgnoreCase ) || s.EndsWith( ".crt", StringComparison.OrdinalIgnoreCase ) ) ) {
 				try {
-					byte[] certFileXX = Core.Config.PlatformInfo.FileReadAllBytes( fileName );
-					var kr = new KeyItem( certFileXX, fileName );
-					if( signOnly && !kr.CanSign ) continue;//только подписывающие
+					byte[] certFile = Core.Config.PlatformInfo.FileReadAllBytes( fileName );
+					var key = new KeyItem( certFile, fileName );
+					if( signOnly && !key.CanSign ) continue;//только подписывающие
 
 					if( checkDates ) {
-						if( DateTime.Compare( kr.DateTimeBeg, now ) > 0 || DateTime.Compare( kr.DateTimeEnd, now ) < 0 ) continue;//Даты неверные
+						if( DateTime.Compare( key.DateTimeBeg, now ) > 0 || DateTime.Compare( key.DateTimeEnd, now ) < 0 ) continue;//Даты неверные
 					}
-					if( keysList.Any( x => x.SubjectKeyId == kr.SubjectKeyId ) ) continue;// ok уже был такой
+					if( keysList.Any( x => x.SubjectKeyId == key.SubjectKeyId ) ) continue;// ok уже был такой
 
-					keysList.Add( kr );
+					keysList.Add( key );
 				}//end try
 				catch { }//keysLoad
 
