@@ -141,10 +141,10 @@ namespace Core
             foreach (KeyItem key in UserCerts) {
                 // Serial numbers of a pair differ only in the last two characters, so those are
                 // dropped before comparing. A serial shorter than two characters throws.
-                string td = key.SerialNumber.Substring(0, key.SerialNumber.Length - 2);
-                string sd = item.SerialNumber.Substring(0, item.SerialNumber.Length - 2);
+                string keySerialBase = key.SerialNumber.Substring(0, key.SerialNumber.Length - 2);
+                string itemSerialBase = item.SerialNumber.Substring(0, item.SerialNumber.Length - 2);
 
-                if (key.DRFO == item.DRFO && key.CertType == item.CertType && td == sd) {
+                if (key.DRFO == item.DRFO && key.CertType == item.CertType && keySerialBase == itemSerialBase) {
                     if (item.CanSign)
                         if (!key.CanCrypt)
                             continue;
@@ -648,17 +648,17 @@ namespace Core
         }
 
         public static byte[] ConvertIITKey(byte[] key, byte[] cert, string pass) {
-            byte[] sertKeysST1 = null;
+            byte[] convertedKey = null;
             byte[][] cpkeys = null;
             // Any failure gives null; otherwise the result is a copy of the first converted buffer
             // only.
             try {
                 cpkeys = CSPLibNET.CSP.ConvertIITContainerToUC(key, Encoding.UTF8.GetBytes(pass), cert);
-                sertKeysST1 = new byte[cpkeys[0].Length];
-                Array.Copy(cpkeys[0], sertKeysST1, cpkeys[0].Length);
+                convertedKey = new byte[cpkeys[0].Length];
+                Array.Copy(cpkeys[0], convertedKey, cpkeys[0].Length);
             } catch { }
 
-            return sertKeysST1;
+            return convertedKey;
         }
 
         public static string SignExternal(string data, KeyItem key, string pass) {
@@ -864,11 +864,11 @@ out List<string> files, out byte[] requests, out byte[] requestc, out string fsI
             if (CurentUser.authType != AuthType.Demo)
                 Config.PlatformInfo.FileWriteAllBytes(fc_name, GetSkBuffer(sreqEEncrypt));
 
-            CSPLibNET.UARequestInfo reqInfOS = CSPLibNET.CSP.GetUARequestInfo(sreqESign.request);
-            CSPLibNET.UARequestInfo reqInfOW = CSPLibNET.CSP.GetUARequestInfo(sreqEEncrypt.request);
+            CSPLibNET.UARequestInfo signReqInfo = CSPLibNET.CSP.GetUARequestInfo(sreqESign.request);
+            CSPLibNET.UARequestInfo encryptReqInfo = CSPLibNET.CSP.GetUARequestInfo(sreqEEncrypt.request);
 
-            fsIdentifier = reqInfOS.subjectKeyIdentifier;
-            fcIdentifier = reqInfOW.subjectKeyIdentifier;
+            fsIdentifier = signReqInfo.subjectKeyIdentifier;
+            fcIdentifier = encryptReqInfo.subjectKeyIdentifier;
 
             requests = sreqESign.request;
             requestc = sreqEEncrypt.request;
