@@ -42,17 +42,17 @@ namespace Core.ServerIO
                     for (int c = 0; c < cookies.Length; ++c) 
                     {
                         Cookie newCookie = new Cookie();
-                        string[] signs = cookies[c].Split(';');
-                        foreach (string cookieSign in signs)
+                        string[] parts = cookies[c].Split(';');
+                        foreach (string part in parts)
                         {
-                            string[] cookieSplit = cookieSign.Trim().Split('=');
+                            string[] cookieSplit = part.Trim().Split('=');
                             cookieSplit[0] = cookieSplit[0].ToLower();
                             switch (cookieSplit[0])
                             {
                                 case "domain":
                                     // This is split on the untrimmed segment and the domain keeps
                                     // its original case, unlike the lowered attribute name.
-                                    newCookie.Domain = cookieSign.Split('=')[1];
+                                    newCookie.Domain = part.Split('=')[1];
                                 break;
                                 case "expires":
                                     string dt = cookieSplit[1];
@@ -70,9 +70,9 @@ namespace Core.ServerIO
                         // The first ';' segment is always taken as name=value, whatever attribute
                         // order follows. Only the first '=' splits name from value. A value with no
                         // '=' makes the [1] index throw.
-                        signs[0] = signs[0].Trim();
-                        newCookie.Name = signs[0].Split('=')[0];
-                        newCookie.Value = signs[0].Split(new[] { '=' }, 2)[1];
+                        parts[0] = parts[0].Trim();
+                        newCookie.Name = parts[0].Split('=')[0];
+                        newCookie.Value = parts[0].Split(new[] { '=' }, 2)[1];
                         retColl.Add(newCookie);
                     }
                 }
@@ -721,7 +721,7 @@ namespace Core.ServerIO
             
         }
 
-        public static CookieCollection coocs;
+        public static CookieCollection storedCookies;
 
         private static ServerResponce HttpPost(ActiveThread athr)
         {
@@ -745,9 +745,9 @@ namespace Core.ServerIO
 
                 // Stored cookies are attached under the PC site address only, whatever the request
                 // URL is.
-                if (coocs != null && coocs.Count > 0 && !string.IsNullOrWhiteSpace(CurentUser.PCSiteURL))
+                if (storedCookies != null && storedCookies.Count > 0 && !string.IsNullOrWhiteSpace(CurentUser.PCSiteURL))
                 {
-                    webReq.CookieContainer.Add(new Uri(CurentUser.PCSiteURL), coocs);
+                    webReq.CookieContainer.Add(new Uri(CurentUser.PCSiteURL), storedCookies);
                 }
                 try
                 {
@@ -791,9 +791,9 @@ namespace Core.ServerIO
 
                             // Cookies are captured only from the first response that supplies any.
                             // After that the same collection is reused and never refreshed.
-                            if (coocs == null || (coocs != null && coocs.Count == 0))
+                            if (storedCookies == null || (storedCookies != null && storedCookies.Count == 0))
                             {
-                                coocs = CookieParser.FindDomainCookies(webResponse.Headers);
+                                storedCookies = CookieParser.FindDomainCookies(webResponse.Headers);
                             }
 
                             bool isread = true;
