@@ -105,7 +105,7 @@ namespace Core
             // does not overwrite loaded values.
             if (!Settings.ContainsKey(name))
             {
-                Setting itm = new Setting
+                Setting setting = new Setting
                 {
                     ParamName = name,
                     Value = value,
@@ -114,7 +114,7 @@ namespace Core
                     UserEditable = userEditable
                 };
 
-                Settings.Add(name, itm);
+                Settings.Add(name, setting);
             }
         }
 
@@ -165,29 +165,29 @@ namespace Core
         {
             // First() throws when there is no "data" element; the file overload catches this and
             // logs it, leaving the defaults in place.
-            var res = doc.Descendants("data").First().Descendants();
-            if (res != null)
-                foreach (var node in res)
+            var nodes = doc.Descendants("data").First().Descendants();
+            if (nodes != null)
+                foreach (var node in nodes)
                 {
-                    string snm = node.Name.LocalName;
+                    string name = node.Name.LocalName;
                     // These names are never taken from the file, so DebugMode, LogLevel and the
                     // server list always keep the values set in code.
-                    if (snm != "DebugMode" && snm != "LogLevel" &&
-                        snm != "Servers" && snm != "ServerURL")
+                    if (name != "DebugMode" && name != "LogLevel" &&
+                        name != "Servers" && name != "ServerURL")
                     {
-                        if (Settings.ContainsKey(snm))
+                        if (Settings.ContainsKey(name))
                         {
                             // Stored values for settings known but marked not storebel are
                             // ignored. Unknown names are added as new settings, kept as strings,
                             // and saved again because FromNode sets Storebel.
-                            if (Settings[snm].Storebel)
-                                Settings[snm].FromNode(node);
+                            if (Settings[name].Storebel)
+                                Settings[name].FromNode(node);
                         }
                         else
                         {
-                            Setting ss = new Setting() { ParamName = snm };
-                            ss.FromNode(node);
-                            Settings.Add(snm, ss);
+                            Setting setting = new Setting() { ParamName = name };
+                            setting.FromNode(node);
+                            Settings.Add(name, setting);
                         }
                     }
                 }
@@ -208,10 +208,10 @@ namespace Core
         {
             // The cast assumes "Servers" holds a List<string>; a missing key throws
             // KeyNotFoundException.
-            List<string> lst = (List<string>)Settings["Servers"].Value;
-            if (CurentServer < lst.Count)
+            List<string> servers = (List<string>)Settings["Servers"].Value;
+            if (CurentServer < servers.Count)
             {
-                Settings["ServerURL"].Value = lst[CurentServer];
+                Settings["ServerURL"].Value = servers[CurentServer];
 
                 // Делаем запрос настроек
                 ServerExchange.DoCmd(ServerCmd.config,
@@ -264,22 +264,22 @@ namespace Core
             /// </summary>
             public void FromNode(XElement n)
             {
-                string SVal = n.Value;
-                if (!String.IsNullOrWhiteSpace(SVal))
+                string text = n.Value;
+                if (!String.IsNullOrWhiteSpace(text))
                 {
                     if (Value == null)
-                        Value = SVal + ""; //так хотя бы не теряем типы строк
+                        Value = text + ""; //так хотя бы не теряем типы строк
                     else if (Value is string)
-                        Value = SVal;
+                        Value = text;
                     else if (Value is Int32 || Value is Int16 || Value is Int64 || Value is Byte)
-                        Value = Convert.ChangeType(SVal, Value.GetType(), CultureInfo.InvariantCulture);
+                        Value = Convert.ChangeType(text, Value.GetType(), CultureInfo.InvariantCulture);
                     else if (Value is float || Value is decimal || Value is decimal)
-                        Value = Convert.ChangeType(SVal, Value.GetType(), CultureInfo.InvariantCulture);
+                        Value = Convert.ChangeType(text, Value.GetType(), CultureInfo.InvariantCulture);
                     else if (Value is Boolean)
-                        Value = Boolean.Parse(SVal);
+                        Value = Boolean.Parse(text);
                     else
                     {
-                        byte[] dt = Convert.FromBase64String(SVal);
+                        byte[] dt = Convert.FromBase64String(text);
                         Value = JsonConvert.DeserializeObject(Encoding.UTF8.GetString(dt, 0, dt.Length), Value.GetType());
                     }
                 }
@@ -313,28 +313,28 @@ namespace Core
             /// </summary>
             public XElement ToNode()
             {
-                string SVal;
+                string text;
                 if (Value == null || Value is string)
-                    SVal = (string)Value ?? string.Empty;
+                    text = (string)Value ?? string.Empty;
                 else if (Value is Int32 || Value is Int16 || Value is Int64 || Value is Byte)
-                    SVal = Value + "";
+                    text = Value + "";
                 else if (Value is float)
-                    SVal = ((float)Value).ToString(CultureInfo.InvariantCulture);
+                    text = ((float)Value).ToString(CultureInfo.InvariantCulture);
                 else if (Value is decimal)
-                    SVal = ((decimal)Value).ToString(CultureInfo.InvariantCulture);
+                    text = ((decimal)Value).ToString(CultureInfo.InvariantCulture);
                 else if (Value is decimal)
-                    SVal = ((decimal)Value).ToString(CultureInfo.InvariantCulture);
+                    text = ((decimal)Value).ToString(CultureInfo.InvariantCulture);
                 else if (Value is Boolean)
-                    SVal = ((Boolean)Value).ToString();
+                    text = ((Boolean)Value).ToString();
                 else
                 {
-                    SVal = Convert.ToBase64String(Encoding.UTF8.GetBytes(Common.JSON.Serialize(Value)));
+                    text = Convert.ToBase64String(Encoding.UTF8.GetBytes(Common.JSON.Serialize(Value)));
                 }
                 // Element name is ParamName, so names must be valid XML names or XElement throws.
                 return new XElement(ParamName,
                     new XAttribute("ServerEditable", ServerEditable.ToString()),
                     new XAttribute("UserEditable", UserEditable.ToString()),
-                    new XText(SVal)
+                    new XText(text)
                     );
             }
         }

@@ -83,7 +83,7 @@ namespace Core
         void ExternalFileDelete(string fileName);
         bool FileDeleteWithCheck(string fileName);
         void CallNumberPhone(string strNumbPhone);
-        void OpenURL(string strNumbPhone);
+        void OpenURL(string url);
         void GetMyPhoneNumber(Events.Obj success);
         void Print(object viewToPrint, string printJobName);
         void StartTaxiClient(string hostAddr, int hostPort, int sendTimeout, int bufferSize, byte[] dataDelimeter, TaxiClientDelegate input);

@@ -25,18 +25,18 @@ namespace Core
 
 		public static List<T> FindAll<T>(List<T> list, Predicate<T> match)
 		{
-			List<T> list2 = new List<T>();
+			List<T> result = new List<T>();
 			if (list != null)
 			{
 				foreach (T current in list)
 				{
 					if (match(current))
 					{
-						list2.Add(current);
+						result.Add(current);
 					}
 				}
 			}
-			return list2;
+			return result;
 		}
 
 		/// <summary>

@@ -45,19 +45,19 @@ namespace Core.DataIO
             {
                 // Only "EN" and "RU" are mapped; any other language, including an unset one, falls
                 // back to uk_UA.
-                var local = "en_US";
+                var locale = "en_US";
                 if (Lang.Current == "EN")
-                    local = "en_US";
+                    locale = "en_US";
                 else if(Lang.Current == "RU")
-                    local = "ru_RU";
-                else local = "uk_UA";
+                    locale = "ru_RU";
+                else locale = "uk_UA";
 
                 // The geocoder takes longitude first, then latitude. The invariant culture keeps
                 // the decimal point, for example "37.618920,55.756994", even on locales that use a
                 // comma.
                 var lonlat = $"{longitude.ToString(CultureInfo.InvariantCulture)},{latitude.ToString(CultureInfo.InvariantCulture)}";
                 // ?geocode=37.618920,55.756994&format=json&kind=house&results=1
-                var request = WebRequest.Create(new Uri($"http://geocode-maps.yandex.ru/1.x/?geocode={lonlat}&format=json&kind=house&results=1&lang={local}"));
+                var request = WebRequest.Create(new Uri($"http://geocode-maps.yandex.ru/1.x/?geocode={lonlat}&format=json&kind=house&results=1&lang={locale}"));
 
                 #region Работаем асинхронно
                 // Blocks the worker until the async callback fires, which turns BeginGetResponse
