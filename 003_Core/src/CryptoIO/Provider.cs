@@ -29,8 +29,7 @@ namespace CryptoIO {
 							s.EndsWith( ".dat", StringComparison.OrdinalIgnoreCase ) ||
 							s.EndsWith( ".jks", StringComparison.OrdinalIgnoreCase ) ) ) {
 					var newFile = Core.Config.PlatformInfo.PathCombine( certFolder, Core.Config.PlatformInfo.GetFileName( file ) );
-					byte[] buff = null;
-					buff = Core.Config.PlatformInfo.AndroidQorLater
+					byte[] buff = Core.Config.PlatformInfo.AndroidQorLater
 						? Core.Config.PlatformInfo.ExternalFileReadAllBytes( file )
 						: Core.Config.PlatformInfo.FileReadAllBytes( file );
 

@@ -706,9 +706,7 @@ namespace CryptoIO
         {
             get
             {
-                var count = Keys.Count;
-                var count2 = Certificates.Count;
-                return count != 0 && count2 != 0;
+                return Keys.Count != 0 && Certificates.Count != 0;
             }
         }
         public void SetCertificate(byte[] crt)
@@ -735,8 +733,7 @@ namespace CryptoIO
                         {
                             // The JKS data is replaced by its exported form and then read as PFX
                             // below. Later calls take the pkASN branch.
-                            var p10 = CSP.LoadPBKey(Key, passBytes).Export();
-                            Key = p10;
+                            Key = CSP.LoadPBKey(Key, passBytes).Export();
                             ContainerType = pkContainerType.pkASN;
                         }
                         catch (Exception ex)
