@@ -549,7 +549,7 @@ namespace Core
                 return string.Empty;
             byte[] bPass = Encoding.UTF8.GetBytes(Cert.Pass);
             // The Cert field itself is passed by ref, so the provider may replace the active key.
-            byte[] bres = global::CryptoIO.Provider.SignP7S(data, ref Cert, bPass);
+            byte[] bres = Provider.SignP7S(data, ref Cert, bPass);
 
             if (bres == null || bres.Length == 0)
                 return string.Empty;
@@ -566,7 +566,7 @@ namespace Core
 
         private static string SignP7S(string data, KeyItem key, string pass) {
             byte[] bPass = Encoding.UTF8.GetBytes(pass);
-            byte[] bres = global::CryptoIO.Provider.SignP7S(Encoding.UTF8.GetBytes(data), ref key, bPass);
+            byte[] bres = Provider.SignP7S(Encoding.UTF8.GetBytes(data), ref key, bPass);
 
             if (bres == null || bres.Length == 0)
                 return string.Empty;
@@ -580,7 +580,7 @@ namespace Core
             // throws.
             Encoding Windows1251 = Encoding.GetEncoding("windows-1251");
             byte[] bPass = Windows1251.GetBytes(pass);
-            byte[] bres = global::CryptoIO.Provider.SignP7S(Windows1251.GetBytes(data), ref key, bPass);
+            byte[] bres = Provider.SignP7S(Windows1251.GetBytes(data), ref key, bPass);
 
             if (bres == null || bres.Length == 0)
                 return string.Empty;
@@ -667,7 +667,7 @@ namespace Core
 
             byte[] bPass = Encoding.UTF8.GetBytes(pass);
 
-            byte[] bres = global::CryptoIO.Provider.SignExternalData(Encoding.UTF8.GetBytes(data), ref key, bPass);
+            byte[] bres = Provider.SignExternalData(Encoding.UTF8.GetBytes(data), ref key, bPass);
 
             // Unlike the other sign paths, an empty result here is still encoded, and gives "".
             return bres != null ? Convert.ToBase64String(bres) : string.Empty;
@@ -687,7 +687,7 @@ namespace Core
             // The key is expected as Base64; invalid input throws FormatException.
             byte[] bKey = Convert.FromBase64String(key);
 
-            byte[] bres = global::CryptoIO.Provider.Symmetric(bsrc, true, bKey);
+            byte[] bres = Provider.Symmetric(bsrc, true, bKey);
 
             if (bres == null || bres.Length == 0)
                 return string.Empty;
@@ -706,7 +706,7 @@ namespace Core
             byte[] bKey = Convert.FromBase64String(key);
             byte[] bsrc = Convert.FromBase64String(data);
 
-            byte[] bres = global::CryptoIO.Provider.Symmetric(bsrc, false, bKey);
+            byte[] bres = Provider.Symmetric(bsrc, false, bKey);
 
             if (bres == null || bres.Length == 0)
                 return string.Empty;

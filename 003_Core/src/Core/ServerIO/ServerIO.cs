@@ -332,7 +332,7 @@ namespace Core.ServerIO
             }
             finally 
             {
-                if (isError) Logger.Write(LogLevel.ERROR, errLvl + ":" + errorCode + Environment.NewLine + errorMsg, Array.Empty<object>());
+                if (isError) Logger.Write(LogLevel.ERROR, errLvl + ":" + errorCode + Environment.NewLine + errorMsg);
             }
         }
 
@@ -342,7 +342,7 @@ namespace Core.ServerIO
             errorCode = errorcode;
             errorMsg = errormsg;
             errLvl = errlvl;
-            Logger.Write(LogLevel.ERROR, errLvl + ":" + errorCode + Environment.NewLine + errorMsg, Array.Empty<object>());
+            Logger.Write(LogLevel.ERROR, errLvl + ":" + errorCode + Environment.NewLine + errorMsg);
         }
     }
 
@@ -581,7 +581,7 @@ namespace Core.ServerIO
             if (athr.callback != null)
             {
                 if (Config.isDebugMode && athr.cmd != ServerCmd.ping)
-                    Logger.Write(LogLevel.TRACE, "Complite CMD " + athr.cmd + ":" + JSON.Serialize(athr.reqRes), Array.Empty<object>());
+                    Logger.Write(LogLevel.TRACE, "Complite CMD " + athr.cmd + ":" + JSON.Serialize(athr.reqRes));
                 // Callbacks always run on the UI thread, never on the worker.
                 Config.PlatformInfo.InvokeOnMainThread(() => athr.callback(athr.reqRes), false);
                 
@@ -589,7 +589,7 @@ namespace Core.ServerIO
             else
             {
                 if (athr.cmd != ServerCmd.ping)
-                    Logger.Write(LogLevel.TRACE, "Cancel CMD: " + athr.cmd, Array.Empty<object>());
+                    Logger.Write(LogLevel.TRACE, "Cancel CMD: " + athr.cmd);
             }
             // Removed only after the callback is queued, so an empty pool means every callback is
             // queued on the main thread.
@@ -641,7 +641,7 @@ namespace Core.ServerIO
             // duplicate "cmd" key.
             athr.reqParams.Add("cmd", athr.cmd.ToString());
             if (Config.isDebugMode && athr.cmd != ServerCmd.ping)
-                Logger.Write(LogLevel.TRACE, "Run CMD " + athr.cmd + ":" + JSON.Serialize(athr.reqParams), Array.Empty<object>());
+                Logger.Write(LogLevel.TRACE, "Run CMD " + athr.cmd + ":" + JSON.Serialize(athr.reqParams));
             if (rtype == EncryptRequestType.zcrypt)
             {
                 if (!String.IsNullOrWhiteSpace(CurentUser.DeviceUUID))
@@ -713,7 +713,7 @@ namespace Core.ServerIO
                     // waitAll loops can end, but their workers are not stopped.
                     if ((dt - threadPool[i].TimeCreate).TotalSeconds > (threadPool[i].TimeOut * 2) / 1000)
                     {
-                        Logger.Write(LogLevel.WARNING, "Запрос завершон по истечению второго таймаута:" + threadPool[i].cmd, Array.Empty<object>());
+                        Logger.Write(LogLevel.WARNING, "Запрос завершон по истечению второго таймаута:" + threadPool[i].cmd);
                         threadPool.RemoveAt(i--);
                     }
                 }
@@ -729,7 +729,7 @@ namespace Core.ServerIO
             // command fails fast while isHasServer is false.
             if (athr.cmd == ServerCmd.ping || Config.isHasServer)
             {
-                Logger.Write(LogLevel.TRACE, $"URL:{athr.URL}, cmd:{athr.cmd}", Array.Empty<object>());
+                Logger.Write(LogLevel.TRACE, $"URL:{athr.URL}, cmd:{athr.cmd}");
                 string JsonResponce;
 
                 HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(athr.URL);
