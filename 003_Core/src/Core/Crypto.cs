@@ -578,9 +578,9 @@ namespace Core
             // Both data and password go through windows-1251 here, unlike the other sign paths. On
             // .NET Core this code page needs a registered encoding provider, otherwise GetEncoding
             // throws.
-            Encoding Windows1251 = Encoding.GetEncoding("windows-1251");
-            byte[] bPass = Windows1251.GetBytes(pass);
-            byte[] bres = Provider.SignP7S(Windows1251.GetBytes(data), ref key, bPass);
+            Encoding windows1251 = Encoding.GetEncoding("windows-1251");
+            byte[] bPass = windows1251.GetBytes(pass);
+            byte[] bres = Provider.SignP7S(windows1251.GetBytes(data), ref key, bPass);
 
             if (bres == null || bres.Length == 0)
                 return string.Empty;

@@ -313,13 +313,13 @@ namespace CryptoIO {
 				if( encryption ) {
 					var mac = new CSPLibNET.Gost28147MAC( null, key32 );
 					mac.processBuffer( data, 0, data.Length );
-					byte[] mac10 = CSPLibNET.Utils.toByteArray( mac.getMAC() );
+					byte[] macBytes = CSPLibNET.Utils.toByteArray( mac.getMAC() );
 					byte[] tmpIV = RandomGenerator.Instance.NextBytes( 8 );
-					byte[] cache = new byte[tmpIV.Length + data.Length + mac10.Length];
+					byte[] cache = new byte[tmpIV.Length + data.Length + macBytes.Length];
 					Array.Copy( tmpIV, 0, cache, 0, tmpIV.Length );
 					Array.Copy( data, 0, cache, tmpIV.Length, data.Length );
 					new CSPLibNET.Gost28147Gamming( null, key32, tmpIV ).processBuffer( cache, tmpIV.Length, data.Length );
-					Array.Copy( mac10, 0, cache, tmpIV.Length + data.Length, mac10.Length );
+					Array.Copy( macBytes, 0, cache, tmpIV.Length + data.Length, macBytes.Length );
 					res = cache;
 				} else {
 					byte[] tmpIV = new byte[8];
