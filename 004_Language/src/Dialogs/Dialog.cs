@@ -62,9 +62,9 @@ namespace Language.Dialogs
         /// <summary>
         /// Сообщение об отправке на телефон
         /// </summary>
-        /// <param name="phobe">Номер</param>
+        /// <param name="phone">Номер</param>
         /// <returns>Сообщение</returns>
-        public static string SentPhone(string phobe) { return SentToPhone + " " + phobe; }
+        public static string SentPhone(string phone) { return SentToPhone + " " + phone; }
 
         /// <summary>
         /// Разрешить доступ к адресной книге?
