@@ -128,7 +128,7 @@ namespace Logic.POSTerminal
         }
 
         /// <summary>
-        /// Writes the elements in the schema's fixed order. Both DOCTYPE casts throw
+        /// Writes the elements in the schema's fixed order. The DOCTYPE and DOCSUBTYPE casts throw
         /// NullReferenceException when CHECKHEAD is null.
         /// </summary>
         public void WriteXml(Stream stream)
@@ -153,7 +153,7 @@ namespace Logic.POSTerminal
 
                 // DOCSUBTYPE is written only for sale documents. Any document type not listed
                 // writes no DOCTYPE element at all.
-                switch ((POSCheckDocumentType)CHECKHEAD.DOCTYPE)
+                switch (DoctypeEnum)
                 {
                     case POSCheckDocumentType.OpenShift:
                         writer.WriteElement("DOCTYPE", (int)100);

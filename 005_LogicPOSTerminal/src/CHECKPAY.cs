@@ -19,7 +19,7 @@ namespace Logic.POSTerminal
 		{
 			get
 			{
-				return PAYFORMNM.ToUpper() == "ГОТІВКА" ? (int)0 : (int)1;
+				return PAYFORMNM.ToUpper() == "ГОТІВКА" ? 0 : 1;
 			}
 		}
 		public string PAYFORMNM { get; set; }

@@ -286,7 +286,7 @@ namespace Logic.POSTerminal
         public static ZREP GetZReport(long idData)
         {
             StoreData sdata = ServerStore.getData(idData);
-            if (sdata.Count > 0 && (StoreType)sdata[0].RTYPE == StoreType.ZREP && sdata[0].data != null)
+            if (sdata.Count > 0 && sdata[0].RTYPE == StoreType.ZREP && sdata[0].data != null)
             {
                 ZREP zrep = (ZREP)sdata[0][typeof(ZREP)];
                 zrep.idData = sdata[0].ID;
@@ -508,7 +508,7 @@ namespace Logic.POSTerminal
                         
             foreach (CHECK arg in history.OrderBy(arg => arg.CHECKHEAD.DtCreate).Where(arg => arg.CHECKHEAD.DtCreate >= closeShiftDate && arg.CHECKHEAD.CASHDESKNUM.ToLower() == POSTerminalService.CashRegisterItem.NumLocal.ToString().ToLower() && arg.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.SaleGoods))
             {
-                long ret = Convert.ToInt64(arg.CHECKHEAD.ORDERNUM);
+                long ret = arg.CHECKHEAD.ORDERNUM;
                 if(ret > result)
                 {
                     result = ret;

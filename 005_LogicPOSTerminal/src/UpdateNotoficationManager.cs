@@ -53,7 +53,7 @@ public static class UpdateNotoficationManager
         request.Method = WebRequestMethods.Ftp.DownloadFile;
         // TimeoutSeconds is converted to the milliseconds that FtpWebRequest.Timeout expects.
         request.Timeout = POSTerminalService.TimeoutSeconds * 1000;
-        using (Stream responseStream = ((FtpWebResponse)(request.GetResponse())).GetResponseStream())
+        using (Stream responseStream = request.GetResponse().GetResponseStream())
         {
             using (StreamReader reader = new StreamReader(responseStream))
             {
