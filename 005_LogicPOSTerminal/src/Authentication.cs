@@ -72,7 +72,7 @@ namespace Logic.POSTerminal
                     return;
                 default:
                     // Any other nonzero result is reported to the caller as a wrong certificate.
-                    if (checkResult != 0)
+                    if (checkResult != KeyItem.CheckResult.OK)
                     {
                         success(-10, Language.Desktop.Authentication.WrongCert);
                         return;
@@ -177,7 +177,7 @@ namespace Logic.POSTerminal
                 default:
                     // Unknown nonzero results are reported as a wrong certificate, as in the other
                     // overload.
-                    if (checkResult != 0)
+                    if (checkResult != KeyItem.CheckResult.OK)
                     {
                         success(-10, Language.Desktop.Authentication.WrongCert);
                         return;

@@ -156,20 +156,20 @@ namespace Logic.POSTerminal
                 switch (DoctypeEnum)
                 {
                     case POSCheckDocumentType.OpenShift:
-                        writer.WriteElement("DOCTYPE", (int)100);
+                        writer.WriteElement("DOCTYPE", (int)POSCheckDocumentType.OpenShift);
                         break;
                     case POSCheckDocumentType.CloseShift:
-                        writer.WriteElement("DOCTYPE", (int)101);
+                        writer.WriteElement("DOCTYPE", (int)POSCheckDocumentType.CloseShift);
                         break;
                     case POSCheckDocumentType.SaleGoods:
-                        writer.WriteElement("DOCTYPE", (int)0);
+                        writer.WriteElement("DOCTYPE", (int)POSCheckDocumentType.SaleGoods);
                         writer.WriteElement("DOCSUBTYPE", CHECKHEAD.DOCSUBTYPE);
                         break;
                     case POSCheckDocumentType.OfflineBegin:
-                        writer.WriteElement("DOCTYPE", (int)102);
+                        writer.WriteElement("DOCTYPE", (int)POSCheckDocumentType.OfflineBegin);
                         break;
                     case POSCheckDocumentType.OfflineEnd:
-                        writer.WriteElement("DOCTYPE", (int)103);
+                        writer.WriteElement("DOCTYPE", (int)POSCheckDocumentType.OfflineEnd);
                         break;
 
                 }
