@@ -35,8 +35,7 @@ public static class HttpRequestExtensions
         object value;
         if (request.Properties.TryGetValue(TimeoutPropertyKey, out value) && value is TimeSpan)
         {
-            TimeSpan timeout = (TimeSpan)value;
-                return timeout;
+            return (TimeSpan)value;
         }
 
         return null;

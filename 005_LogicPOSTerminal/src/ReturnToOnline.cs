@@ -310,22 +310,14 @@ namespace Logic.POSTerminal
                 // the list starts at localNum.
                 if(iter.OrderNum >= localNum)
                 {
-                    var id = iter.ID;
-                    var classId = iter.DocClass;
-                    var checkType = iter.CheckDocType;
-                    var checkSubType = iter.CheckDocSubType;
-                    var ordNum = iter.OrderNum;
-                    var ordDate = iter.OrderDate;
-                    var xml = iter.XML;
-
                     // если дошли до Z без XML - это последний чек перед пачкой !!!
-                    if(classId == StoreType.ZRep && (xml == null || xml.Length == 0))
+                    if(iter.DocClass == StoreType.ZRep && (iter.XML == null || iter.XML.Length == 0))
                     {
-                        stopOnZRepUid = id;
+                        stopOnZRepUid = iter.ID;
                         stopOnZRepLocalNum = iter.OrderNum;
                         break;
                     }
-                    var doc = new StoredDoc() { ID = id, DocClass = classId, CheckDocType = checkType, CheckDocSubType = checkSubType, OrderNum = ordNum, OrderDate = ordDate, XML = xml };
+                    var doc = new StoredDoc() { ID = iter.ID, DocClass = iter.DocClass, CheckDocType = iter.CheckDocType, CheckDocSubType = iter.CheckDocSubType, OrderNum = iter.OrderNum, OrderDate = iter.OrderDate, XML = iter.XML };
                     docs.Add(doc);
                 }
             }
@@ -414,8 +406,7 @@ namespace Logic.POSTerminal
             zRep.ZREPHEAD.ORDERTAXNUM = POSTerminalService.MakeOfflineNum<ZREP>(zRep);
             zRep.ZREPHEAD.OFFLINE = true;
             var buf = zRep.WriteByteArray();
-            var xml = POSTerminalService.GetXmlFromXdocument(XDocument.Parse(Encoding.GetEncoding("windows-1251").GetString(buf, 0, buf.Length)));
-            return xml;
+            return POSTerminalService.GetXmlFromXdocument(XDocument.Parse(Encoding.GetEncoding("windows-1251").GetString(buf, 0, buf.Length)));
         }
 
         /// <summary>

@@ -637,10 +637,7 @@ namespace Logic.POSTerminal
                 }
             }
 
-            TransactionsRegistrarItem[] arrItems = new TransactionsRegistrarItem[closedRegistrars.Values.Count];
-            Array.Copy(closedRegistrars.Values.ToArray(), arrItems, closedRegistrars.Values.Count);
-
-            List<TransactionsRegistrarItem> itemsToRet = arrItems.ToList();
+            List<TransactionsRegistrarItem> itemsToRet = closedRegistrars.Values.ToList();
             if (openedItems != null)
             {
                 foreach (TaxObjectItem taxObj in openedItems)
