@@ -56,7 +56,7 @@ namespace Logic.POSTerminal
         /// <summary>
         /// список для каналов
         /// </summary>
-        private List<StoredDoc> _Lst;
+        private List<StoredDoc> _docsToPack;
         /// <summary>
         /// Z UID
         /// </summary>
@@ -72,7 +72,7 @@ namespace Logic.POSTerminal
         /// <summary>
         /// сервис для работы с терминалом
         /// </summary>
-        private POSTerminalService _EnvService = null;
+        private POSTerminalService _terminalService = null;
 
         /// <summary>
         /// делегат для запросов о подтверждении статуса документов
@@ -88,25 +88,25 @@ namespace Logic.POSTerminal
             _offlineDelegate = offline;
             offlineChecks = null;
 
-            if(this._EnvService == null)
-                this._EnvService = POSTerminalService.Instance();
+            if(this._terminalService == null)
+                this._terminalService = POSTerminalService.Instance();
 
             // получить документы для отправки начиная с локального номера и проверить наличие для возврата
-            if(!Store.NeedSendOfflineData(this._EnvService.OfflineData.RROState.NextLocalNumForSend, this._EnvService.OfflineData.RRO.NumFiscal, this._EnvService.OfflineData.RROState.OfflineSessionId))
+            if(!Store.NeedSendOfflineData(this._terminalService.OfflineData.RROState.NextLocalNumForSend, this._terminalService.OfflineData.RRO.NumFiscal, this._terminalService.OfflineData.RROState.OfflineSessionId))
             {
                 // если офлайн-сессия не начиналась, или не возвращалась из офлайна - выход!
                 POSTerminalService.SetNextOfflineCheckNum(1L);
                 // удаление старых данных об офлайн сессии
                 Store.DeleteOfflineSessionData(POSTerminalService.CashRegisterItem.NumLocal, POSTerminalService.CashRegisterItem.NumFiscal, POSTerminalService.RROState.OfflineSessionId);
-                this._EnvService.OfflineMode = false;
-                this._EnvService.OfflineData.StartSend = false;
-                this._EnvService.OfflineData.BeginOfflineDocID = null;
-                Store.SaveOfflineData(this._EnvService.OfflineData);
+                this._terminalService.OfflineMode = false;
+                this._terminalService.OfflineData.StartSend = false;
+                this._terminalService.OfflineData.BeginOfflineDocID = null;
+                Store.SaveOfflineData(this._terminalService.OfflineData);
                 return;
             }
 
-            if(this._EnvService.OfflineData.RROState.OfflineNextLocalNum != null)
-                POSTerminalService.SetNextOfflineCheckNum(this._EnvService.OfflineData.RROState.OfflineNextLocalNum.Value);
+            if(this._terminalService.OfflineData.RROState.OfflineNextLocalNum != null)
+                POSTerminalService.SetNextOfflineCheckNum(this._terminalService.OfflineData.RROState.OfflineNextLocalNum.Value);
 
             try
             {
@@ -114,7 +114,7 @@ namespace Logic.POSTerminal
                 this.MakeXMLForBeginOffline();
 
                 // если был сохранён чек об окончании offline сессии, то удаляем его и восстанавливаем глобальный и локальный номера следующего чека/ордера
-                var num = DeleteEndOfflineCheckAndReturnNum(this._EnvService.OfflineData.RROState.OfflineSessionId);
+                var num = DeleteEndOfflineCheckAndReturnNum(this._terminalService.OfflineData.RROState.OfflineSessionId);
                 if(num != null)
                 {
                     POSTerminalService.SetNextCheckNum(num.Item1);
@@ -128,7 +128,7 @@ namespace Logic.POSTerminal
                 // ждём, пока в список не попадёт последний чек/ордер
                 while(true)
                 {
-                    this._Lst = GetDocsToPack(this._EnvService.OfflineData.RROState.NextLocalNumForSend, out this._ZRepUid, out this._ZRepLocalNum);
+                    this._docsToPack = GetDocsToPack(this._terminalService.OfflineData.RROState.NextLocalNumForSend, out this._ZRepUid, out this._ZRepLocalNum);
                     // проверим, что среди сохранённых документов сессии (и неподписанного Z, на котором пачка останавливается) есть последний ордер
                     if(offlineChecks.Last().OrderNum >= (POSTerminalService.GetNextCheckNum() - 1))
                         break;
@@ -145,12 +145,12 @@ namespace Logic.POSTerminal
                 while(true)
                 {
                     // получить список
-                    this._Lst = GetDocsToPack(this._EnvService.OfflineData.RROState.NextLocalNumForSend, out this._ZRepUid, out this._ZRepLocalNum);
+                    this._docsToPack = GetDocsToPack(this._terminalService.OfflineData.RROState.NextLocalNumForSend, out this._ZRepUid, out this._ZRepLocalNum);
 
                     // This case is a batch holding only the offline-begin document, directly
                     // followed by an unsigned Z report. The Z is signed and the list is read
                     // again, so it now passes into the batch instead of ending it.
-                    if(this._Lst.Count == 1 && this._ZRepUid != null && this._Lst.First().CheckDocType == POSCheckDocumentType.OfflineBegin)
+                    if(this._docsToPack.Count == 1 && this._ZRepUid != null && this._docsToPack.First().CheckDocType == POSCheckDocumentType.OfflineBegin)
                     {
                         // финализировать z
                         this.ProcessZRep();
@@ -166,7 +166,7 @@ namespace Logic.POSTerminal
 
                     // The next pass starts at the Z report's own order number, so the now-signed Z
                     // heads the next batch.
-                    this._EnvService.OfflineData.RROState.NextLocalNumForSend = this._ZRepLocalNum;
+                    this._terminalService.OfflineData.RROState.NextLocalNumForSend = this._ZRepLocalNum;
                 }
             }
             catch(ServerDataError e)
@@ -194,11 +194,11 @@ namespace Logic.POSTerminal
         private void MakeXMLForBeginOffline()
         {
             var revoke = true;
-            var id = this._EnvService.OfflineData.BeginOfflineDocID;
+            var id = this._terminalService.OfflineData.BeginOfflineDocID;
             List<StoredDoc> lst;
             long? stopOnZRepUid;
             long stopOnZRepLocalNum;
-            lst = GetDocsToPack(this._EnvService.OfflineData.RROState.NextLocalNumForSend + 1, out stopOnZRepUid, out stopOnZRepLocalNum);
+            lst = GetDocsToPack(this._terminalService.OfflineData.RROState.NextLocalNumForSend + 1, out stopOnZRepUid, out stopOnZRepLocalNum);
 
             // The previous online document is kept, not revoked, when the first offline document
             // is a shift open or close, or a storno check of unknown type.
@@ -209,19 +209,19 @@ namespace Logic.POSTerminal
 
             if(id != null)
             {
-                var c = Store.GetCheck(id.Value);
-                if(c != null)
+                var beginCheck = Store.GetCheck(id.Value);
+                if(beginCheck != null)
                 {
                     // Revocation is also requested only when DocNumToCheck is the local number
                     // just before the one to send next.
-                    c.RevokeLastOnlineDoc = revoke && this._EnvService.OfflineData.DocNumToCheck == (POSTerminalService.RROState.NextLocalNumForSend - 1);
-                    c.CHECKHEAD.OFFLINE = true;
-                    var buf = c.WriteByteArray();
+                    beginCheck.RevokeLastOnlineDoc = revoke && this._terminalService.OfflineData.DocNumToCheck == (POSTerminalService.RROState.NextLocalNumForSend - 1);
+                    beginCheck.CHECKHEAD.OFFLINE = true;
+                    var buf = beginCheck.WriteByteArray();
                     // The binary check is decoded as windows-1251 text, parsed as XML and
                     // normalized before signing. The signature function is told the same encoding.
                     var xml = POSTerminalService.GetXmlFromXdocument(XDocument.Parse(Encoding.GetEncoding("windows-1251").GetString(buf, 0, buf.Length)));
-                    c.XML = Convert.FromBase64String(Crypto.SignP7S_1251(xml, true));
-                    Store.UpdateCheck(c);
+                    beginCheck.XML = Convert.FromBase64String(Crypto.SignP7S_1251(xml, true));
+                    Store.UpdateCheck(beginCheck);
                 }
             }
             else
@@ -236,13 +236,13 @@ namespace Logic.POSTerminal
         public static Tuple<long, string> DeleteEndOfflineCheckAndReturnNum(long? sessionId)
         {
             // A null session ID looks up session 0.
-            var inf = Store.GetCheck(POSCheckDocumentType.OfflineEnd, sessionId.GetValueOrDefault());
-            if(inf != null)
+            var endCheck = Store.GetCheck(POSCheckDocumentType.OfflineEnd, sessionId.GetValueOrDefault());
+            if(endCheck != null)
             {
                 // The order numbers are read from the in-memory object after its stored data is
                 // deleted. The caller uses them to restore numbering.
-                ServerStore.delData(null, inf.idData);
-                return new Tuple<long, string>(inf.CHECKHEAD.ORDERNUM, inf.CHECKHEAD.ORDERTAXNUM);
+                ServerStore.delData(null, endCheck.idData);
+                return new Tuple<long, string>(endCheck.CHECKHEAD.ORDERNUM, endCheck.CHECKHEAD.ORDERTAXNUM);
             }
             return null;
         }
@@ -302,7 +302,7 @@ namespace Logic.POSTerminal
 
             var docs = new List<StoredDoc>();
 
-            offlineChecks = Store.GetOfflineChecks(localNum, rroNum, this._EnvService.OfflineData.RROState.OfflineSessionId);
+            offlineChecks = Store.GetOfflineChecks(localNum, rroNum, this._terminalService.OfflineData.RROState.OfflineSessionId);
             // для всех найденных - выбираем Z и получаем все чеки до Z
             foreach(var iter in offlineChecks)
             {
@@ -393,11 +393,11 @@ namespace Logic.POSTerminal
         private string MakeZRepXML(ZREP zRep)
         {
             // получаем данные по последней не закрытой сессии
-            var res = this._EnvService.GetLastShiftTotals(_offlineDelegate);
+            var res = this._terminalService.GetLastShiftTotals(_offlineDelegate);
             // Shift totals from the terminal service replace the stored totals when available.
             // Otherwise the Z keeps its own values.
             if(res?.Totals != null)
-                zRep = this._EnvService.FillFromTotals(zRep, res.Totals);
+                zRep = this._terminalService.FillFromTotals(zRep, res.Totals);
 
             // The hash chains the Z to the stored document just before it.
             zRep.ZREPHEAD.PREVDOCHASH = POSTerminalService.GetHash(Store.GetCheckXML(zRep.ZREPHEAD.ORDERNUM - 1));
@@ -416,13 +416,13 @@ namespace Logic.POSTerminal
         {
             // StartSend is saved before the first batch so the stored state shows that sending
             // began. FinalizeProc clears it after a server answer.
-            this._EnvService.OfflineData.StartSend = true;
-            Store.SaveOfflineData(this._EnvService.OfflineData);
+            this._terminalService.OfflineData.StartSend = true;
+            Store.SaveOfflineData(this._terminalService.OfflineData);
 
             var currentIndex = 0;
             while(true)
             {
-                var curChankSize = Math.Min(this._Lst.Count - currentIndex, ReturnToOnline.ChunkSize);
+                var curChankSize = Math.Min(this._docsToPack.Count - currentIndex, ReturnToOnline.ChunkSize);
                 if(curChankSize <= 0)
                     break;
 
@@ -432,7 +432,7 @@ namespace Logic.POSTerminal
                 var curIndex = currentIndex;
                 for(curIndex = currentIndex; curIndex < currentIndex + curChankSize; curIndex++)
                 {
-                    var iter = this._Lst[curIndex];
+                    var iter = this._docsToPack[curIndex];
                     if(iter.XML == null)
                         continue;
 
@@ -460,7 +460,7 @@ namespace Logic.POSTerminal
                 // A ticket without PackResp is not treated as an error here. FinalizeProc (the
                 // server's next session) runs only after the last package of the run: until then the
                 // documents are still looked up by the current session id.
-                if(tick.PackResp != null && this._ZRepUid == null && curIndex >= this._Lst.Count)
+                if(tick.PackResp != null && this._ZRepUid == null && curIndex >= this._docsToPack.Count)
                     ReturnToOnline.FinalizeProc(tick);
 
                 // The next batch starts right after the last document taken. Documents with null
