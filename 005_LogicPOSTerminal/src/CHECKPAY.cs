@@ -39,11 +39,11 @@ namespace Logic.POSTerminal
 			{
 				// If uk-UA parsing fails, en-US is tried. If both fail the value becomes 0 and no
 				// error is raised.
-				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var _p))
+				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var parsed))
 				{
-					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out _p);
+					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out parsed);
 				}
-				_SUM = _p;
+				_SUM = parsed;
 			}
 		}
 		public string PROVIDED
@@ -54,11 +54,11 @@ namespace Logic.POSTerminal
 			}
 			set
 			{
-				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var _p))
+				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var parsed))
 				{
-					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out _p);
+					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out parsed);
 				}
-				_SUMPROVIDED = _p;
+				_SUMPROVIDED = parsed;
 			}
 		}
 		public string REMAINS
@@ -69,11 +69,11 @@ namespace Logic.POSTerminal
 			}
 			set
 			{
-				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var _p))
+				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var parsed))
 				{
-					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out _p);
+					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out parsed);
 				}
-				_REMAINDER = _p;
+				_REMAINDER = parsed;
 			}
 		}
 	}

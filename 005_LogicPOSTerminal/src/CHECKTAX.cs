@@ -24,13 +24,13 @@ namespace Logic.POSTerminal
 			}
 			set
 			{
-				// The value is parsed as uk-UA first and then as en-US. If both fail, _p is 0, so
+				// The value is parsed as uk-UA first and then as en-US. If both fail, parsed is 0, so
 				// bad input is stored as 0 without any error.
-				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var _p))
+				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var parsed))
 				{
-					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out _p);
+					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out parsed);
 				}
-				_PRC = _p;
+				_PRC = parsed;
 			}
 		}
 		/// <summary>
@@ -48,11 +48,11 @@ namespace Logic.POSTerminal
 			}
 			set
 			{
-				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var _p))
+				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var parsed))
 				{
-					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out _p);
+					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out parsed);
 				}
-				_TURNOVER = _p;
+				_TURNOVER = parsed;
 			}
 		}
 		[XmlIgnore]
@@ -65,11 +65,11 @@ namespace Logic.POSTerminal
 			}
 			set
 			{
-				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var _p))
+				if (!decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("uk-UA"), out var parsed))
 				{
-					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out _p);
+					decimal.TryParse(value, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out parsed);
 				}
-				_SUM = _p;
+				_SUM = parsed;
 			}
 		}
 	}

@@ -590,17 +590,17 @@ namespace Logic.POSTerminal
         /// </summary>
         public static string MakeOfflineNum<T>(T doc)
         {
-            string[] v;
+            string[] fields;
             if (doc is CHECK check)
             {
-                v = new[] { check.CHECKHEAD.ORDERDATE, check.CHECKHEAD.ORDERTIME, check.CHECKHEAD.ORDERNUM.ToString(), check.CHECKHEAD.CASHREGISTERNUM, check.CHECKHEAD.PREVDOCHASH };
+                fields = new[] { check.CHECKHEAD.ORDERDATE, check.CHECKHEAD.ORDERTIME, check.CHECKHEAD.ORDERNUM.ToString(), check.CHECKHEAD.CASHREGISTERNUM, check.CHECKHEAD.PREVDOCHASH };
             }
             else
             {
                 ZREPHEAD h = ((ZREP)(object)doc).ZREPHEAD;
-                v = new[] { h.ORDERDATE, h.ORDERTIME, h.ORDERNUM.ToString(), h.CASHREGISTERNUM, h.PREVDOCHASH };
+                fields = new[] { h.ORDERDATE, h.ORDERTIME, h.ORDERNUM.ToString(), h.CASHREGISTERNUM, h.PREVDOCHASH };
             }
-            byte[] hash = System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(RROState.OfflineSeed + "," + string.Join(",", v)));
+            byte[] hash = System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(RROState.OfflineSeed + "," + string.Join(",", fields)));
             return RROState.OfflineSessionId + "." + (_nextOfflineNum++) + "." + (BitConverter.ToUInt32(hash, 0) % 9999 + 1);
         }
 

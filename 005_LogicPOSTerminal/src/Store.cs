@@ -332,9 +332,9 @@ namespace Logic.POSTerminal
         /// number to the next number due for sending. Running these in the other order would leave
         /// the counter ahead of what is stored.
         /// </summary>
-        public static void DeleteOfflineSessionData(long NumLocal, long NumFiscal, long? sessionId)
+        public static void DeleteOfflineSessionData(long localNum, long cashNum, long? sessionId)
         {
-            List<StoredDoc> checks = GetOfflineChecks(NumLocal, NumFiscal, sessionId);
+            List<StoredDoc> checks = GetOfflineChecks(localNum, cashNum, sessionId);
             for(int i = 0; i < checks.Count; i++)
             {
                 ServerStore.delData(null, checks[i].ID);
@@ -350,7 +350,7 @@ namespace Logic.POSTerminal
         public static decimal GetCashSum()
         {
             decimal sumPayCash = 0;
-            decimal sales = 0;
+            decimal issues = 0;
             decimal incomes = 0;
             decimal payouts = 0;
             DateTime openShiftDate = DateTime.MinValue;
@@ -418,16 +418,15 @@ namespace Logic.POSTerminal
                         incomes += arg.CHECKTOTAL._SUM;
                         break;
                     case POSCheckDocumentSubType.ServiceIssue:
-                        // Despite the variable name, this accumulates service issues: cash taken
-                        // out of the drawer.
-                        sales += arg.CHECKTOTAL._SUM;
+                        // Service issues: cash taken out of the drawer.
+                        issues += arg.CHECKTOTAL._SUM;
                         break;
                 }
             }
 
             // Example: 500 cash sales + 200 deposit - 50 refund - 100 issue = 550. A negative
             // total returns 0.
-            decimal sum = sumPayCash + incomes - payouts - sales;
+            decimal sum = sumPayCash + incomes - payouts - issues;
             return sum > decimal.Zero ? sum : decimal.Zero;
         }
 
@@ -508,10 +507,10 @@ namespace Logic.POSTerminal
                         
             foreach (CHECK arg in history.OrderBy(arg => arg.CHECKHEAD.DtCreate).Where(arg => arg.CHECKHEAD.DtCreate >= closeShiftDate && arg.CHECKHEAD.CASHDESKNUM.ToLower() == POSTerminalService.CashRegisterItem.NumLocal.ToString().ToLower() && arg.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.SaleGoods))
             {
-                long ret = arg.CHECKHEAD.ORDERNUM;
-                if(ret > result)
+                long orderNum = arg.CHECKHEAD.ORDERNUM;
+                if(orderNum > result)
                 {
-                    result = ret;
+                    result = orderNum;
                 }
             }
 
@@ -646,9 +645,9 @@ namespace Logic.POSTerminal
                     {
                         foreach (TransactionsRegistrarItem tranReg in taxObj.TransactionsRegistrars)
                         {
-                            foreach (var check in closedRegistrars)
+                            foreach (var closed in closedRegistrars)
                             {
-                                if (tranReg.NumFiscal == check.Value.NumFiscal)
+                                if (tranReg.NumFiscal == closed.Value.NumFiscal)
                                 {
                                     foreach (TransactionsRegistrarItem item in itemsToRet)
                                     {
