@@ -1,5 +1,4 @@
 using Core.DataIO;
-using POS.Core.Transport;
 
 namespace Logic.POSTerminal
 {

@@ -1,5 +1,4 @@
 using System;
-using POS.Core.Transport;
 using Core;
 using Core.Common;
 using Core.DataIO;

@@ -8,8 +8,6 @@ using System.Xml.Linq;
 using Core;
 using Core.DataIO;
 using static Core.Events;
-using Logic.ServerData;
-using Logic.ServerRes.Types;
 
 namespace Logic.POSTerminal
 {

@@ -1,5 +1,4 @@
 using Core.DataIO;
-using POS.Core.Transport;
 using System;
 using System.Xml.Serialization;
 
