@@ -9,9 +9,9 @@ namespace Logic.POSTerminal
         /// The array is stored without a copy, so changes made to it by the caller show through
         /// Data.
         /// </summary>
-        public POSPackage(byte[] d)
+        public POSPackage(byte[] data)
         {
-            Data = d;
+            Data = data;
         }
 
         public byte[] Data { get; }

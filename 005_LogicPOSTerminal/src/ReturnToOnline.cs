@@ -25,12 +25,12 @@ namespace Logic.POSTerminal
         {
             // The cast result is used without a null check, so this client is only for HTTP(S)
             // addresses.
-            HttpWebRequest w = base.GetWebRequest(address) as HttpWebRequest;
+            HttpWebRequest request = base.GetWebRequest(address) as HttpWebRequest;
             // Responses may come compressed with gzip or deflate and are unpacked automatically.
             // The cache is bypassed so every request reaches the server.
-            w.AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip;
-            w.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.BypassCache);
-            return w;
+            request.AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip;
+            request.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.BypassCache);
+            return request;
         }
     }
 
