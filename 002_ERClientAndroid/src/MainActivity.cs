@@ -58,7 +58,7 @@ namespace ERClient.Android
 				// shown.
 				var permissionRequests = new List<string> ();
 
-				foreach (var p in PermissionsLocation)
+				foreach (var p in RequiredPermissions)
 				{
 					if (CheckSelfPermission (p) == Permission.Denied)
 					{
@@ -81,7 +81,7 @@ namespace ERClient.Android
 			}
 		}
 
-		readonly string[] PermissionsLocation = {
+		readonly string[] RequiredPermissions = {
 			Manifest.Permission.ReadExternalStorage,
 			Manifest.Permission.WriteExternalStorage,
 			Manifest.Permission.Camera
@@ -112,7 +112,7 @@ namespace ERClient.Android
 			try {
 				// Only the storage request made with PERMISSION_REQUEST_CODE reaches this branch,
 				// and it looks only at the first result.
-				if (requestCode == 1) {
+				if (requestCode == PERMISSION_REQUEST_CODE) {
 					if ((grantResults.Length > 0) && (grantResults [0] == Permission.Granted)) {
 						Log.Info ("value", "Надано дозволу, тепер можна використовувати локальний диск");
 					}

@@ -181,16 +181,16 @@ namespace ERClient.Android
                 // mobile, then Wi-Fi, for a connected state.
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                 {
-                    var extraInfo = conMgr.ActiveNetwork;
-                    return extraInfo != null;
+                    var activeNetwork = conMgr.ActiveNetwork;
+                    return activeNetwork != null;
                 }
                 else
                 {
-                    var extraInfo = conMgr.GetNetworkInfo(ConnectivityType.Mobile);
-                    if (extraInfo != null && extraInfo.GetState() == NetworkInfo.State.Connected)
+                    var networkInfo = conMgr.GetNetworkInfo(ConnectivityType.Mobile);
+                    if (networkInfo != null && networkInfo.GetState() == NetworkInfo.State.Connected)
                         return true;
-                    extraInfo = conMgr.GetNetworkInfo(ConnectivityType.Wifi);
-                    return (extraInfo != null && extraInfo.GetState() == NetworkInfo.State.Connected);
+                    networkInfo = conMgr.GetNetworkInfo(ConnectivityType.Wifi);
+                    return (networkInfo != null && networkInfo.GetState() == NetworkInfo.State.Connected);
                 }
             }
         }
@@ -242,28 +242,28 @@ namespace ERClient.Android
             // factor.
             opt.InJustDecodeBounds = true;
 
-            using (var outter = BitmapFactory.DecodeByteArray(data, 0, data.Length, opt))
+            using (var boundsOnly = BitmapFactory.DecodeByteArray(data, 0, data.Length, opt))
             {
-                var imageHeight = opt.OutWidth;
-                var imageWidth = opt.OutHeight;
+                var imageWidth = opt.OutWidth;
+                var imageHeight = opt.OutHeight;
                 // The +1 makes the factor at least 1. For example, a 1200×800 image with a 300×300
                 // target gives min(4,2)+1 = 3. Android rounds the sample size down to a power of
                 // two.
-                var sample = Math.Min((int)(imageHeight / width), (int)(imageWidth / height)) + 1;
+                var sample = Math.Min(imageWidth / width, imageHeight / height) + 1;
 
                 opt.InJustDecodeBounds = false;
                 opt.InSampleSize = sample;
 
-                using (var outter2 = BitmapFactory.DecodeByteArray(data, 0, data.Length, opt))
+                using (var sampled = BitmapFactory.DecodeByteArray(data, 0, data.Length, opt))
                 {
                     using (var stream = new MemoryStream())
                     {
                         // The output is PNG; the quality value 75 has no effect on a lossless
                         // format.
-                        outter2.Compress(Bitmap.CompressFormat.Png, 75, stream);
+                        sampled.Compress(Bitmap.CompressFormat.Png, 75, stream);
 
                         data = stream.ToArray();
-                        outter2.Recycle();
+                        sampled.Recycle();
                     }
                 }
             }
@@ -420,11 +420,11 @@ namespace ERClient.Android
         {
             Launcher.TryOpenAsync(new System.Uri("tel:" + strNumbPhone));
         }
-        public void OpenURL(string strNumbPhone)
+        public void OpenURL(string url)
         {
-            if (strNumbPhone.IndexOf("://") <= 0)
-                strNumbPhone = "http://" + strNumbPhone;
-            Launcher.TryOpenAsync(new System.Uri(strNumbPhone, UriKind.RelativeOrAbsolute));
+            if (url.IndexOf("://") <= 0)
+                url = "http://" + url;
+            Launcher.TryOpenAsync(new System.Uri(url, UriKind.RelativeOrAbsolute));
         }
         public void GetMyPhoneNumber(Obj success)
         {
@@ -741,9 +741,9 @@ namespace ERClient.Android
                         continue;
                     }
 
-                    var r = this._socket.Receive(tempBytes);
-                    if (r > 0)
-                        this._callback(false, tempBytes, r);
+                    var received = this._socket.Receive(tempBytes);
+                    if (received > 0)
+                        this._callback(false, tempBytes, received);
                 }
             }
             catch 
@@ -774,12 +774,12 @@ namespace ERClient.Android
                         try
                         {
                             var handler = (Socket)ar.AsyncState;
-                            var r = handler.EndSend(ar);
+                            var sent = handler.EndSend(ar);
                             // A partial send counts as a failure; the delimiter framing would
                             // break if only part went out.
-                            if (r != totalSize)
+                            if (sent != totalSize)
                                 throw new global::Android.Accounts.NetworkErrorException(
-                                    "Transferred " + r + " bytes from " + totalSize);
+                                    "Transferred " + sent + " bytes from " + totalSize);
                         }
                         catch (Exception ex)
                         {

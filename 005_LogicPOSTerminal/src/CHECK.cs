@@ -128,7 +128,7 @@ namespace Logic.POSTerminal
         }
 
         /// <summary>
-        /// Writes the elements in the schema's fixed order. Both DOCTYPE casts throw
+        /// Writes the elements in the schema's fixed order. The DOCTYPE and DOCSUBTYPE casts throw
         /// NullReferenceException when CHECKHEAD is null.
         /// </summary>
         public void WriteXml(Stream stream)
@@ -153,23 +153,23 @@ namespace Logic.POSTerminal
 
                 // DOCSUBTYPE is written only for sale documents. Any document type not listed
                 // writes no DOCTYPE element at all.
-                switch ((POSCheckDocumentType)CHECKHEAD.DOCTYPE)
+                switch (DoctypeEnum)
                 {
                     case POSCheckDocumentType.OpenShift:
-                        writer.WriteElement("DOCTYPE", (int)100);
+                        writer.WriteElement("DOCTYPE", (int)POSCheckDocumentType.OpenShift);
                         break;
                     case POSCheckDocumentType.CloseShift:
-                        writer.WriteElement("DOCTYPE", (int)101);
+                        writer.WriteElement("DOCTYPE", (int)POSCheckDocumentType.CloseShift);
                         break;
                     case POSCheckDocumentType.SaleGoods:
-                        writer.WriteElement("DOCTYPE", (int)0);
+                        writer.WriteElement("DOCTYPE", (int)POSCheckDocumentType.SaleGoods);
                         writer.WriteElement("DOCSUBTYPE", CHECKHEAD.DOCSUBTYPE);
                         break;
                     case POSCheckDocumentType.OfflineBegin:
-                        writer.WriteElement("DOCTYPE", (int)102);
+                        writer.WriteElement("DOCTYPE", (int)POSCheckDocumentType.OfflineBegin);
                         break;
                     case POSCheckDocumentType.OfflineEnd:
-                        writer.WriteElement("DOCTYPE", (int)103);
+                        writer.WriteElement("DOCTYPE", (int)POSCheckDocumentType.OfflineEnd);
                         break;
 
                 }

@@ -8,8 +8,6 @@ using System.Xml.Linq;
 using Core;
 using Core.DataIO;
 using static Core.Events;
-using Logic.ServerData;
-using Logic.ServerRes.Types;
 
 namespace Logic.POSTerminal
 {
@@ -27,12 +25,12 @@ namespace Logic.POSTerminal
         {
             // The cast result is used without a null check, so this client is only for HTTP(S)
             // addresses.
-            HttpWebRequest w = base.GetWebRequest(address) as HttpWebRequest;
+            HttpWebRequest request = base.GetWebRequest(address) as HttpWebRequest;
             // Responses may come compressed with gzip or deflate and are unpacked automatically.
             // The cache is bypassed so every request reaches the server.
-            w.AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip;
-            w.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.BypassCache);
-            return w;
+            request.AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip;
+            request.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.BypassCache);
+            return request;
         }
     }
 
@@ -56,7 +54,7 @@ namespace Logic.POSTerminal
         /// <summary>
         /// список для каналов
         /// </summary>
-        private List<StoredDoc> _Lst;
+        private List<StoredDoc> _docsToPack;
         /// <summary>
         /// Z UID
         /// </summary>
@@ -72,7 +70,7 @@ namespace Logic.POSTerminal
         /// <summary>
         /// сервис для работы с терминалом
         /// </summary>
-        private POSTerminalService _EnvService = null;
+        private POSTerminalService _terminalService = null;
 
         /// <summary>
         /// делегат для запросов о подтверждении статуса документов
@@ -88,25 +86,25 @@ namespace Logic.POSTerminal
             _offlineDelegate = offline;
             offlineChecks = null;
 
-            if(this._EnvService == null)
-                this._EnvService = POSTerminalService.Instance();
+            if(this._terminalService == null)
+                this._terminalService = POSTerminalService.Instance();
 
             // получить документы для отправки начиная с локального номера и проверить наличие для возврата
-            if(!Store.NeedSendOfflineData(this._EnvService.OfflineData.RROState.NextLocalNumForSend, this._EnvService.OfflineData.RRO.NumFiscal, this._EnvService.OfflineData.RROState.OfflineSessionId))
+            if(!Store.NeedSendOfflineData(this._terminalService.OfflineData.RROState.NextLocalNumForSend, this._terminalService.OfflineData.RRO.NumFiscal, this._terminalService.OfflineData.RROState.OfflineSessionId))
             {
                 // если офлайн-сессия не начиналась, или не возвращалась из офлайна - выход!
                 POSTerminalService.SetNextOfflineCheckNum(1L);
                 // удаление старых данных об офлайн сессии
                 Store.DeleteOfflineSessionData(POSTerminalService.CashRegisterItem.NumLocal, POSTerminalService.CashRegisterItem.NumFiscal, POSTerminalService.RROState.OfflineSessionId);
-                this._EnvService.OfflineMode = false;
-                this._EnvService.OfflineData.StartSend = false;
-                this._EnvService.OfflineData.BeginOfflineDocID = null;
-                Store.SaveOfflineData(this._EnvService.OfflineData);
+                this._terminalService.OfflineMode = false;
+                this._terminalService.OfflineData.StartSend = false;
+                this._terminalService.OfflineData.BeginOfflineDocID = null;
+                Store.SaveOfflineData(this._terminalService.OfflineData);
                 return;
             }
 
-            if(this._EnvService.OfflineData.RROState.OfflineNextLocalNum != null)
-                POSTerminalService.SetNextOfflineCheckNum(this._EnvService.OfflineData.RROState.OfflineNextLocalNum.Value);
+            if(this._terminalService.OfflineData.RROState.OfflineNextLocalNum != null)
+                POSTerminalService.SetNextOfflineCheckNum(this._terminalService.OfflineData.RROState.OfflineNextLocalNum.Value);
 
             try
             {
@@ -114,7 +112,7 @@ namespace Logic.POSTerminal
                 this.MakeXMLForBeginOffline();
 
                 // если был сохранён чек об окончании offline сессии, то удаляем его и восстанавливаем глобальный и локальный номера следующего чека/ордера
-                var num = DeleteEndOfflineCheckAndReturnNum(this._EnvService.OfflineData.RROState.OfflineSessionId);
+                var num = DeleteEndOfflineCheckAndReturnNum(this._terminalService.OfflineData.RROState.OfflineSessionId);
                 if(num != null)
                 {
                     POSTerminalService.SetNextCheckNum(num.Item1);
@@ -128,7 +126,7 @@ namespace Logic.POSTerminal
                 // ждём, пока в список не попадёт последний чек/ордер
                 while(true)
                 {
-                    this._Lst = GetDocsToPack(this._EnvService.OfflineData.RROState.NextLocalNumForSend, out this._ZRepUid, out this._ZRepLocalNum);
+                    this._docsToPack = GetDocsToPack(this._terminalService.OfflineData.RROState.NextLocalNumForSend, out this._ZRepUid, out this._ZRepLocalNum);
                     // проверим, что среди сохранённых документов сессии (и неподписанного Z, на котором пачка останавливается) есть последний ордер
                     if(offlineChecks.Last().OrderNum >= (POSTerminalService.GetNextCheckNum() - 1))
                         break;
@@ -145,12 +143,12 @@ namespace Logic.POSTerminal
                 while(true)
                 {
                     // получить список
-                    this._Lst = GetDocsToPack(this._EnvService.OfflineData.RROState.NextLocalNumForSend, out this._ZRepUid, out this._ZRepLocalNum);
+                    this._docsToPack = GetDocsToPack(this._terminalService.OfflineData.RROState.NextLocalNumForSend, out this._ZRepUid, out this._ZRepLocalNum);
 
                     // This case is a batch holding only the offline-begin document, directly
                     // followed by an unsigned Z report. The Z is signed and the list is read
                     // again, so it now passes into the batch instead of ending it.
-                    if(this._Lst.Count == 1 && this._ZRepUid != null && this._Lst.First().CheckDocType == POSCheckDocumentType.OfflineBegin)
+                    if(this._docsToPack.Count == 1 && this._ZRepUid != null && this._docsToPack.First().CheckDocType == POSCheckDocumentType.OfflineBegin)
                     {
                         // финализировать z
                         this.ProcessZRep();
@@ -166,7 +164,7 @@ namespace Logic.POSTerminal
 
                     // The next pass starts at the Z report's own order number, so the now-signed Z
                     // heads the next batch.
-                    this._EnvService.OfflineData.RROState.NextLocalNumForSend = this._ZRepLocalNum;
+                    this._terminalService.OfflineData.RROState.NextLocalNumForSend = this._ZRepLocalNum;
                 }
             }
             catch(ServerDataError e)
@@ -194,11 +192,11 @@ namespace Logic.POSTerminal
         private void MakeXMLForBeginOffline()
         {
             var revoke = true;
-            var id = this._EnvService.OfflineData.BeginOfflineDocID;
+            var id = this._terminalService.OfflineData.BeginOfflineDocID;
             List<StoredDoc> lst;
             long? stopOnZRepUid;
             long stopOnZRepLocalNum;
-            lst = GetDocsToPack(this._EnvService.OfflineData.RROState.NextLocalNumForSend + 1, out stopOnZRepUid, out stopOnZRepLocalNum);
+            lst = GetDocsToPack(this._terminalService.OfflineData.RROState.NextLocalNumForSend + 1, out stopOnZRepUid, out stopOnZRepLocalNum);
 
             // The previous online document is kept, not revoked, when the first offline document
             // is a shift open or close, or a storno check of unknown type.
@@ -209,19 +207,19 @@ namespace Logic.POSTerminal
 
             if(id != null)
             {
-                var c = Store.GetCheck(id.Value);
-                if(c != null)
+                var beginCheck = Store.GetCheck(id.Value);
+                if(beginCheck != null)
                 {
                     // Revocation is also requested only when DocNumToCheck is the local number
                     // just before the one to send next.
-                    c.RevokeLastOnlineDoc = revoke && this._EnvService.OfflineData.DocNumToCheck == (POSTerminalService.RROState.NextLocalNumForSend - 1);
-                    c.CHECKHEAD.OFFLINE = true;
-                    var buf = c.WriteByteArray();
+                    beginCheck.RevokeLastOnlineDoc = revoke && this._terminalService.OfflineData.DocNumToCheck == (POSTerminalService.RROState.NextLocalNumForSend - 1);
+                    beginCheck.CHECKHEAD.OFFLINE = true;
+                    var buf = beginCheck.WriteByteArray();
                     // The binary check is decoded as windows-1251 text, parsed as XML and
                     // normalized before signing. The signature function is told the same encoding.
                     var xml = POSTerminalService.GetXmlFromXdocument(XDocument.Parse(Encoding.GetEncoding("windows-1251").GetString(buf, 0, buf.Length)));
-                    c.XML = Convert.FromBase64String(Crypto.SignP7S_1251(xml, true));
-                    Store.UpdateCheck(c);
+                    beginCheck.XML = Convert.FromBase64String(Crypto.SignP7S_1251(xml, true));
+                    Store.UpdateCheck(beginCheck);
                 }
             }
             else
@@ -236,13 +234,13 @@ namespace Logic.POSTerminal
         public static Tuple<long, string> DeleteEndOfflineCheckAndReturnNum(long? sessionId)
         {
             // A null session ID looks up session 0.
-            var inf = Store.GetCheck(POSCheckDocumentType.OfflineEnd, sessionId.GetValueOrDefault());
-            if(inf != null)
+            var endCheck = Store.GetCheck(POSCheckDocumentType.OfflineEnd, sessionId.GetValueOrDefault());
+            if(endCheck != null)
             {
                 // The order numbers are read from the in-memory object after its stored data is
                 // deleted. The caller uses them to restore numbering.
-                ServerStore.delData(null, inf.idData);
-                return new Tuple<long, string>(inf.CHECKHEAD.ORDERNUM, inf.CHECKHEAD.ORDERTAXNUM);
+                ServerStore.delData(null, endCheck.idData);
+                return new Tuple<long, string>(endCheck.CHECKHEAD.ORDERNUM, endCheck.CHECKHEAD.ORDERTAXNUM);
             }
             return null;
         }
@@ -302,7 +300,7 @@ namespace Logic.POSTerminal
 
             var docs = new List<StoredDoc>();
 
-            offlineChecks = Store.GetOfflineChecks(localNum, rroNum, this._EnvService.OfflineData.RROState.OfflineSessionId);
+            offlineChecks = Store.GetOfflineChecks(localNum, rroNum, this._terminalService.OfflineData.RROState.OfflineSessionId);
             // для всех найденных - выбираем Z и получаем все чеки до Z
             foreach(var iter in offlineChecks)
             {
@@ -310,22 +308,14 @@ namespace Logic.POSTerminal
                 // the list starts at localNum.
                 if(iter.OrderNum >= localNum)
                 {
-                    var id = iter.ID;
-                    var classId = iter.DocClass;
-                    var checkType = iter.CheckDocType;
-                    var checkSubType = iter.CheckDocSubType;
-                    var ordNum = iter.OrderNum;
-                    var ordDate = iter.OrderDate;
-                    var xml = iter.XML;
-
                     // если дошли до Z без XML - это последний чек перед пачкой !!!
-                    if(classId == StoreType.ZRep && (xml == null || xml.Length == 0))
+                    if(iter.DocClass == StoreType.ZRep && (iter.XML == null || iter.XML.Length == 0))
                     {
-                        stopOnZRepUid = id;
+                        stopOnZRepUid = iter.ID;
                         stopOnZRepLocalNum = iter.OrderNum;
                         break;
                     }
-                    var doc = new StoredDoc() { ID = id, DocClass = classId, CheckDocType = checkType, CheckDocSubType = checkSubType, OrderNum = ordNum, OrderDate = ordDate, XML = xml };
+                    var doc = new StoredDoc() { ID = iter.ID, DocClass = iter.DocClass, CheckDocType = iter.CheckDocType, CheckDocSubType = iter.CheckDocSubType, OrderNum = iter.OrderNum, OrderDate = iter.OrderDate, XML = iter.XML };
                     docs.Add(doc);
                 }
             }
@@ -401,11 +391,11 @@ namespace Logic.POSTerminal
         private string MakeZRepXML(ZREP zRep)
         {
             // получаем данные по последней не закрытой сессии
-            var res = this._EnvService.GetLastShiftTotals(_offlineDelegate);
+            var res = this._terminalService.GetLastShiftTotals(_offlineDelegate);
             // Shift totals from the terminal service replace the stored totals when available.
             // Otherwise the Z keeps its own values.
             if(res?.Totals != null)
-                zRep = this._EnvService.FillFromTotals(zRep, res.Totals);
+                zRep = this._terminalService.FillFromTotals(zRep, res.Totals);
 
             // The hash chains the Z to the stored document just before it.
             zRep.ZREPHEAD.PREVDOCHASH = POSTerminalService.GetHash(Store.GetCheckXML(zRep.ZREPHEAD.ORDERNUM - 1));
@@ -414,8 +404,7 @@ namespace Logic.POSTerminal
             zRep.ZREPHEAD.ORDERTAXNUM = POSTerminalService.MakeOfflineNum<ZREP>(zRep);
             zRep.ZREPHEAD.OFFLINE = true;
             var buf = zRep.WriteByteArray();
-            var xml = POSTerminalService.GetXmlFromXdocument(XDocument.Parse(Encoding.GetEncoding("windows-1251").GetString(buf, 0, buf.Length)));
-            return xml;
+            return POSTerminalService.GetXmlFromXdocument(XDocument.Parse(Encoding.GetEncoding("windows-1251").GetString(buf, 0, buf.Length)));
         }
 
         /// <summary>
@@ -425,13 +414,13 @@ namespace Logic.POSTerminal
         {
             // StartSend is saved before the first batch so the stored state shows that sending
             // began. FinalizeProc clears it after a server answer.
-            this._EnvService.OfflineData.StartSend = true;
-            Store.SaveOfflineData(this._EnvService.OfflineData);
+            this._terminalService.OfflineData.StartSend = true;
+            Store.SaveOfflineData(this._terminalService.OfflineData);
 
             var currentIndex = 0;
             while(true)
             {
-                var curChankSize = Math.Min(this._Lst.Count - currentIndex, ReturnToOnline.ChunkSize);
+                var curChankSize = Math.Min(this._docsToPack.Count - currentIndex, ReturnToOnline.ChunkSize);
                 if(curChankSize <= 0)
                     break;
 
@@ -441,7 +430,7 @@ namespace Logic.POSTerminal
                 var curIndex = currentIndex;
                 for(curIndex = currentIndex; curIndex < currentIndex + curChankSize; curIndex++)
                 {
-                    var iter = this._Lst[curIndex];
+                    var iter = this._docsToPack[curIndex];
                     if(iter.XML == null)
                         continue;
 
@@ -469,7 +458,7 @@ namespace Logic.POSTerminal
                 // A ticket without PackResp is not treated as an error here. FinalizeProc (the
                 // server's next session) runs only after the last package of the run: until then the
                 // documents are still looked up by the current session id.
-                if(tick.PackResp != null && this._ZRepUid == null && curIndex >= this._Lst.Count)
+                if(tick.PackResp != null && this._ZRepUid == null && curIndex >= this._docsToPack.Count)
                     ReturnToOnline.FinalizeProc(tick);
 
                 // The next batch starts right after the last document taken. Documents with null

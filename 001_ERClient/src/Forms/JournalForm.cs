@@ -65,22 +65,22 @@ namespace ERClient.Forms
                     string subtitle;
                     switch (check.CHECKHEAD.DOCTYPE)
                     {
-                        case 100:
+                        case (int)POSCheckDocumentType.OpenShift:
                             subtitle = Menu.OpeningShift;
                             break;
-                        case 101:
+                        case (int)POSCheckDocumentType.CloseShift:
                             subtitle = Menu.ClosingShift;
                             break;
                         default:
                             switch (check.CHECKHEAD.DOCSUBTYPE)
                             {
-                                case 1:
+                                case (int)POSCheckDocumentSubType.CheckReturn:
                                     subtitle = "Повернення товару";
                                     break;
-                                case 2:
+                                case (int)POSCheckDocumentSubType.ServiceDeposit:
                                     subtitle = "Службове внесення";
                                     break;
-                                case 4:
+                                case (int)POSCheckDocumentSubType.ServiceIssue:
                                     subtitle = "Службова видача";
                                     break;
                                 default:
@@ -106,7 +106,7 @@ namespace ERClient.Forms
                             : Color.FromRgba(0, 122, 255, 255),
                         Item = check,
 
-                        IsDetail = check.CHECKHEAD.DOCTYPE == 0,
+                        IsDetail = check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.SaleGoods,
                         IsItem = true
                     });
                 }
@@ -130,17 +130,17 @@ namespace ERClient.Forms
                 }
 
 
-                ObservableCollection<MyJournaltem> tempItems = new ObservableCollection<MyJournaltem>();
+                ObservableCollection<MyJournaltem> groupedItems = new ObservableCollection<MyJournaltem>();
 
 
                 // Journal items are sorted newest first, so the first item by Date is the latest
                 // document. If that document is not a shift closing (101), the newest shift is
                 // still open and has no closing row to start its header, so a header is added
                 // here, dated by the newest item.
-                var lastScope = items.OrderByDescending(o => o.Date).ToList().First().Item;
-                if (lastScope is CHECK && ((CHECK)lastScope).CHECKHEAD.DOCTYPE != 101 || !(lastScope is CHECK))
+                var newestDocument = items.OrderByDescending(o => o.Date).ToList().First().Item;
+                if (newestDocument is CHECK && ((CHECK)newestDocument).CHECKHEAD.DOCTYPE != (int)POSCheckDocumentType.CloseShift || !(newestDocument is CHECK))
                 {
-                    tempItems.Add(new MyJournaltem()
+                    groupedItems.Add(new MyJournaltem()
                     {
                         Title = "Зміна " + items.First().Date.ToString("dd.MM.yyyy"),
                         IsTitle = true
@@ -154,32 +154,32 @@ namespace ERClient.Forms
                     {
                         // A closing document (101) begins a shift group when reading newest to
                         // oldest, so its "Зміна" header goes in before the closing row itself.
-                        if (check.CHECKHEAD.DOCTYPE == 101)
+                        if (check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CloseShift)
                         {
-                            tempItems.Add(new MyJournaltem()
+                            groupedItems.Add(new MyJournaltem()
                             {
                                 Title = "Зміна " + item.Date.ToString("dd.MM.yyyy"),
                                 IsTitle = true
                             });
                         }
                         // Calc payments
-                        if (check.CHECKHEAD.DOCTYPE == 0 && check.CHECKHEAD.DOCSUBTYPE < 2)
+                        if (check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.SaleGoods && check.CHECKHEAD.DOCSUBTYPE < 2)
                         {
                             // The total is the shift's sales (DOCSUBTYPE 0) less its returns (1).
                             // Service cash-in and cash-out share DOCTYPE 0 but are no sales, and
                             // opening and closing documents are not counted.
-                            paymentsSum += check.CHECKHEAD.DOCSUBTYPE == 1 ? -check.CHECKTOTAL._SUM : check.CHECKTOTAL._SUM;
+                            paymentsSum += check.CHECKHEAD.DOCSUBTYPE == (int)POSCheckDocumentSubType.CheckReturn ? -check.CHECKTOTAL._SUM : check.CHECKTOTAL._SUM;
                         }
 
-                        tempItems.Add(item);
+                        groupedItems.Add(item);
 
                         // An opening document (100) is the oldest row of its shift. The sales
                         // total is emitted after it and the sum is reset, so every shift gets
                         // exactly one total row. For example, sales of 10.00 and 5.50 between a
                         // closing and an opening give "Сума 15.50".
-                        if (check.CHECKHEAD.DOCTYPE == 100)
+                        if (check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.OpenShift)
                         {
-                            tempItems.Add(new MyJournaltem()
+                            groupedItems.Add(new MyJournaltem()
                             {
                                 Title = "Сума",
                                 Summa = paymentsSum.ToString("F2", CultureInfo.InvariantCulture),
@@ -190,15 +190,15 @@ namespace ERClient.Forms
                     }
                     else
                     {
-                        tempItems.Add(item);
+                        groupedItems.Add(item);
                     }
                 }
                 // If the oldest loaded document is not a shift opening, for example because the
                 // list was cut at ItemsToLoad, the last group still needs its total. This is the
                 // sum gathered since the last reset.
-                if (!tempItems.Last().IsTotal)
+                if (!groupedItems.Last().IsTotal)
                 {
-                    tempItems.Add(new MyJournaltem()
+                    groupedItems.Add(new MyJournaltem()
                     {
                         Title = "Сума",
                         Summa = paymentsSum.ToString("F2", CultureInfo.InvariantCulture),
@@ -210,7 +210,7 @@ namespace ERClient.Forms
                 // document.
                 if (checksToLoad.Count < checksOrdered.Count)
                 {
-                    tempItems.Add(new MyJournaltem()
+                    groupedItems.Add(new MyJournaltem()
                     {
                         Id = LoadFullButtonId,
                         Title = "Показати повний перелік",
@@ -219,7 +219,7 @@ namespace ERClient.Forms
                 }
 
 
-                items = tempItems;
+                items = groupedItems;
 
                 _journalListView = new ListView
                 {
@@ -229,7 +229,7 @@ namespace ERClient.Forms
                     ItemTemplate = new DataTemplate(() =>
                     {
 
-                        var titleLabel = new Label
+                        var totalTitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             HorizontalOptions = LayoutOptions.StartAndExpand,
@@ -237,9 +237,9 @@ namespace ERClient.Forms
                             FontAttributes = FontAttributes.Bold,
                             FontSize = 14
                         };
-                        titleLabel.SetBinding(Label.TextProperty, "Title");
+                        totalTitleLabel.SetBinding(Label.TextProperty, "Title");
 
-                        var summaLabel = new Label
+                        var totalSummaLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             HorizontalOptions = LayoutOptions.End,
@@ -247,16 +247,16 @@ namespace ERClient.Forms
                             FontAttributes = FontAttributes.Bold,
                             FontSize = 14
                         };
-                        summaLabel.SetBinding(Label.TextProperty, "Summa");
+                        totalSummaLabel.SetBinding(Label.TextProperty, "Summa");
 
-                        var titleTitleLabel = new Label
+                        var shiftTitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             HorizontalOptions = LayoutOptions.CenterAndExpand,
                             TextColor = Color.FromRgba(0, 0, 0, 250),
                             FontSize = 15
                         };
-                        titleTitleLabel.SetBinding(Label.TextProperty, "Title");
+                        shiftTitleLabel.SetBinding(Label.TextProperty, "Title");
 
                         var dayMonthLabel = new Label
                         {
@@ -297,33 +297,33 @@ namespace ERClient.Forms
                             Children = { dayMonthLabel, dayWeekLabel, dayTimeLabel }
                         };
 
-                        var subtitleLabel = new Label
+                        var itemTitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             TextColor = Color.FromRgba(0, 0, 0, 250),
                             FontAttributes = FontAttributes.Bold,
                             FontSize = 14
                         };
-                        subtitleLabel.SetBinding(Label.TextProperty, "Title");
+                        itemTitleLabel.SetBinding(Label.TextProperty, "Title");
 
-                        var subtitleTitleLabel = new Label
+                        var itemSubtitleLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             TextColor = Color.FromRgba(0, 0, 0, 200),
                             FontSize = 12,
                             LineBreakMode = LineBreakMode.TailTruncation
                         };
-                        subtitleTitleLabel.SetBinding(Label.TextProperty, "Subtitle");
+                        itemSubtitleLabel.SetBinding(Label.TextProperty, "Subtitle");
 
-                        var summaTitleLabel = new Label
+                        var itemSummaLabel = new Label
                         {
                             VerticalOptions = LayoutOptions.Center,
                             TextColor = Color.FromRgba(0, 122, 255, 255),
                             FontSize = 12,
                             LineBreakMode = LineBreakMode.TailTruncation
                         };
-                        summaTitleLabel.SetBinding(Label.TextProperty, "Summa");
-                        summaTitleLabel.SetBinding(Label.IsVisibleProperty, "IsDetail");
+                        itemSummaLabel.SetBinding(Label.TextProperty, "Summa");
+                        itemSummaLabel.SetBinding(Label.IsVisibleProperty, "IsDetail");
 
                         var detailImage = new Image
                         {
@@ -335,7 +335,7 @@ namespace ERClient.Forms
                         };
                         detailImage.SetBinding(Image.IsVisibleProperty, "IsDetail");
 
-                        var subtitleStack = new StackLayout
+                        var itemStack = new StackLayout
                         {
                             Padding = new Thickness(0),
                             Orientation = StackOrientation.Horizontal,
@@ -352,17 +352,17 @@ namespace ERClient.Forms
                                     Padding = new Thickness(10, 0),
                                     Children =
                                     {
-                                        subtitleLabel,
-                                        subtitleTitleLabel
+                                        itemTitleLabel,
+                                        itemSubtitleLabel
                                     }
                                 },
-                                summaTitleLabel,
+                                itemSummaLabel,
                                 detailImage
                             }
                         };
                         // Each stack's visibility is bound to one row-kind flag, so only the
                         // matching part of the shared cell template is shown.
-                        subtitleStack.SetBinding(Label.IsVisibleProperty, "IsItem");
+                        itemStack.SetBinding(Label.IsVisibleProperty, "IsItem");
 
                         var titleStack = new StackLayout
                         {
@@ -373,7 +373,7 @@ namespace ERClient.Forms
                             BackgroundColor = Color.FromRgba(204, 204, 204, 50),
                             Children =
                             {
-                                titleTitleLabel
+                                shiftTitleLabel
                             }
                         };
                         titleStack.SetBinding(Label.IsVisibleProperty, "IsTitle");
@@ -386,8 +386,8 @@ namespace ERClient.Forms
                             VerticalOptions = LayoutOptions.Start,
                             Children =
                             {
-                                titleLabel,
-                                summaLabel
+                                totalTitleLabel,
+                                totalSummaLabel
                             }
                         };
                         totalStack.SetBinding(Label.IsVisibleProperty, "IsTotal");
@@ -395,7 +395,7 @@ namespace ERClient.Forms
                         var line = MyHelpers.GetLine(1);
                         line.SetBinding(Label.IsVisibleProperty, "IsItem");
 
-                        var viewCell = new ViewCell
+                        return new ViewCell
                         {
                             Height = 55,
                             View = new StackLayout
@@ -406,15 +406,13 @@ namespace ERClient.Forms
                                 Orientation = StackOrientation.Vertical,
                                 Children =
                                 {
-                                    subtitleStack,
+                                    itemStack,
                                     titleStack,
                                     totalStack,
                                     line
                                 }
                             },
                         };
-
-                        return viewCell;
                     })
                 };
 
@@ -422,23 +420,21 @@ namespace ERClient.Forms
 
                 _journalListView.ItemSelected += OnSelectedItem;
                 _journalListView.BackgroundColor = Color.FromHex("#FFffffff");
-                var _mainLayout = new ContentView
+                var mainLayout = new ContentView
                 {
                     Padding = new Thickness(0),
                     Content = _journalListView
                 };
 
-                var pageContent = new StackLayout
+                PageContent = new StackLayout
                 {
                     VerticalOptions = LayoutOptions.FillAndExpand,
-                    Children = { _mainLayout }
+                    Children = { mainLayout }
                 };
-
-                PageContent = pageContent;
             }
             else
             {
-                var pageContent = new StackLayout
+                PageContent = new StackLayout
                 {
                     VerticalOptions = LayoutOptions.FillAndExpand,
                     Children =
@@ -454,8 +450,6 @@ namespace ERClient.Forms
                         }
                     }
                 };
-
-                PageContent = pageContent;
             }
 
             // The title uses the local register number, while the filter above uses the fiscal
@@ -516,7 +510,7 @@ namespace ERClient.Forms
                     else
                     {
                         var selectedCheck = selectedItem.Item as CHECK;
-                        if (selectedCheck is CHECK && selectedCheck.CHECKHEAD.DOCTYPE == 0)
+                        if (selectedCheck is CHECK && selectedCheck.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.SaleGoods)
                         {
                             Navigation.PushAsync(new ERClient.Forms.POSTerminal.CheckForm(selectedCheck), true);
                         }

@@ -141,10 +141,10 @@ namespace Core
             foreach (KeyItem key in UserCerts) {
                 // Serial numbers of a pair differ only in the last two characters, so those are
                 // dropped before comparing. A serial shorter than two characters throws.
-                string td = key.SerialNumber.Substring(0, key.SerialNumber.Length - 2);
-                string sd = item.SerialNumber.Substring(0, item.SerialNumber.Length - 2);
+                string keySerialBase = key.SerialNumber.Substring(0, key.SerialNumber.Length - 2);
+                string itemSerialBase = item.SerialNumber.Substring(0, item.SerialNumber.Length - 2);
 
-                if (key.DRFO == item.DRFO && key.CertType == item.CertType && td == sd) {
+                if (key.DRFO == item.DRFO && key.CertType == item.CertType && keySerialBase == itemSerialBase) {
                     if (item.CanSign)
                         if (!key.CanCrypt)
                             continue;
@@ -549,7 +549,7 @@ namespace Core
                 return string.Empty;
             byte[] bPass = Encoding.UTF8.GetBytes(Cert.Pass);
             // The Cert field itself is passed by ref, so the provider may replace the active key.
-            byte[] bres = global::CryptoIO.Provider.SignP7S(data, ref Cert, bPass);
+            byte[] bres = Provider.SignP7S(data, ref Cert, bPass);
 
             if (bres == null || bres.Length == 0)
                 return string.Empty;
@@ -566,7 +566,7 @@ namespace Core
 
         private static string SignP7S(string data, KeyItem key, string pass) {
             byte[] bPass = Encoding.UTF8.GetBytes(pass);
-            byte[] bres = global::CryptoIO.Provider.SignP7S(Encoding.UTF8.GetBytes(data), ref key, bPass);
+            byte[] bres = Provider.SignP7S(Encoding.UTF8.GetBytes(data), ref key, bPass);
 
             if (bres == null || bres.Length == 0)
                 return string.Empty;
@@ -578,9 +578,9 @@ namespace Core
             // Both data and password go through windows-1251 here, unlike the other sign paths. On
             // .NET Core this code page needs a registered encoding provider, otherwise GetEncoding
             // throws.
-            Encoding Windows1251 = Encoding.GetEncoding("windows-1251");
-            byte[] bPass = Windows1251.GetBytes(pass);
-            byte[] bres = global::CryptoIO.Provider.SignP7S(Windows1251.GetBytes(data), ref key, bPass);
+            Encoding windows1251 = Encoding.GetEncoding("windows-1251");
+            byte[] bPass = windows1251.GetBytes(pass);
+            byte[] bres = Provider.SignP7S(windows1251.GetBytes(data), ref key, bPass);
 
             if (bres == null || bres.Length == 0)
                 return string.Empty;
@@ -648,17 +648,17 @@ namespace Core
         }
 
         public static byte[] ConvertIITKey(byte[] key, byte[] cert, string pass) {
-            byte[] sertKeysST1 = null;
+            byte[] convertedKey = null;
             byte[][] cpkeys = null;
             // Any failure gives null; otherwise the result is a copy of the first converted buffer
             // only.
             try {
                 cpkeys = CSPLibNET.CSP.ConvertIITContainerToUC(key, Encoding.UTF8.GetBytes(pass), cert);
-                sertKeysST1 = new byte[cpkeys[0].Length];
-                Array.Copy(cpkeys[0], sertKeysST1, cpkeys[0].Length);
+                convertedKey = new byte[cpkeys[0].Length];
+                Array.Copy(cpkeys[0], convertedKey, cpkeys[0].Length);
             } catch { }
 
-            return sertKeysST1;
+            return convertedKey;
         }
 
         public static string SignExternal(string data, KeyItem key, string pass) {
@@ -667,7 +667,7 @@ namespace Core
 
             byte[] bPass = Encoding.UTF8.GetBytes(pass);
 
-            byte[] bres = global::CryptoIO.Provider.SignExternalData(Encoding.UTF8.GetBytes(data), ref key, bPass);
+            byte[] bres = Provider.SignExternalData(Encoding.UTF8.GetBytes(data), ref key, bPass);
 
             // Unlike the other sign paths, an empty result here is still encoded, and gives "".
             return bres != null ? Convert.ToBase64String(bres) : string.Empty;
@@ -687,7 +687,7 @@ namespace Core
             // The key is expected as Base64; invalid input throws FormatException.
             byte[] bKey = Convert.FromBase64String(key);
 
-            byte[] bres = global::CryptoIO.Provider.Symmetric(bsrc, true, bKey);
+            byte[] bres = Provider.Symmetric(bsrc, true, bKey);
 
             if (bres == null || bres.Length == 0)
                 return string.Empty;
@@ -706,7 +706,7 @@ namespace Core
             byte[] bKey = Convert.FromBase64String(key);
             byte[] bsrc = Convert.FromBase64String(data);
 
-            byte[] bres = global::CryptoIO.Provider.Symmetric(bsrc, false, bKey);
+            byte[] bres = Provider.Symmetric(bsrc, false, bKey);
 
             if (bres == null || bres.Length == 0)
                 return string.Empty;
@@ -864,11 +864,11 @@ out List<string> files, out byte[] requests, out byte[] requestc, out string fsI
             if (CurentUser.authType != AuthType.Demo)
                 Config.PlatformInfo.FileWriteAllBytes(fc_name, GetSkBuffer(sreqEEncrypt));
 
-            CSPLibNET.UARequestInfo reqInfOS = CSPLibNET.CSP.GetUARequestInfo(sreqESign.request);
-            CSPLibNET.UARequestInfo reqInfOW = CSPLibNET.CSP.GetUARequestInfo(sreqEEncrypt.request);
+            CSPLibNET.UARequestInfo signReqInfo = CSPLibNET.CSP.GetUARequestInfo(sreqESign.request);
+            CSPLibNET.UARequestInfo encryptReqInfo = CSPLibNET.CSP.GetUARequestInfo(sreqEEncrypt.request);
 
-            fsIdentifier = reqInfOS.subjectKeyIdentifier;
-            fcIdentifier = reqInfOW.subjectKeyIdentifier;
+            fsIdentifier = signReqInfo.subjectKeyIdentifier;
+            fcIdentifier = encryptReqInfo.subjectKeyIdentifier;
 
             requests = sreqESign.request;
             requestc = sreqEEncrypt.request;

@@ -29,8 +29,7 @@ namespace CryptoIO {
 							s.EndsWith( ".dat", StringComparison.OrdinalIgnoreCase ) ||
 							s.EndsWith( ".jks", StringComparison.OrdinalIgnoreCase ) ) ) {
 					var newFile = Core.Config.PlatformInfo.PathCombine( certFolder, Core.Config.PlatformInfo.GetFileName( file ) );
-					byte[] buff = null;
-					buff = Core.Config.PlatformInfo.AndroidQorLater
+					byte[] buff = Core.Config.PlatformInfo.AndroidQorLater
 						? Core.Config.PlatformInfo.ExternalFileReadAllBytes( file )
 						: Core.Config.PlatformInfo.FileReadAllBytes( file );
 
@@ -39,11 +38,11 @@ namespace CryptoIO {
 							//jks может содержать больше одного "Ключ-Сертификат"
 							var pbKeyCertBlocks = CSP.GetPBKeyCerts( buff, true );
 							if( pbKeyCertBlocks != null && pbKeyCertBlocks.Length > 0 ) {
-								foreach( var buff5207 in pbKeyCertBlocks ) {
-									var info = CSP.GetCertificateInfo( buff5207 );
+								foreach( var keyCert in pbKeyCertBlocks ) {
+									var info = CSP.GetCertificateInfo( keyCert );
 									if( ( info.keyUsage & 192 ) != 192 ) { continue; }
-									var newFile5207 = Core.Config.PlatformInfo.PathCombine( certFolder, info.subjectKeyIdentifier + ".crt" );
-									Core.Config.PlatformInfo.FileWriteAllBytes( newFile5207, buff5207 );
+									var newCertFile = Core.Config.PlatformInfo.PathCombine( certFolder, info.subjectKeyIdentifier + ".crt" );
+									Core.Config.PlatformInfo.FileWriteAllBytes( newCertFile, keyCert );
 								}
 							} else {
 								continue;
@@ -84,8 +83,8 @@ namespace CryptoIO {
 						s.EndsWith( ".dat", StringComparison.OrdinalIgnoreCase ) ||
 						s.EndsWith( ".jks", StringComparison.OrdinalIgnoreCase ) ) ) {
 				try {
-					var contFileXX = Core.Config.PlatformInfo.FileReadAllBytes( fileName );
-					ret.Add( fileName, contFileXX );
+					var keyFile = Core.Config.PlatformInfo.FileReadAllBytes( fileName );
+					ret.Add( fileName, keyFile );
 				} catch { }
 			}
 			return ret;
@@ -105,16 +104,16 @@ namespace CryptoIO {
 			foreach( var fileName in Core.Config.PlatformInfo.DirectoryGetFiles( keysDirPath, "*.*", false )
 				.Where( s => s.EndsWith( ".cer", StringComparison.OrdinalIgnoreCase ) || s.EndsWith( ".crt", StringComparison.OrdinalIgnoreCase ) ) ) {
 				try {
-					byte[] certFileXX = Core.Config.PlatformInfo.FileReadAllBytes( fileName );
-					var kr = new KeyItem( certFileXX, fileName );
-					if( signOnly && !kr.CanSign ) continue;//только подписывающие
+					byte[] certFile = Core.Config.PlatformInfo.FileReadAllBytes( fileName );
+					var key = new KeyItem( certFile, fileName );
+					if( signOnly && !key.CanSign ) continue;//только подписывающие
 
 					if( checkDates ) {
-						if( DateTime.Compare( kr.DateTimeBeg, now ) > 0 || DateTime.Compare( kr.DateTimeEnd, now ) < 0 ) continue;//Даты неверные
+						if( DateTime.Compare( key.DateTimeBeg, now ) > 0 || DateTime.Compare( key.DateTimeEnd, now ) < 0 ) continue;//Даты неверные
 					}
-					if( keysList.Any( x => x.SubjectKeyId == kr.SubjectKeyId ) ) continue;// ok уже был такой
+					if( keysList.Any( x => x.SubjectKeyId == key.SubjectKeyId ) ) continue;// ok уже был такой
 
-					keysList.Add( kr );
+					keysList.Add( key );
 				}//end try
 				catch { }//keysLoad
 
@@ -314,13 +313,13 @@ namespace CryptoIO {
 				if( encryption ) {
 					var mac = new CSPLibNET.Gost28147MAC( null, key32 );
 					mac.processBuffer( data, 0, data.Length );
-					byte[] mac10 = CSPLibNET.Utils.toByteArray( mac.getMAC() );
+					byte[] macBytes = CSPLibNET.Utils.toByteArray( mac.getMAC() );
 					byte[] tmpIV = RandomGenerator.Instance.NextBytes( 8 );
-					byte[] cache = new byte[tmpIV.Length + data.Length + mac10.Length];
+					byte[] cache = new byte[tmpIV.Length + data.Length + macBytes.Length];
 					Array.Copy( tmpIV, 0, cache, 0, tmpIV.Length );
 					Array.Copy( data, 0, cache, tmpIV.Length, data.Length );
 					new CSPLibNET.Gost28147Gamming( null, key32, tmpIV ).processBuffer( cache, tmpIV.Length, data.Length );
-					Array.Copy( mac10, 0, cache, tmpIV.Length + data.Length, mac10.Length );
+					Array.Copy( macBytes, 0, cache, tmpIV.Length + data.Length, macBytes.Length );
 					res = cache;
 				} else {
 					byte[] tmpIV = new byte[8];
