@@ -1,6 +1,5 @@
 using ERClient.Forms.POSTerminal;
 using ERClient.Helpers;
-using ERClient.TestLocalCommands;
 using ERClient.Views;
 using ERClient.Views.POSTerminal;
 using Logic;

@@ -1,7 +1,6 @@
 using ERClient.Forms.POSTerminal;
 using ERClient.Helpers;
 using ERClient.Images;
-using ERClient.TestLocalCommands;
 using ERClient.Views;
 using ERClient.Views.POSTerminal;
 using Logic.POSTerminal;

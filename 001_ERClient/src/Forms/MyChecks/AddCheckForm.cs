@@ -7,9 +7,6 @@ namespace ERClient.Forms.MyChecks
     using Xamarin.Forms;
     using Core;
     using static Core.Events;
-    using Core.Controllers;
-    using Logic.Controllers;
-    using Logic.POSTerminal.Services;
     using Language.POSTerminal;
     using Logic.POSTerminal;
     using Logic;

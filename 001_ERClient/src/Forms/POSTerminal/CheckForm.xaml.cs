@@ -1,5 +1,4 @@
 using ERClient.Helpers;
-using ERClient.TestLocalCommands;
 using ERClient.Views;
 using Logic.POSTerminal;
 using System;

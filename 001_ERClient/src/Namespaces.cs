@@ -1,2 +1,0 @@
-// Простір імен, який називають рядки using сторінок; з нього нічого не береться.
-namespace ERClient.TestLocalCommands { internal static class NamespaceMarker { } }
